@@ -7,7 +7,7 @@ using HarmonyLib;
 using Unity.Netcode;
 using UnityEngine;
 using UnityEngine.SceneManagement;
-using static Apollo11Mod.Moon.MoonFeatures;
+using static Apollo11Mod.MoonFeatures;
 
 namespace Apollo11Mod.Moon;
 

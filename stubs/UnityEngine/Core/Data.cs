@@ -1,0 +1,167 @@
+// Stand-in for UnityEngine's data types: Color, Color32, Bounds, Keyframe, AnimationCurve, LayerMask.
+using System;
+using System.Linq;
+
+namespace UnityEngine
+{
+    public struct Color : IEquatable<Color>
+    {
+        public float r, g, b, a;
+        public Color(float r, float g, float b, float a) { this.r = r; this.g = g; this.b = b; this.a = a; }
+        public Color(float r, float g, float b) : this(r, g, b, 1f) { }
+        public static Color black => new Color(0f, 0f, 0f, 1f);
+        public static Color white => new Color(1f, 1f, 1f, 1f);
+        public static Color red => new Color(1f, 0f, 0f, 1f);
+        public static Color green => new Color(0f, 1f, 0f, 1f);
+        public static Color blue => new Color(0f, 0f, 1f, 1f);
+        public static Color yellow => new Color(1f, 0.92156863f, 0.015686275f, 1f);
+        public static Color gray => new Color(0.5f, 0.5f, 0.5f, 1f);
+        public static Color clear => new Color(0f, 0f, 0f, 0f);
+        public static Color Lerp(Color x, Color y, float t)
+        {
+            t = Mathf.Clamp01(t);
+            return new Color(x.r + (y.r - x.r) * t, x.g + (y.g - x.g) * t, x.b + (y.b - x.b) * t, x.a + (y.a - x.a) * t);
+        }
+        public static Color operator *(Color c, float d) => new Color(c.r * d, c.g * d, c.b * d, c.a * d);
+        public static Color operator *(float d, Color c) => c * d;
+        public static Color operator *(Color x, Color y) => new Color(x.r * y.r, x.g * y.g, x.b * y.b, x.a * y.a);
+        public static Color operator +(Color x, Color y) => new Color(x.r + y.r, x.g + y.g, x.b + y.b, x.a + y.a);
+        public static bool operator ==(Color x, Color y) => x.Equals(y);
+        public static bool operator !=(Color x, Color y) => !x.Equals(y);
+        public static implicit operator Color(Color32 c) => new Color(c.r / 255f, c.g / 255f, c.b / 255f, c.a / 255f);
+        public bool Equals(Color o) => r == o.r && g == o.g && b == o.b && a == o.a;
+        public override bool Equals(object o) => o is Color c && Equals(c);
+        public override int GetHashCode() => HashCode.Combine(r, g, b, a);
+        public override string ToString() => FormattableString.Invariant($"RGBA({r:F3}, {g:F3}, {b:F3}, {a:F3})");
+    }
+
+    public struct Color32
+    {
+        public byte r, g, b, a;
+        public Color32(byte r, byte g, byte b, byte a) { this.r = r; this.g = g; this.b = b; this.a = a; }
+        static byte B(float f) => (byte)Mathf.RoundToInt(Mathf.Clamp01(f) * 255f);
+        public static implicit operator Color32(Color c) => new Color32(B(c.r), B(c.g), B(c.b), B(c.a));
+        public override string ToString() => FormattableString.Invariant($"RGBA({r}, {g}, {b}, {a})");
+    }
+
+    public struct Bounds
+    {
+        public Vector3 center;
+        Vector3 ext;
+        public Bounds(Vector3 center, Vector3 size) { this.center = center; ext = size * 0.5f; }
+        public Vector3 size { get => ext * 2f; set => ext = value * 0.5f; }
+        public Vector3 extents { get => ext; set => ext = value; }
+        public Vector3 min { get => center - ext; set => SetMinMax(value, max); }
+        public Vector3 max { get => center + ext; set => SetMinMax(min, value); }
+        public void SetMinMax(Vector3 mn, Vector3 mx) { ext = (mx - mn) * 0.5f; center = mn + ext; }
+        public void Encapsulate(Vector3 p) => SetMinMax(Vector3.Min(min, p), Vector3.Max(max, p));
+        public void Encapsulate(Bounds b) { Encapsulate(b.min); Encapsulate(b.max); }
+        public void Expand(float amount) => ext += Vector3.one * (amount * 0.5f);
+        public void Expand(Vector3 amount) => ext += amount * 0.5f;
+        public bool Contains(Vector3 p)
+        {
+            Vector3 a = min, b = max;
+            return p.x >= a.x && p.x <= b.x && p.y >= a.y && p.y <= b.y && p.z >= a.z && p.z <= b.z;
+        }
+        public bool Intersects(Bounds o)
+        {
+            Vector3 a = min, b = max, c = o.min, d = o.max;
+            return a.x <= d.x && b.x >= c.x && a.y <= d.y && b.y >= c.y && a.z <= d.z && b.z >= c.z;
+        }
+        public Vector3 ClosestPoint(Vector3 p)
+        {
+            Vector3 a = min, b = max;
+            return new Vector3(Mathf.Clamp(p.x, a.x, b.x), Mathf.Clamp(p.y, a.y, b.y), Mathf.Clamp(p.z, a.z, b.z));
+        }
+        public float SqrDistance(Vector3 p) => (ClosestPoint(p) - p).sqrMagnitude;
+        public override string ToString() => FormattableString.Invariant($"Center: {center}, Extents: {ext}");
+    }
+
+    public struct Keyframe
+    {
+        public float time, value, inTangent, outTangent;
+        public Keyframe(float time, float value) : this(time, value, 0f, 0f) { }
+        public Keyframe(float time, float value, float inTangent, float outTangent)
+        {
+            this.time = time; this.value = value; this.inTangent = inTangent; this.outTangent = outTangent;
+        }
+    }
+
+    [Serializable]
+    public class AnimationCurve
+    {
+        Keyframe[] k;
+        public AnimationCurve(params Keyframe[] keys) => this.keys = keys;
+        public AnimationCurve() : this(new Keyframe[0]) { }
+
+        // a copy, sorted by time, as the engine keeps them
+        public Keyframe[] keys
+        {
+            get => (Keyframe[])k.Clone();
+            set => k = (value ?? new Keyframe[0]).OrderBy(x => x.time).ToArray();
+        }
+        public int length => k.Length;
+        public Keyframe this[int i] => k[i];
+
+        public static AnimationCurve Constant(float timeStart, float timeEnd, float value) =>
+            new AnimationCurve(new Keyframe(timeStart, value), new Keyframe(timeEnd, value));
+        public static AnimationCurve Linear(float timeStart, float valueStart, float timeEnd, float valueEnd)
+        {
+            float t = timeEnd != timeStart ? (valueEnd - valueStart) / (timeEnd - timeStart) : 0f;
+            return new AnimationCurve(new Keyframe(timeStart, valueStart, 0f, t), new Keyframe(timeEnd, valueEnd, t, 0f));
+        }
+
+        public int AddKey(float time, float value) => AddKey(new Keyframe(time, value));
+        public int AddKey(Keyframe key)
+        {
+            keys = k.Append(key).ToArray();
+            return Array.FindIndex(k, x => x.time == key.time);
+        }
+
+        // Hermite interpolation between the keys around t; clamped outside the first/last key
+        public float Evaluate(float t)
+        {
+            if (k.Length == 0) return 0f;
+            if (t <= k[0].time) return k[0].value;
+            if (t >= k[^1].time) return k[^1].value;
+            int i = 1;
+            while (k[i].time < t) i++;
+            Keyframe a = k[i - 1], b = k[i];
+            float dt = b.time - a.time;
+            if (dt <= 0f) return b.value;
+            float s = (t - a.time) / dt, s2 = s * s, s3 = s2 * s;
+            return (2 * s3 - 3 * s2 + 1) * a.value + (s3 - 2 * s2 + s) * a.outTangent * dt
+                 + (-2 * s3 + 3 * s2) * b.value + (s3 - s2) * b.inTangent * dt;
+        }
+    }
+
+    public struct LayerMask
+    {
+        // the fixed layer table: index = layer number
+        static readonly string[] layers =
+        {
+            "Default", "TransparentFX", "Ignore Raycast", "Player", "Water", "UI", "Props", "HelmetVisor",
+            "Room", "InteractableObject", "Foliage", "Colliders", "PhysicsObject", "Triggers", "MapRadar",
+            "NavigationSurface", "RoomLight", "Anomaly", "LineOfSight", "Enemies", "PlayerRagdoll",
+            "MapHazards", "ScanNode", "EnemiesNotRendered", "Terrain"
+        };
+
+        int mask;
+        public int value { get => mask; set => mask = value; }
+        public static implicit operator int(LayerMask m) => m.mask;
+        public static implicit operator LayerMask(int i) => new LayerMask { mask = i };
+
+        public static int NameToLayer(string name) => Array.IndexOf(layers, name);
+        public static string LayerToName(int layer) => layer >= 0 && layer < layers.Length ? layers[layer] : "";
+        public static int GetMask(params string[] names)
+        {
+            int m = 0;
+            foreach (string n in names)
+            {
+                int l = NameToLayer(n);
+                if (l >= 0) m |= 1 << l;
+            }
+            return m;
+        }
+    }
+}

@@ -1,0 +1,148 @@
+// Stand-in for UnityEngine's Debug, Random, JsonUtility, the attributes src/ uses, and
+// UnityEngine.Events (UnityAction, UnityEvent).
+using System;
+using System.Collections.Generic;
+using System.Text.Json;
+
+namespace UnityEngine
+{
+    public static class Debug
+    {
+        public static void Log(object message) => Console.Out.WriteLine("[Debug] " + message);
+        public static void Log(object message, Object context) => Log(message);
+        public static void LogWarning(object message) => Console.Out.WriteLine("[Warning: Debug] " + message);
+        public static void LogWarning(object message, Object context) => LogWarning(message);
+        public static void LogError(object message) => Console.Out.WriteLine("[Error  : Debug] " + message);
+        public static void LogError(object message, Object context) => LogError(message);
+        public static void LogException(Exception e) => LogError(e);
+        public static void LogException(Exception e, Object context) => LogError(e);
+    }
+
+    /// The engine's seedable generator (xorshift128, seeded by InitState).
+    public static class Random
+    {
+        static uint s0, s1, s2, s3;
+        static Random() => InitState(Environment.TickCount);
+
+        public static void InitState(int seed)
+        {
+            // the four state words follow from the seed
+            s0 = (uint)seed;
+            s1 = s0 * 1812433253u + 1u;
+            s2 = s1 * 1812433253u + 1u;
+            s3 = s2 * 1812433253u + 1u;
+        }
+
+        static uint Next()
+        {
+            uint t = s0 ^ (s0 << 11);
+            s0 = s1; s1 = s2; s2 = s3;
+            return s3 = s3 ^ (s3 >> 19) ^ t ^ (t >> 8);
+        }
+
+        /// In [0, 1], both ends included.
+        public static float value => (Next() & 0x7FFFFF) / (float)0x7FFFFF;
+        /// In [min, max] (floats).
+        public static float Range(float min, float max) => min + (max - min) * value;
+        /// In [min, max) (ints); min when max <= min.
+        public static int Range(int min, int max) => max <= min ? min : min + (int)(Next() % (uint)(max - min));
+
+        public static Vector3 onUnitSphere
+        {
+            get
+            {
+                float z = Range(-1f, 1f), a = Range(0f, 2f * Mathf.PI), r = Mathf.Sqrt(1f - z * z);
+                return new Vector3(r * Mathf.Cos(a), r * Mathf.Sin(a), z);
+            }
+        }
+        public static Vector3 insideUnitSphere => onUnitSphere * Mathf.Pow(value, 1f / 3f);
+        public static Vector2 insideUnitCircle
+        {
+            get
+            {
+                float a = Range(0f, 2f * Mathf.PI), r = Mathf.Sqrt(value);
+                return new Vector2(r * Mathf.Cos(a), r * Mathf.Sin(a));
+            }
+        }
+        public static Quaternion rotation => Quaternion.Euler(Range(0f, 360f), Range(0f, 360f), Range(0f, 360f));
+    }
+
+    /// Hands JSON on to System.Text.Json, public fields included.
+    public static class JsonUtility
+    {
+        static readonly JsonSerializerOptions opts = new JsonSerializerOptions { IncludeFields = true };
+        static readonly JsonSerializerOptions pretty = new JsonSerializerOptions { IncludeFields = true, WriteIndented = true };
+        public static T FromJson<T>(string json) => JsonSerializer.Deserialize<T>(json, opts);
+        public static object FromJson(string json, Type type) => JsonSerializer.Deserialize(json, type, opts);
+        public static string ToJson(object obj) => ToJson(obj, false);
+        public static string ToJson(object obj, bool prettyPrint) => obj == null ? "" : JsonSerializer.Serialize(obj, obj.GetType(), prettyPrint ? pretty : opts);
+    }
+
+    // ---- attributes ----
+    [AttributeUsage(AttributeTargets.Field, AllowMultiple = true)]
+    public class HeaderAttribute : Attribute
+    {
+        public readonly string header;
+        public HeaderAttribute(string header) => this.header = header;
+    }
+
+    [AttributeUsage(AttributeTargets.Field)]
+    public sealed class SerializeField : Attribute { }
+
+    [AttributeUsage(AttributeTargets.Field)]
+    public class TooltipAttribute : Attribute
+    {
+        public readonly string tooltip;
+        public TooltipAttribute(string tooltip) => this.tooltip = tooltip;
+    }
+
+    [AttributeUsage(AttributeTargets.Field)]
+    public class RangeAttribute : Attribute
+    {
+        public readonly float min, max;
+        public RangeAttribute(float min, float max) { this.min = min; this.max = max; }
+    }
+
+    public enum RuntimeInitializeLoadType { AfterSceneLoad, BeforeSceneLoad, AfterAssembliesLoaded, BeforeSplashScreen, SubsystemRegistration }
+
+    [AttributeUsage(AttributeTargets.Method)]
+    public class RuntimeInitializeOnLoadMethodAttribute : Attribute
+    {
+        public RuntimeInitializeLoadType loadType { get; }
+        public RuntimeInitializeOnLoadMethodAttribute() : this(RuntimeInitializeLoadType.AfterSceneLoad) { }
+        public RuntimeInitializeOnLoadMethodAttribute(RuntimeInitializeLoadType loadType) => this.loadType = loadType;
+    }
+
+    /// Orders Awake/OnEnable/Start/Update/LateUpdate between scripts (lower first).
+    [AttributeUsage(AttributeTargets.Class)]
+    public class DefaultExecutionOrder : Attribute
+    {
+        public int order { get; }
+        public DefaultExecutionOrder(int order) => this.order = order;
+    }
+}
+
+namespace UnityEngine.Events
+{
+    public delegate void UnityAction();
+    public delegate void UnityAction<T0>(T0 arg0);
+    public delegate void UnityAction<T0, T1>(T0 arg0, T1 arg1);
+
+    public class UnityEvent
+    {
+        readonly List<UnityAction> calls = new List<UnityAction>();
+        public void AddListener(UnityAction call) => calls.Add(call);
+        public void RemoveListener(UnityAction call) => calls.Remove(call);
+        public void RemoveAllListeners() => calls.Clear();
+        public void Invoke() { foreach (UnityAction c in calls.ToArray()) c(); }
+    }
+
+    public class UnityEvent<T0>
+    {
+        readonly List<UnityAction<T0>> calls = new List<UnityAction<T0>>();
+        public void AddListener(UnityAction<T0> call) => calls.Add(call);
+        public void RemoveListener(UnityAction<T0> call) => calls.Remove(call);
+        public void RemoveAllListeners() => calls.Clear();
+        public void Invoke(T0 arg) { foreach (UnityAction<T0> c in calls.ToArray()) c(arg); }
+    }
+}
