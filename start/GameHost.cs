@@ -40,9 +40,9 @@ namespace Apollo11Start
         public static Apollo11Mod.Plugin Plugin;
         public static Scene MoonScene;
         public static GameObject MainEntrance;
+        public static GameObject Tile;
 
         static Shader lit;
-        static AudioMixerGroup sfxGroup;
         static RuntimeAnimatorController gasGiant;
 
         // ---------------------------------------------------------------- the game before plug-ins
@@ -52,8 +52,7 @@ namespace Apollo11Start
         public static void CreateWorld()
         {
             lit = Shader.Find("HDRP/Lit");
-            var mixer = new AudioMixer { name = "Diagetic" };
-            sfxGroup = new AudioMixerGroup { name = "SFX", audioMixer = mixer };
+            new AudioMixerGroup { name = "SFX", audioMixer = new AudioMixer { name = "Diagetic" } };
             gasGiant = new RuntimeAnimatorController { name = "GasGiant" };
 
             var systems = new GameObject("Systems");
@@ -63,6 +62,7 @@ namespace Apollo11Start
             Network.AddClient(1);
             Game = systems.AddComponent<GameNetworkManager>();
             systems.AddComponent<TimeOfDay>();
+            systems.AddComponent<HUDManager>().playerScreenShakeAnimator = systems.AddComponent<Animator>();
 
             var ship = new GameObject("HangarShip");
             var elevator = Child(ship, "ShipInside");
@@ -71,7 +71,6 @@ namespace Apollo11Start
             Round.shipAnimatorObject = ship;
             Round.elevatorTransform = elevator.transform;
             Round.voiceChatModule = ship.AddComponent<DissonanceComms>();
-            Round.collidersAndRoomMaskAndDefault = LayerMask.GetMask("Default", "Room", "Colliders");
             Round.allPlayerScripts = new[] { NewPlayer("Player", 0, elevator), NewPlayer("Player (1)", 1, elevator) };
             Game.localPlayerController = Players[0];
             Manager = new GameObject("RoundManager").AddComponent<RoundManager>();
@@ -79,13 +78,14 @@ namespace Apollo11Start
 
             var bracken = Enemy<EnemyAI>("Flowerman", "Flowerman", null).enemyType;
             var thumper = Enemy<EnemyAI>("Crawler", "Crawler", null).enemyType;
+            var bug = Enemy<EnemyAI>("HoarderBug", "Hoarding bug", null).enemyType;
             var dog = Enemy<EnemyAI>("MouthDog", "MouthDog", null, outside: true).enemyType;
             var worm = Enemy<EnemyAI>("SandWorm", "Earth Leviathan", null, outside: true).enemyType;
             var bees = Enemy<EnemyAI>("RedLocustBees", "Circuit Bees", null, daytime: true).enemyType;
             var axle = ScrapItem("BigBolt", "Big bolt", false);
             Moons.Clear();
             Moons.Add(Moon("ExperimentationLevel", "Experimentation", "Level1Experimentation", 0, 2,
-                new[] { (bracken, 20), (thumper, 40) }, new[] { (dog, 30) }, new[] { (bees, 50) }, axle));
+                new[] { (bracken, 20), (thumper, 40), (bug, 30) }, new[] { (dog, 30) }, new[] { (bees, 50) }, axle));
             Moons.Add(Moon("VowLevel", "Vow", "Level3Vow", 1, 3,
                 new[] { (bracken, 40) }, new[] { (dog, 20), (worm, 10) }, new[] { (bees, 30) }, axle));
             Moons.Add(Moon("MarchLevel", "March", "Level4March", 2, 3,
@@ -137,7 +137,7 @@ namespace Apollo11Start
             l.maxOutsideEnemyPowerCount = l.maxDaytimeEnemyPowerCount = power * 4;
             l.outsideEnemySpawnChanceThroughDay = AnimationCurve.Constant(0f, 1f, power);
             l.daytimeEnemySpawnChanceThroughDay = AnimationCurve.Constant(0f, 1f, power);
-            l.planetPrefab = EngineHost.NewAsset(planet + "Planet");
+            l.planetPrefab = EngineHost.NewAsset(name.Replace("Level", "Planet"));
             l.planetPrefab.AddComponent<Animator>().runtimeAnimatorController = id < 3 ? gasGiant : null;
             return l;
         }
@@ -152,7 +152,8 @@ namespace Apollo11Start
             var anim = new RuntimeAnimatorController { name = "DeanieController" };
             var hull = Mat("LB_DropshipHull", "_DISABLE_SSR_TRANSPARENT", "_NORMALMAP", "_NORMALMAP_TANGENT_SPACE");
             var frame = Mat("LB_Frame", "_DISABLE_SSR_TRANSPARENT", "_NORMALMAP_TANGENT_SPACE");
-            assets.AddRange(new Object[] { anim, hull, frame });
+            Tile = TilePrefab();
+            assets.AddRange(new Object[] { anim, hull, frame, Tile });
 
             var crack = Enemy<WallCrackAI>("WallCrack", "Wall Crack", assets, controller: anim);
             crack.pinPoint = Child(crack.gameObject, "PinPoint").transform;
@@ -203,7 +204,6 @@ namespace Apollo11Start
             var level = ScriptableObject.CreateInstance<ExtendedLevel>();
             level.name = "Apollo11ExtendedLevel";
             level.SelectableLevel = Apollo;
-            level.RoutePrice = Apollo.levelID;
             ApolloMod = ScriptableObject.CreateInstance<ExtendedMod>();
             ApolloMod.name = ApolloMod.ModName = "Apollo11";
             ApolloMod.ExtendedLevels.Add(level);
@@ -259,8 +259,7 @@ namespace Apollo11Start
             ai.eye = Child(p, "Eye").transform;
             ai.eye.localPosition = Vector3.up * 1.6f;
             ai.enemyBehaviourStates = Enumerable.Range(0, 5).Select(i => new EnemyBehaviourState { name = "State" + i }).ToArray();
-            var model = Child(p, "Model");
-            ai.meshRenderers = new[] { (MeshRenderer)model.AddComponent<MeshRenderer>() };
+            Child(p, "Model").AddComponent<MeshRenderer>().sharedMaterial = new Material(lit) { name = name + "Body" };
             var hit = Child(p, "Collision");
             hit.layer = p.layer;
             var box = hit.AddComponent<BoxCollider>();
@@ -489,7 +488,7 @@ namespace Apollo11Start
                 node.transform.position = new Vector3(Mathf.Cos(a), 0f, Mathf.Sin(a)) * (50f + 10f * i);
             }
 
-            var tile = Object.Instantiate(TilePrefab(), new Vector3(80f, -150f, 0f), Quaternion.identity);
+            var tile = Object.Instantiate(Tile ?? TilePrefab(), new Vector3(80f, -150f, 0f), Quaternion.identity);
             tile.name = "LB_CorridorTile";
             Manager.FinishGeneratingNewLevelClientRpc();
         }

@@ -13,11 +13,7 @@ namespace UnityEngine
         public static float deltaTime { get; internal set; }
         public static float time { get; internal set; }
         public static float realtimeSinceStartup { get; internal set; }
-        public static float timeSinceLevelLoad => time - levelLoadTime;
-        public static float unscaledDeltaTime => deltaTime;
-        public static float fixedDeltaTime { get; set; } = 0.02f;
         public static int frameCount { get; internal set; }
-        internal static float levelLoadTime;
     }
 
     /// The host side of the engine: advances frames, resets state, creates and unloads scenes.
@@ -84,7 +80,7 @@ namespace UnityEngine
             Lifecycle.coroutines.Clear();
             Lifecycle.pendingDestroys.Clear();
             SceneData.Clear();
-            Time.deltaTime = Time.time = Time.realtimeSinceStartup = Time.levelLoadTime = 0f;
+            Time.deltaTime = Time.time = Time.realtimeSinceStartup = 0f;
             Time.frameCount = 0;
             SceneData.Active = SceneData.Create("SampleScene");
         }
@@ -98,16 +94,12 @@ namespace UnityEngine
         public static Scene CreateScene(string name)
         {
             SceneData s = SceneData.Create(name);
-            SceneManager.SetActiveScene(s.Scene);
+            SceneData.Active = s;
             return s.Scene;
         }
 
         /// Tells the plug-ins the scene has finished loading (sceneLoaded, additive).
-        public static void FinishLoading(Scene s)
-        {
-            Time.levelLoadTime = Time.time;
-            SceneManager.RaiseLoaded(s, LoadSceneMode.Additive);
-        }
+        public static void FinishLoading(Scene s) => SceneManager.RaiseLoaded(s, LoadSceneMode.Additive);
 
         /// Destroys the scene's objects and unloads it (sceneUnloaded); the previous scene becomes active.
         public static void UnloadScene(Scene s)

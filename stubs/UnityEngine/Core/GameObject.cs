@@ -12,7 +12,6 @@ namespace UnityEngine
         internal SceneData sceneData;    // set on root objects only; null = an asset outside any scene
         internal bool activeSelf_ = true;
 
-        public GameObject() : this("New Game Object") { }
         public GameObject(string name) : this(name, new Type[0]) { }
         public GameObject(string name, params Type[] components) : this(name, false)
         {
@@ -86,10 +85,7 @@ namespace UnityEngine
 
         public T GetComponent<T>() => (T)(object)GetComponent(typeof(T));
         public Component GetComponent(Type type) => components.FirstOrDefault(c => !c.destroyed && type.IsInstanceOfType(c));
-        public Component GetComponent(string type) => components.FirstOrDefault(c => !c.destroyed && c.GetType().Name == type);
-        public bool TryGetComponent<T>(out T component) { component = GetComponent<T>(); return component != null; }
         public T[] GetComponents<T>() => components.Where(c => !c.destroyed).OfType<T>().ToArray();
-        public Component[] GetComponents(Type type) => components.Where(c => !c.destroyed && type.IsInstanceOfType(c)).ToArray();
 
         // this object and its descendants, depth first (skipping inactive ones unless asked)
         internal IEnumerable<GameObject> Tree(bool includeInactive)
@@ -104,8 +100,6 @@ namespace UnityEngine
         public T GetComponentInChildren<T>(bool includeInactive) => GetComponentsInChildren<T>(includeInactive).FirstOrDefault();
         public T[] GetComponentsInChildren<T>() => GetComponentsInChildren<T>(false);
         public T[] GetComponentsInChildren<T>(bool includeInactive) => Tree(includeInactive).SelectMany(g => g.GetComponents<T>()).ToArray();
-        public Component[] GetComponentsInChildren(Type type, bool includeInactive = false) =>
-            Tree(includeInactive).SelectMany(g => g.GetComponents(type)).ToArray();
 
         public T GetComponentInParent<T>() => GetComponentInParent<T>(false);
         public T GetComponentInParent<T>(bool includeInactive) => GetComponentsInParent<T>(includeInactive).FirstOrDefault();
@@ -119,27 +113,5 @@ namespace UnityEngine
 
         public static GameObject[] FindGameObjectsWithTag(string tag) =>
             SceneData.Loaded.SelectMany(s => s.roots.ToArray()).SelectMany(r => r.Tree(false)).Where(g => g.tag == tag).ToArray();
-
-        // by name, or by path "a/b" from a root; active objects only
-        public static GameObject Find(string name)
-        {
-            foreach (SceneData s in SceneData.Loaded)
-                foreach (GameObject r in s.roots.ToArray())
-                {
-                    if (!r.activeInHierarchy) continue;
-                    if (name.Contains('/'))
-                    {
-                        string[] p = name.TrimStart('/').Split('/', 2);
-                        Transform t = r.name == p[0] ? r.transform.Find(p[1]) : null;
-                        if (t != null && t.gameObject.activeInHierarchy) return t.gameObject;
-                    }
-                    else
-                    {
-                        GameObject g = r.Tree(false).FirstOrDefault(x => x.name == name);
-                        if (g != null) return g;
-                    }
-                }
-            return null;
-        }
     }
 }

@@ -9,13 +9,9 @@ namespace UnityEngine
     public static class Debug
     {
         public static void Log(object message) => Console.Out.WriteLine("[Debug] " + message);
-        public static void Log(object message, Object context) => Log(message);
         public static void LogWarning(object message) => Console.Out.WriteLine("[Warning: Debug] " + message);
-        public static void LogWarning(object message, Object context) => LogWarning(message);
         public static void LogError(object message) => Console.Out.WriteLine("[Error  : Debug] " + message);
-        public static void LogError(object message, Object context) => LogError(message);
         public static void LogException(Exception e) => LogError(e);
-        public static void LogException(Exception e, Object context) => LogError(e);
     }
 
     /// The engine's seedable generator (xorshift128, seeded by InitState).
@@ -64,18 +60,13 @@ namespace UnityEngine
                 return new Vector2(r * Mathf.Cos(a), r * Mathf.Sin(a));
             }
         }
-        public static Quaternion rotation => Quaternion.Euler(Range(0f, 360f), Range(0f, 360f), Range(0f, 360f));
     }
 
     /// Hands JSON on to System.Text.Json, public fields included.
     public static class JsonUtility
     {
         static readonly JsonSerializerOptions opts = new JsonSerializerOptions { IncludeFields = true };
-        static readonly JsonSerializerOptions pretty = new JsonSerializerOptions { IncludeFields = true, WriteIndented = true };
         public static T FromJson<T>(string json) => JsonSerializer.Deserialize<T>(json, opts);
-        public static object FromJson(string json, Type type) => JsonSerializer.Deserialize(json, type, opts);
-        public static string ToJson(object obj) => ToJson(obj, false);
-        public static string ToJson(object obj, bool prettyPrint) => obj == null ? "" : JsonSerializer.Serialize(obj, obj.GetType(), prettyPrint ? pretty : opts);
     }
 
     // ---- attributes ----
@@ -86,32 +77,8 @@ namespace UnityEngine
         public HeaderAttribute(string header) => this.header = header;
     }
 
-    [AttributeUsage(AttributeTargets.Field)]
-    public sealed class SerializeField : Attribute { }
-
-    [AttributeUsage(AttributeTargets.Field)]
-    public class TooltipAttribute : Attribute
-    {
-        public readonly string tooltip;
-        public TooltipAttribute(string tooltip) => this.tooltip = tooltip;
-    }
-
-    [AttributeUsage(AttributeTargets.Field)]
-    public class RangeAttribute : Attribute
-    {
-        public readonly float min, max;
-        public RangeAttribute(float min, float max) { this.min = min; this.max = max; }
-    }
-
-    public enum RuntimeInitializeLoadType { AfterSceneLoad, BeforeSceneLoad, AfterAssembliesLoaded, BeforeSplashScreen, SubsystemRegistration }
-
     [AttributeUsage(AttributeTargets.Method)]
-    public class RuntimeInitializeOnLoadMethodAttribute : Attribute
-    {
-        public RuntimeInitializeLoadType loadType { get; }
-        public RuntimeInitializeOnLoadMethodAttribute() : this(RuntimeInitializeLoadType.AfterSceneLoad) { }
-        public RuntimeInitializeOnLoadMethodAttribute(RuntimeInitializeLoadType loadType) => this.loadType = loadType;
-    }
+    public class RuntimeInitializeOnLoadMethodAttribute : Attribute { }
 
     /// Orders Awake/OnEnable/Start/Update/LateUpdate between scripts (lower first).
     [AttributeUsage(AttributeTargets.Class)]
@@ -124,25 +91,16 @@ namespace UnityEngine
 
 namespace UnityEngine.Events
 {
-    public delegate void UnityAction();
     public delegate void UnityAction<T0>(T0 arg0);
     public delegate void UnityAction<T0, T1>(T0 arg0, T1 arg1);
 
-    public class UnityEvent
-    {
-        readonly List<UnityAction> calls = new List<UnityAction>();
-        public void AddListener(UnityAction call) => calls.Add(call);
-        public void RemoveListener(UnityAction call) => calls.Remove(call);
-        public void RemoveAllListeners() => calls.Clear();
-        public void Invoke() { foreach (UnityAction c in calls.ToArray()) c(); }
-    }
-
+    // listeners added at run time are not serialized: a copied event starts without them
+    [Serializable]
     public class UnityEvent<T0>
     {
-        readonly List<UnityAction<T0>> calls = new List<UnityAction<T0>>();
+        [NonSerialized] readonly List<UnityAction<T0>> calls = new List<UnityAction<T0>>();
         public void AddListener(UnityAction<T0> call) => calls.Add(call);
         public void RemoveListener(UnityAction<T0> call) => calls.Remove(call);
-        public void RemoveAllListeners() => calls.Clear();
         public void Invoke(T0 arg) { foreach (UnityAction<T0> c in calls.ToArray()) c(arg); }
     }
 }

@@ -46,21 +46,14 @@ namespace UnityEngine
         public override string ToString() => destroyed ? "null" : $"{name} ({GetType().FullName})";
 
         // ---- Instantiate ----
-        public static T Instantiate<T>(T original) where T : Object => (T)Clone(original, null, false, null);
-        public static T Instantiate<T>(T original, Transform parent) where T : Object => (T)Clone(original, parent, false, null);
-        public static T Instantiate<T>(T original, Transform parent, bool worldPositionStays) where T : Object =>
-            (T)Clone(original, parent, worldPositionStays, null);
+        public static T Instantiate<T>(T original) where T : Object => (T)Clone(original, null, null);
+        public static T Instantiate<T>(T original, Transform parent) where T : Object => (T)Clone(original, parent, null);
         public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation) where T : Object =>
-            (T)Clone(original, null, true, (position, rotation));
+            (T)Clone(original, null, (position, rotation));
         public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation, Transform parent) where T : Object =>
-            (T)Clone(original, parent, true, (position, rotation));
-        public static Object Instantiate(Object original) => Clone(original, null, false, null);
-        public static Object Instantiate(Object original, Transform parent) => Clone(original, parent, false, null);
-        public static Object Instantiate(Object original, Vector3 position, Quaternion rotation) => Clone(original, null, true, (position, rotation));
-        public static Object Instantiate(Object original, Vector3 position, Quaternion rotation, Transform parent) =>
-            Clone(original, parent, true, (position, rotation));
+            (T)Clone(original, parent, (position, rotation));
 
-        static Object Clone(Object original, Transform parent, bool worldStays, (Vector3 pos, Quaternion rot)? at)
+        static Object Clone(Object original, Transform parent, (Vector3 pos, Quaternion rot)? at)
         {
             if (!original) throw new ArgumentException("The Object you want to instantiate is null.");
             GameObject srcGo = original as GameObject ?? (original as Component)?.gameObject;
@@ -69,15 +62,16 @@ namespace UnityEngine
                 // a plain asset (ScriptableObject, Mesh, Material, ...): a copy of its fields
                 Object copy = (Object)original.MemberwiseClone();
                 copy.Register();
-                CopyCollections(copy, null);
+                CopyFields(original, copy, null, 0);
                 copy.name = original.name + "(Clone)";
                 return copy;
             }
+            // first the objects and components, then their fields (so references can be re-pointed)
             var map = new Dictionary<Object, Object>();
             GameObject clone = CopyTree(srcGo, map);
             clone.name = srcGo.name + "(Clone)";
-            foreach (Object c in map.Values)
-                if (c is Component comp && !(c is Transform)) CopyCollections(comp, map);
+            foreach (var kv in map)
+                if (kv.Key is Component c && !(c is Transform)) CopyFields(c, kv.Value, map, 0);
 
             Transform t = clone.transform, st = srcGo.transform;
             if (parent == null)
@@ -91,7 +85,6 @@ namespace UnityEngine
             {
                 t.Attach(parent);
                 if (at != null) { t.position = at.Value.pos; t.rotation = at.Value.rot; }
-                else if (worldStays) { t.position = st.position; t.rotation = st.rotation; }
             }
             if (clone.activeInHierarchy) Lifecycle.Activate(clone);
             return original is GameObject ? clone : map[original];
@@ -112,7 +105,6 @@ namespace UnityEngine
             {
                 if (c is Transform || c.destroyed) continue;
                 var copy = (Component)Activator.CreateInstance(c.GetType(), true);
-                CopyFields(c, copy);
                 if (c is Behaviour b) ((Behaviour)copy).enabledField = b.enabledField;
                 copy.hideFlags = c.hideFlags;
                 go.Attach(copy);
@@ -123,48 +115,47 @@ namespace UnityEngine
             return go;
         }
 
-        // fields declared below the core base types; as the engine's serializer does not copy them,
-        // [NonSerialized] fields, delegates and collections other than arrays and List<> keep the
-        // clone's own initial values
-        static void CopyFields(object from, object to)
+        // Copies the fields declared below the core base types, as the engine's serializer does:
+        // references into the copied hierarchy point to the copies, arrays/List<> and [Serializable]
+        // class instances are copied, [NonSerialized] fields, delegates and other collections keep
+        // the copy's own initial values.
+        static void CopyFields(object from, object to, Dictionary<Object, Object> map, int depth)
         {
-            for (Type t = from.GetType(); t != typeof(MonoBehaviour) && t != typeof(Behaviour) && t != typeof(Component) && t != typeof(Object); t = t.BaseType)
+            for (Type t = from.GetType(); t != null && t != typeof(MonoBehaviour) && t != typeof(Behaviour) && t != typeof(Component)
+                && t != typeof(ScriptableObject) && t != typeof(Object); t = t.BaseType)
                 foreach (FieldInfo f in t.GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
                 {
                     object v = f.GetValue(from);
-                    if (f.IsNotSerialized || v is Delegate || v is IEnumerable && !(v is string || v is Object || v is Array || IsList(v))) continue;
-                    f.SetValue(to, v);
+                    if (f.IsDefined(typeof(NonSerializedAttribute)) || v is Delegate || v is IEnumerable && !(v is string || v is Object || v is Array || IsList(v))) continue;
+                    f.SetValue(to, Copy(v, map, depth));
                 }
         }
 
         static bool IsList(object v) => v.GetType().IsGenericType && v.GetType().GetGenericTypeDefinition() == typeof(List<>);
 
-        // gives a clone its own arrays/lists and re-points references into the copied hierarchy
-        static void CopyCollections(object obj, Dictionary<Object, Object> map)
+        static object Copy(object v, Dictionary<Object, Object> map, int depth)
         {
-            for (Type t = obj.GetType(); t != null && t != typeof(Object); t = t.BaseType)
-                foreach (FieldInfo f in t.GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
-                {
-                    if (f.DeclaringType == typeof(Component) || f.DeclaringType == typeof(Behaviour) || f.DeclaringType == typeof(MonoBehaviour)) continue;
-                    object v = f.GetValue(obj);
-                    if (v is Object o) { if (map != null && map.TryGetValue(o, out Object m)) f.SetValue(obj, m); }
-                    else if (v is Array a)
-                    {
-                        var na = (Array)a.Clone();
-                        if (map != null && a.Rank == 1 && !a.GetType().GetElementType().IsValueType)
-                            for (int i = 0; i < na.Length; i++)
-                                if (na.GetValue(i) is Object e && map.TryGetValue(e, out Object m)) na.SetValue(m, i);
-                        f.SetValue(obj, na);
-                    }
-                    else if (v != null && IsList(v))
-                    {
-                        var nl = (IList)Activator.CreateInstance(v.GetType(), v);
-                        if (map != null)
-                            for (int i = 0; i < nl.Count; i++)
-                                if (nl[i] is Object e && map.TryGetValue(e, out Object m)) nl[i] = m;
-                        f.SetValue(obj, nl);
-                    }
-                }
+            switch (v)
+            {
+                case null: return null;
+                case Object o: return map != null && map.TryGetValue(o, out Object m) ? m : o;
+                case Array a when a.Rank == 1:
+                    var na = (Array)a.Clone();
+                    if (!a.GetType().GetElementType().IsValueType)
+                        for (int i = 0; i < na.Length; i++) na.SetValue(Copy(na.GetValue(i), map, depth), i);
+                    return na;
+                case IList l when IsList(v):
+                    var nl = (IList)Activator.CreateInstance(v.GetType());
+                    foreach (object e in l) nl.Add(Copy(e, map, depth));
+                    return nl;
+            }
+            Type t = v.GetType();
+            // [Serializable] classes are copied by value (to the engine's depth limit of 10)
+            if (t.IsValueType || t == typeof(string) || !t.IsDefined(typeof(SerializableAttribute), false) || depth >= 10) return v;
+            object c = t.GetConstructor(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic, Type.EmptyTypes) != null
+                ? Activator.CreateInstance(t, true) : System.Runtime.CompilerServices.RuntimeHelpers.GetUninitializedObject(t);
+            CopyFields(v, c, map, depth + 1);
+            return c;
         }
 
         // ---- Destroy ----
@@ -174,8 +165,6 @@ namespace UnityEngine
             if (!obj) return;
             Lifecycle.pendingDestroys.Add((obj, Time.time + Math.Max(0f, t)));
         }
-        public static void DestroyImmediate(Object obj) => DestroyImmediate(obj, false);
-        public static void DestroyImmediate(Object obj, bool allowDestroyingAssets) => Lifecycle.DestroyNow(obj);
 
         public static void DontDestroyOnLoad(Object target)
         {
@@ -189,21 +178,18 @@ namespace UnityEngine
         internal static IEnumerable<Object> LiveObjects() => live.Values.ToArray();
 
         // objects in loaded scenes only: active GameObjects and their components
-        static IEnumerable<Object> SceneObjects(Type type, bool includeInactive) =>
+        static IEnumerable<Object> SceneObjects(Type type) =>
             LiveObjects().Where(o => type.IsInstanceOfType(o)).Where(o =>
             {
                 GameObject go = o as GameObject ?? (o as Component)?.gameObject;
                 if (go == null) return !(o is Component);
                 if (!go.scene.IsValid()) return false;
-                return includeInactive || go.activeInHierarchy;
+                return go.activeInHierarchy;
             });
 
         public static T FindObjectOfType<T>() where T : Object => (T)FindObjectOfType(typeof(T));
-        public static T FindObjectOfType<T>(bool includeInactive) where T : Object => (T)SceneObjects(typeof(T), includeInactive).FirstOrDefault();
-        public static Object FindObjectOfType(Type type) => SceneObjects(type, false).FirstOrDefault();
-        public static T[] FindObjectsOfType<T>() where T : Object => SceneObjects(typeof(T), false).Cast<T>().ToArray();
-        public static T[] FindObjectsOfType<T>(bool includeInactive) where T : Object => SceneObjects(typeof(T), includeInactive).Cast<T>().ToArray();
-        public static Object[] FindObjectsOfType(Type type) => SceneObjects(type, false).ToArray();
+        public static Object FindObjectOfType(Type type) => SceneObjects(type).FirstOrDefault();
+        public static T[] FindObjectsOfType<T>() where T : Object => SceneObjects(typeof(T)).Cast<T>().ToArray();
     }
 
     public class ScriptableObject : Object

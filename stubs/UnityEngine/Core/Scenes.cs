@@ -70,8 +70,6 @@ namespace UnityEngine.SceneManagement
         public string name => Data?.name;
         public bool isLoaded => Data != null;
         public bool IsValid() => Data != null;
-        public int rootCount => Data?.roots.Count ?? 0;
-        public int buildIndex => Data != null ? SceneData.Loaded.IndexOf(Data) : -1;
         public GameObject[] GetRootGameObjects() => Data?.roots.ToArray() ?? new GameObject[0];
 
         public static bool operator ==(Scene a, Scene b) => a.h == b.h;
@@ -85,20 +83,8 @@ namespace UnityEngine.SceneManagement
     {
         public static event UnityAction<Scene, LoadSceneMode> sceneLoaded;
         public static event UnityAction<Scene> sceneUnloaded;
-        public static event UnityAction<Scene, Scene> activeSceneChanged;
 
-        public static int sceneCount => SceneData.Loaded.Count;
-        public static Scene GetSceneAt(int index) => SceneData.Loaded[index].Scene;
         public static Scene GetActiveScene() => SceneData.Active.Scene;
-        public static bool SetActiveScene(Scene scene)
-        {
-            SceneData s = SceneData.Get(scene.handle);
-            if (s == null || s == SceneData.DontDestroy) return false;
-            Scene old = GetActiveScene();
-            SceneData.Active = s;
-            if (old != scene) activeSceneChanged?.Invoke(old, scene);
-            return true;
-        }
         public static Scene GetSceneByName(string name) =>
             SceneData.Loaded.FirstOrDefault(s => s.name == name)?.Scene ?? default;
 

@@ -1,0 +1,30 @@
+using Apollo11Start;
+using Xunit;
+
+namespace Apollo11Mod.Tests
+{
+    // Job 4: our enemies' indoor weights per moon, set by the LoadNewLevel prefixes.
+    public class WeightTests
+    {
+        static readonly string[] Ours = { "Wall Crack", "Deanie", "Doppel", "Zombie" };
+
+        [Fact]
+        public void EachMoonGetsTheWeightItsRuleGives()
+        {
+            World.Boot();
+            SelectableLevel Moon(string name) => GameHost.Moons.Find(m => m.PlanetName == name);
+
+            World.LoadLevel(GameHost.Apollo);
+            Assert.Equal(new int?[] { 40, 30, 25, 20 }, System.Array.ConvertAll(Ours, n => World.InsideWeight(GameHost.Apollo, n)));
+            // another moon in "All": the other-moons weights
+            World.LoadLevel(Moon("Experimentation"));
+            Assert.Equal(new int?[] { 15, 10, 10, 8 }, System.Array.ConvertAll(Ours, n => World.InsideWeight(Moon("Experimentation"), n)));
+            // excluded with "!": none of ours
+            World.LoadLevel(Moon("March"));
+            Assert.All(Ours, n => Assert.Null(World.InsideWeight(Moon("March"), n)));
+            // on the test list: the forced weights
+            World.LoadLevel(Moon("Vow"));
+            Assert.All(Ours, n => Assert.Equal(1000, World.InsideWeight(Moon("Vow"), n)));
+        }
+    }
+}
