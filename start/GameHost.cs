@@ -107,7 +107,7 @@ namespace Apollo11Start
 
         static PlayerControllerB NewPlayer(string name, int id, GameObject ship)
         {
-            var go = new GameObject(name);
+            var go = new GameObject(name) { tag = "Player" };
             go.transform.SetParent(ship.transform, false);
             go.transform.localPosition = new Vector3(id * 1.5f, 0f, 0f);
             var p = go.AddComponent<PlayerControllerB>();
@@ -121,7 +121,8 @@ namespace Apollo11Start
             return p;
         }
 
-        static SelectableLevel Moon(string name, string planet, string scene, int id, int power,
+        /// <summary>A moon as the game ships it: spawn lists, scrap, power budgets, planet prefab.</summary>
+        public static SelectableLevel Moon(string name, string planet, string scene, int id, int power,
             (EnemyType, int)[] inside, (EnemyType, int)[] outside, (EnemyType, int)[] daytime, Item scrap)
         {
             var l = ScriptableObject.CreateInstance<SelectableLevel>();
@@ -244,7 +245,7 @@ namespace Apollo11Start
 
         /// <summary>An enemy prefab (asset) with its AI and what the AI reads, and its EnemyType
         /// (with TN/TK when assets are collected for the bundle).</summary>
-        static T Enemy<T>(string name, string enemyName, List<Object> assets, bool outside = false, bool daytime = false,
+        public static T Enemy<T>(string name, string enemyName, List<Object> assets, bool outside = false, bool daytime = false,
             RuntimeAnimatorController controller = null) where T : EnemyAI
         {
             var p = EngineHost.NewAsset(name);
@@ -293,7 +294,7 @@ namespace Apollo11Start
 
         /// <summary>A scrap Item whose prefab carries CursedGoldItem (gold) or the game's plain
         /// grabbable, with an audio source and a scan node.</summary>
-        static Item ScrapItem(string name, string itemName, bool gold)
+        public static Item ScrapItem(string name, string itemName, bool gold)
         {
             var item = ScriptableObject.CreateInstance<Item>();
             item.name = name;
@@ -352,7 +353,7 @@ namespace Apollo11Start
 
         // ---------------------------------------------------------------- the round
 
-        /// <summary>Runs frames of the fixed step (the first one runs StartOfRound.Start).</summary>
+        /// <summary>Runs the engine for the given seconds at the fixed step.</summary>
         public static void RunFrames(float seconds) => EngineHost.Run(seconds, Step);
 
         /// <summary>StartOfRound.Start on the first frame; then the ship is routed to the level and

@@ -20,10 +20,8 @@ public class SelectableLevel : ScriptableObject
     public List<SpawnableItemWithRarity> spawnableScrap = new List<SpawnableItemWithRarity>();
     public int minScrap = 8;
     public int maxScrap = 12;
-    public int maxEnemyPowerCount = 4;
     public int maxOutsideEnemyPowerCount;
     public int maxDaytimeEnemyPowerCount;
-    public AnimationCurve enemySpawnChanceThroughoutDay;
     public AnimationCurve outsideEnemySpawnChanceThroughDay;
     public AnimationCurve daytimeEnemySpawnChanceThroughDay;
     public float daytimeEnemiesProbabilityRange = 5f;
@@ -155,16 +153,10 @@ public class EntranceTeleport : MonoBehaviour
 }
 
 // A locked door in the facility (its box colliders block the doorway).
-public class DoorLock : MonoBehaviour
-{
-    public bool isLocked;
-}
+public class DoorLock : MonoBehaviour { }
 
 // A vent enemies come out of; RoundManager.RefreshEnemyVents collects them.
-public class EnemyVent : MonoBehaviour
-{
-    public bool occupied;
-}
+public class EnemyVent : MonoBehaviour { }
 
 public class ScanNodeProperties : MonoBehaviour
 {
@@ -198,9 +190,6 @@ public class InteractTrigger : MonoBehaviour
         this.timeHeld += timeHeld * speedMultiplier;
         return this.timeHeld >= timeToHold;
     }
-
-    // The player let go of interact before the hold was complete.
-    public void StopInteraction() => timeHeld = 0f;
 
     // The player's interact lands: runs onInteract with the player, unless the trigger is off or
     // a hold is not complete yet.

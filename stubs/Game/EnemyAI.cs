@@ -21,7 +21,6 @@ public class AISearchRoutine
     public bool loopSearch = true;
     public float searchWidth = 200f;
     public float searchPrecision = 5f;
-    public int timesFinishingSearch;
 }
 
 [Serializable]
@@ -58,7 +57,6 @@ public class EnemyAI : NetworkBehaviour
     public EnemyBehaviourState[] enemyBehaviourStates = new EnemyBehaviourState[0];
     public EnemyBehaviourState currentBehaviourState;
     public int currentBehaviourStateIndex;
-    public int previousBehaviourStateIndex;
 
     public bool inSpecialAnimation;
     public PlayerControllerB inSpecialAnimationWithPlayer;
@@ -136,7 +134,6 @@ public class EnemyAI : NetworkBehaviour
 
     public void SwitchToBehaviourStateOnLocalClient(int stateIndex)
     {
-        previousBehaviourStateIndex = currentBehaviourStateIndex;
         currentBehaviourStateIndex = stateIndex;
         currentBehaviourState = stateIndex >= 0 && stateIndex < enemyBehaviourStates.Length ? enemyBehaviourStates[stateIndex] : null;
     }
@@ -178,7 +175,6 @@ public class EnemyAI : NetworkBehaviour
         {
             search.unsearchedNodes = NodesToSearch(search);
             search.currentTargetNode = null;
-            search.timesFinishingSearch = 0;
         }
         if (search != currentSearch) return;
         if (searchCoroutine != null) StopCoroutine(searchCoroutine);
@@ -196,7 +192,6 @@ public class EnemyAI : NetworkBehaviour
             s.unsearchedNodes.RemoveAll(n => n == null);
             if (s.unsearchedNodes.Count == 0)
             {
-                s.timesFinishingSearch++;
                 if (!s.loopSearch)
                 {
                     s.inProgress = false;

@@ -50,7 +50,6 @@ namespace GameNetcodeStuff
         public GrabbableObject ItemOnlySlot;
         public GrabbableObject currentlyHeldObjectServer;
         public int currentItemSlot;
-        public bool isHoldingObject;
 
         public EnemyAI inAnimationWithEnemy;
         public bool inSpecialInteractAnimation;
@@ -136,7 +135,6 @@ namespace GameNetcodeStuff
             ItemSlots[slot] = item;
             currentItemSlot = slot;
             currentlyHeldObjectServer = item;
-            isHoldingObject = true;
             item.playerHeldBy = this;
             item.isHeld = true;
             item.isPocketed = false;
@@ -176,11 +174,7 @@ namespace GameNetcodeStuff
 
         void Release(GrabbableObject item)
         {
-            if (currentlyHeldObjectServer == item)
-            {
-                currentlyHeldObjectServer = null;
-                isHoldingObject = false;
-            }
+            if (currentlyHeldObjectServer == item) currentlyHeldObjectServer = null;
             item.parentObject = null;
             item.isHeld = false;
             item.isPocketed = false;

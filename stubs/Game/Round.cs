@@ -118,7 +118,6 @@ public class RoundManager : NetworkBehaviour
     public Transform spawnedScrapContainer;
     public NavMeshHit navHit;
     public bool GotNavMeshPositionResult;
-    public System.Random LevelRandom;
     public System.Random AnomalyRandom;
 
     void Awake() => Instance = this;
@@ -131,7 +130,6 @@ public class RoundManager : NetworkBehaviour
         dungeonFinishedGeneratingForAllPlayers = false;
         insideAINodes = new GameObject[0];
         outsideAINodes = new GameObject[0];
-        LevelRandom = new System.Random(randomSeed);
         AnomalyRandom = new System.Random(randomSeed + 5);
         foreach (var list in new[] { newLevel.Enemies, newLevel.OutsideEnemies, newLevel.DaytimeEnemies })
             if (list != null)

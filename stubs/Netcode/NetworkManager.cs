@@ -1,5 +1,6 @@
 // Stand-in for Unity.Netcode's NetworkManager: one process is the host (server + its own client).
-// The host starts it with StartHost and may add further client ids with AddClient.
+// The host starts it with StartHost and may add further client ids with AddClient (RemoveClient
+// drops one); a client (another manager) starts with StartClient.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -37,7 +38,8 @@ namespace Unity.Netcode
             if (Singleton == this) Singleton = null;
         }
 
-        void SetSingleton()
+        // Makes this manager NetworkManager.Singleton again (a second manager's Awake took it).
+        public void SetSingleton()
         {
             Singleton = this;
             SingletonSet?.Invoke(this);
@@ -60,6 +62,22 @@ namespace Unity.Netcode
         public void AddClient(ulong clientId)
         {
             if (!clients.Contains(clientId)) clients.Add(clientId);
+        }
+
+        // Host side: a client has disconnected.
+        public void RemoveClient(ulong clientId) => clients.Remove(clientId);
+
+        // Starts this process as a client, with the id the host gave it: not the server.
+        public bool StartClient(ulong clientId)
+        {
+            if (IsListening) return false;
+            SetSingleton();
+            IsClient = IsListening = true;
+            LocalClientId = clientId;
+            clients.Clear();
+            clients.Add(clientId);
+            CustomMessagingManager = new CustomMessagingManager(this);
+            return true;
         }
 
         // Stops the session: every spawned object is despawned and destroyed.
