@@ -417,6 +417,7 @@ namespace Apollo11Start
             bridge.matRed = new Material(lit) { name = "BridgeRed" };
             bridge.hum = Child(bridgeGo, "Hum").AddComponent<AudioSource>();
             bridge.hum.clip = Clip("BridgeHum");
+            bridge.hum.loop = true;
             bridge.speakers = new[] { Child(bridgeGo, "Speaker").AddComponent<AudioSource>() };
             bridge.beepClip = Clip("BridgeBeep");
             bridge.powerDownClip = Clip("BridgeDown");

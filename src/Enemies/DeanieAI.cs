@@ -461,6 +461,8 @@ namespace Apollo11Mod.Enemies
         {
             Debug.Log($"[Apollo11] Deanie drops its victim, stunned {DeanieSettings.StunAfterDrop} s");
             ReleaseVictim();
+            // Stunned at once, not from the next AI interval.
+            SetSpeed(0f);
             stunTimer = DeanieSettings.StunAfterDrop;
             grabCooldownTimer = DeanieSettings.GrabCooldown;
             calmTimer = 0f;

@@ -65,6 +65,8 @@ public class StartOfRound : NetworkBehaviour
     {
         if (!IsServer || !inShipPhase) return;
         inShipPhase = false;
+        // a new day on the moon: the clock starts at 6 AM again
+        if (TimeOfDay.Instance != null) TimeOfDay.Instance.currentDayTime = TimeOfDay.Instance.normalizedTimeOfDay = 0f;
         randomMapSeed = overrideRandomSeed ? overrideSeedNumber : new System.Random().Next(1, 100000000);
         RoundManager.Instance.LoadNewLevel(randomMapSeed, currentLevel);
     }

@@ -19,7 +19,10 @@ namespace UnityEngine
         internal readonly List<GameObject> roots = new List<GameObject>();
         internal bool unloaded;
 
-        internal SceneData(string name) { this.name = name; handle = nextHandle++; }
+        // every scene made, by handle: an unloaded scene keeps its name (sceneUnloaded reads it)
+        internal static readonly Dictionary<int, string> Names = new Dictionary<int, string>();
+
+        internal SceneData(string name) { this.name = name; handle = nextHandle++; Names[handle] = name; }
         internal Scene Scene => new Scene(handle);
 
         internal static SceneData Active
@@ -67,7 +70,7 @@ namespace UnityEngine.SceneManagement
 
         SceneData Data => SceneData.Get(h);
         public int handle => h;
-        public string name => Data?.name;
+        public string name => SceneData.Names.TryGetValue(h, out string n) ? n : null;
         public bool isLoaded => Data != null;
         public bool IsValid() => Data != null;
         public GameObject[] GetRootGameObjects() => Data?.roots.ToArray() ?? new GameObject[0];

@@ -1,0 +1,103 @@
+using System.Linq;
+using Apollo11Mod.Moon;
+using Apollo11Start;
+using UnityEngine;
+using Xunit;
+
+namespace Apollo11Mod.Tests
+{
+    // Job 21: collision fixes on the waking interior tiles and for a local player stuck inside.
+    public class CollisionFixTests
+    {
+        [Fact]
+        public void ShellsGetGuardsAStuckPlayerIsFreedAndAirlockDoorsPushOut()
+        {
+            World.Boot();
+            var p = GameHost.LocalPlayer;
+            Vector3 home = p.transform.localPosition;
+            World.LoadLevel(GameHost.Apollo);
+            GameHost.LoadApolloScene();
+            GameHost.GenerateInterior();
+            var door = EngineHost.NewAsset("LB_AirlockDoorModel_A");
+            try
+            {
+                // the corridor shell (floor edge x 1.2, side 2.5, 6 m long): a guard box per side
+                var shell = GameHost.MoonScene.GetRootGameObjects().SelectMany(g => g.GetComponentsInChildren<MeshCollider>())
+                    .First(m => m.sharedMesh.name == "LB_CorridorShell_A").transform;
+                var boxes = shell.Find("LB_ChamferGuard").GetComponents<BoxCollider>();
+                Assert.Equal(new[] { -1.875, 1.875 }, boxes.Select(b => System.Math.Round(b.center.x, 3)));
+                Assert.All(boxes, b => Assert.Equal((1.35, 2.95, 5.94), (System.Math.Round(b.size.x, 2), System.Math.Round(b.size.y, 2), System.Math.Round(b.size.z, 2))));
+
+                // 0.3 m inside a block in the facility: left alone under 0.75 s, then pushed out
+                var block = new GameObject("Debris") { layer = LayerMask.NameToLayer("Room") };
+                block.transform.position = new Vector3(5.7f, -148.5f, 0f);
+                block.AddComponent<BoxCollider>().size = new Vector3(1f, 3f, 1f);
+                p.isInsideFactory = true;
+                p.transform.position = new Vector3(5f, -150.1f, 0f);
+                GameHost.RunFrames(0.45f);
+                Assert.Equal(5f, p.transform.position.x);
+                GameHost.RunFrames(0.6f);
+                Assert.Equal(4.65f, p.transform.position.x, 3);
+                Assert.Contains("Unstick: local player was 0.30 m inside level geometry", World.Log);
+
+                // an airlock door model waking with its tile; its door box closes on the player
+                door.AddComponent<VanillaRefs>();
+                var lk = new GameObject("Lock");
+                lk.transform.SetParent(door.transform, false);
+                lk.AddComponent<DoorLock>();
+                var solid = lk.AddComponent<BoxCollider>();
+                solid.center = new Vector3(0f, 1.5f, 0f);
+                solid.size = new Vector3(2f, 3f, 0.2f);
+                var live = Object.Instantiate(door, new Vector3(0f, -150f, 5f), Quaternion.identity);
+                Assert.NotNull(live.GetComponent<AirlockDoorSafety>());
+                p.transform.position = new Vector3(0.3f, -150.1f, 5.05f);
+                GameHost.RunFrames(0.1f);
+                // out along the door's thin axis, on the side the player stood: half the door + radius + 8 cm
+                Assert.Equal((0.3f, 5.68f), (p.transform.position.x, (float)System.Math.Round(p.transform.position.z, 3)));
+                Assert.Contains("Airlock door closed on the local player; moved them out of the doorway.", World.Log);
+            }
+            finally
+            {
+                p.isInsideFactory = false;
+                p.transform.localPosition = home;
+                GameHost.EndRound();
+                Object.Destroy(door);
+            }
+        }
+
+        [Fact]
+        public void ShellsWithoutAChamferAndRepeatWakesGetNoMoreGuards()
+        {
+            World.Boot();
+            var tile = EngineHost.NewAsset("LB_StraightTile");
+            var straight = new Mesh { name = "LB_CorridorShell_B" };
+            straight.vertices = new[] { new Vector3(-2.5f, 0f, -3f), new Vector3(2.5f, 0f, -3f), new Vector3(2.5f, 3f, 3f) };
+            straight.triangles = new[] { 0, 1, 2 };
+            straight.RecalculateBounds();
+            var shell = new GameObject("Shell");
+            shell.transform.SetParent(tile.transform, false);
+            shell.AddComponent<MeshCollider>().sharedMesh = straight;
+            tile.AddComponent<VanillaRefs>();
+            var live = Object.Instantiate(tile);
+            var again = Object.Instantiate(GameHost.Tile);
+            var twice = Object.Instantiate(again);
+            try
+            {
+                Assert.Null(live.transform.Find("Shell/LB_ChamferGuard"));
+                Assert.Single(twice.transform.Find("Shell").GetComponentsInChildren<Transform>().Where(t => t.name == "LB_ChamferGuard"));
+            }
+            finally
+            {
+                foreach (var o in new Object[] { tile, live, again, twice }) Object.Destroy(o);
+            }
+        }
+
+        [Fact]
+        public void WithCollisionFixesOffOnlyTheFireExitsAreBuilt()
+        {
+            string log = World.RunStart("[Interior]\nCollisionFixes = false\n");
+            Assert.Contains("[Models] interior fire exit hatch model applied", log);
+            Assert.DoesNotContain("[Collision]", log);
+        }
+    }
+}

@@ -1,0 +1,59 @@
+using Apollo11Start;
+using UnityEngine;
+using Xunit;
+
+namespace Apollo11Mod.Tests
+{
+    // Job 22: the ship is lowered 0.9 m on 11 Apollo and put back afterwards.
+    public class ShipLandingTests
+    {
+        [Fact]
+        public void ShipAndOutsideNavmeshAreLoweredOnApolloAndTheShipRestoredWhenItLeaves()
+        {
+            World.Boot();
+            Transform ship = GameHost.Round.shipAnimatorObject.transform;
+            Vector3 home = ship.localPosition;
+            World.LoadLevel(GameHost.Apollo);
+            var env = GameHost.LoadApolloScene().GetRootGameObjects()[0].transform;
+            try
+            {
+                Assert.Equal(home.y - 0.9f, ship.localPosition.y, 4);
+                Assert.Equal(-0.9f, env.Find("PlayerShipNavmesh").position.y, 4);
+                Assert.Contains("[Landing] Apollo ship lowered 0.90 m (container HangarShip).", World.Log);
+            }
+            finally { GameHost.EndRound(); }
+            Assert.Equal(home, ship.localPosition);
+        }
+
+        [Fact]
+        public void OnlyApolloLowersItOnceAndOnlyTheUnloadOfThatSceneRestores()
+        {
+            World.Boot();
+            Transform ship = GameHost.Round.shipAnimatorObject.transform;
+            Vector3 home = ship.localPosition;
+            World.LoadLevel(GameHost.Moons.Find(m => m.PlanetName == "Vow"));
+            var vow = EngineHost.CreateScene("Level3Vow");
+            EngineHost.FinishLoading(vow);
+            Assert.Equal(home, ship.localPosition);
+            EngineHost.UnloadScene(vow);
+
+            World.LoadLevel(GameHost.Apollo);
+            var first = GameHost.LoadApolloScene();
+            var second = GameHost.LoadApolloScene();
+            try
+            {
+                Assert.Equal(home.y - 0.9f, ship.localPosition.y, 4);
+                EngineHost.UnloadScene(second);
+                Assert.Equal(home.y - 0.9f, ship.localPosition.y, 4);
+                EngineHost.UnloadScene(first);
+                Assert.Equal(home, ship.localPosition);
+            }
+            finally
+            {
+                EngineHost.UnloadScene(second);
+                EngineHost.UnloadScene(first);
+                GameHost.Round.ShipHasLeft();
+            }
+        }
+    }
+}
