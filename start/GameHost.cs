@@ -118,6 +118,9 @@ namespace Apollo11Start
             p.playerUsername = id == 0 ? "Host" : "Crewmate";
             p.isPlayerControlled = true;
             p.isInHangarShipRoom = true;
+            go.layer = LayerMask.NameToLayer("Player");
+            p.gameplayCamera = Child(go, "PlayerEye").AddComponent<Camera>();
+            p.gameplayCamera.transform.localPosition = Vector3.up * 1.6f;
             return p;
         }
 
@@ -492,6 +495,8 @@ namespace Apollo11Start
 
             var tile = Object.Instantiate(Tile ?? TilePrefab(), new Vector3(80f, -150f, 0f), Quaternion.identity);
             tile.name = "LB_CorridorTile";
+            // what the round spawns from now on lives in the game's own scene, as in the game
+            SceneManager.SetActiveScene(Round.gameObject.scene);
             Manager.FinishGeneratingNewLevelClientRpc();
         }
 

@@ -88,6 +88,14 @@ namespace UnityEngine.SceneManagement
         public static event UnityAction<Scene> sceneUnloaded;
 
         public static Scene GetActiveScene() => SceneData.Active.Scene;
+        /// New GameObjects go into the active scene; a scene that is not loaded can't be made active.
+        public static bool SetActiveScene(Scene scene)
+        {
+            SceneData s = SceneData.Get(scene.handle);
+            if (s == null || !SceneData.Loaded.Contains(s)) return false;
+            SceneData.Active = s;
+            return true;
+        }
         public static Scene GetSceneByName(string name) =>
             SceneData.Loaded.FirstOrDefault(s => s.name == name)?.Scene ?? default;
 

@@ -1,0 +1,131 @@
+using System;
+using System.Linq;
+using Apollo11Mod.Items;
+using Apollo11Start;
+using GameNetcodeStuff;
+using UnityEngine;
+using Xunit;
+using S = Apollo11Mod.Items.GoldScrapSettings;
+
+namespace Apollo11Mod.Tests
+{
+    // Job 7: the cursed gold fuse, on gold the scrap spawn put in the facility below 11 Apollo,
+    // picked up and held by the local player through frames.
+    public class GoldFuseTests
+    {
+        [Fact]
+        public void HeldGoldArmsWhispersBeepsAndExplodesAtItsHolder()
+        {
+            Round((gold, host, mate) =>
+            {
+                int played = AudioSource.History.Count;
+                mate.transform.position += Vector3.right * (gold.transform.position.x > 0f ? -5.9f : 5.9f);
+                Grab(host, gold);
+                GameHost.RunFrames(0.5f);
+                Assert.Contains("armed, fuse 8.0s, holder Host", Log);
+                // whispers in the holder's ear; beeps over the last WarningSeconds
+                GameHost.RunFrames(5.8f);
+                Assert.Contains(Sounds(played, gold), c => c == "Whisper");
+                Assert.DoesNotContain(Sounds(played, gold), c => c == "Beep");
+                GameHost.RunFrames(0.7f);
+                Assert.Contains("WARNING", Log);
+                Assert.Contains(Sounds(played, gold), c => c == "Beep");
+                Assert.True(host.isPlayerControlled && !host.isPlayerDead);
+                // the blast at the holder: the holder dies, the crewmate 6 m off takes the damage
+                GameHost.RunFrames(1.2f);
+                Assert.Contains("EXPLODE", Log);
+                Assert.True(host.isPlayerDead);
+                Assert.Equal(CauseOfDeath.Blast, host.causeOfDeath);
+                Assert.Equal(100 - S.NonLethalDamage, mate.health);
+                Assert.DoesNotContain(gold, host.ItemSlots);
+                Assert.True(gold.deactivated && !gold.grabbable);
+                GameHost.RunFrames(0.5f);
+                Assert.True(gold == null);
+            });
+        }
+
+        [Fact]
+        public void DroppingTheGoldResetsTheFuseAndStopsTheBeeps()
+        {
+            Round((gold, host, mate) =>
+            {
+                Grab(host, gold);
+                GameHost.RunFrames(7f);
+                Assert.Contains("WARNING", Log);
+                host.DiscardHeldObject();
+                GameHost.RunFrames(0.3f);
+                int played = AudioSource.History.Count;
+                GameHost.RunFrames(1.5f);
+                Assert.Contains("reset (dropped) at", Log);
+                Assert.DoesNotContain("EXPLODE", Log);
+                Assert.DoesNotContain(Sounds(played, gold), c => c == "Beep");
+                // picked up again: a new fuse from zero
+                int before = Log.Length;
+                Grab(host, gold);
+                GameHost.RunFrames(3f);
+                Assert.Contains("armed, fuse", Log.Substring(before));
+                Assert.DoesNotContain("EXPLODE", Log);
+                Assert.False(host.isPlayerDead);
+            });
+        }
+
+        static int logStart;
+        static string Log => World.Log.Substring(logStart);
+
+        // Gold the only scrap of 11 Apollo, an 8 s fuse with 1.5 s of warning; the players inside
+        // the facility at a gold item.
+        static void Round(Action<CursedGoldItem, PlayerControllerB, PlayerControllerB> test)
+        {
+            World.Boot();
+            logStart = World.Log.Length;
+            var (min, max, warn, wMin, wMax) = (S.FuseMin, S.FuseMax, S.WarningSeconds, S.WhisperIntervalMin, S.WhisperIntervalMax);
+            var scrap = GameHost.Apollo.spawnableScrap.ToList();
+            S.FuseMin = S.FuseMax = 8f;
+            S.WarningSeconds = 1.5f;
+            S.WhisperIntervalMin = S.WhisperIntervalMax = 1f;
+            GameHost.Apollo.spawnableScrap.Clear();   // LoadNewLevel then adds only the gold
+            PlayerControllerB host = GameHost.Players[0], mate = GameHost.Players[1];
+            try
+            {
+                World.LoadLevel(GameHost.Apollo);
+                GameHost.LoadApolloScene();
+                GameHost.GenerateInterior();
+                GameHost.RunFrames(1f);
+                CursedGoldItem gold = UnityEngine.Object.FindObjectsOfType<CursedGoldItem>().First();
+                foreach (PlayerControllerB p in GameHost.Players)
+                {
+                    p.isInsideFactory = true;
+                    p.isInHangarShipRoom = false;
+                    p.transform.position = gold.transform.position;
+                }
+                test(gold, host, mate);
+            }
+            finally
+            {
+                (S.FuseMin, S.FuseMax, S.WarningSeconds, S.WhisperIntervalMin, S.WhisperIntervalMax) = (min, max, warn, wMin, wMax);
+                GameHost.Apollo.spawnableScrap.Clear();
+                GameHost.Apollo.spawnableScrap.AddRange(scrap);
+                GameHost.EndRound();
+                foreach (PlayerControllerB p in GameHost.Players) Revive(p);
+            }
+        }
+
+        internal static void Revive(PlayerControllerB p)
+        {
+            p.DropAllHeldItems();
+            p.isPlayerDead = p.isInsideFactory = p.inSpecialInteractAnimation = false;
+            p.isPlayerControlled = p.isInHangarShipRoom = true;
+            p.health = 100;
+            p.inAnimationWithEnemy = null;
+            p.deadBody = null;
+            p.transform.localPosition = Vector3.right * 1.5f * p.playerClientId;
+            StartOfRound.Instance.allPlayersDead = false;
+        }
+
+        static void Grab(PlayerControllerB p, GrabbableObject item) => p.GrabObjectClientRpc(true, item.NetworkObject);
+
+        // Names of the clips played since the count by the item's own sources.
+        static string[] Sounds(int since, CursedGoldItem gold) => AudioSource.History.Skip(since)
+            .Where(s => s.Source != null && s.Source.transform.IsChildOf(gold.transform)).Select(s => s.Clip.name).ToArray();
+    }
+}
