@@ -105,12 +105,7 @@ namespace Apollo11Mod.Tests
                 }
                 Check("UnloadSceneObjectsEarly", () => GameHost.Round.ShipHasLeft());
                 Check("DespawnPropsAtEndOfRound", () => GameHost.Manager.DespawnPropsAtEndOfRound());
-                Check("scene unloaded: Apollo11Level", () =>
-                {
-                    // the game keeps the enemies it spawns in its own scene, not the moon's
-                    foreach (MoonRockAI r in Rocks()) SceneManager.MoveGameObjectToScene(r.gameObject, GameHost.Round.gameObject.scene);
-                    EngineHost.UnloadScene(GameHost.MoonScene);
-                });
+                Check("scene unloaded: Apollo11Level", () => EngineHost.UnloadScene(GameHost.MoonScene));
                 Check("disconnect", () =>
                 {
                     GameHost.Game.Disconnect();
@@ -153,20 +148,19 @@ namespace Apollo11Mod.Tests
             return done();
         }
 
-        // One boulder placed per landing, throws aimed true; the host outside on the Player layer.
+        // One boulder placed per landing, throws aimed true; the host outside.
         static void Round(Action<PlayerControllerB> test)
         {
             World.Boot();
             PlayerControllerB host = GameHost.Players[0];
-            var saved = (MoonRockRegistration.PlacedMin, MoonRockRegistration.PlacedMax, MoonRockSettings.ThrowSpread, host.gameObject.layer);
+            var saved = (MoonRockRegistration.PlacedMin, MoonRockRegistration.PlacedMax, MoonRockSettings.ThrowSpread);
             MoonRockRegistration.PlacedMin = MoonRockRegistration.PlacedMax = 1;
             MoonRockSettings.ThrowSpread = 0f;
-            host.gameObject.layer = LayerMask.NameToLayer("Player");
             host.isInHangarShipRoom = false;
             try { test(host); }
             finally
             {
-                (MoonRockRegistration.PlacedMin, MoonRockRegistration.PlacedMax, MoonRockSettings.ThrowSpread, host.gameObject.layer) = saved;
+                (MoonRockRegistration.PlacedMin, MoonRockRegistration.PlacedMax, MoonRockSettings.ThrowSpread) = saved;
                 if (GameHost.MoonScene.isLoaded) GameHost.EndRound();
                 else GameHost.Round.ShipHasLeft();
                 foreach (PlayerControllerB p in GameHost.Players) GoldFuseTests.Revive(p);

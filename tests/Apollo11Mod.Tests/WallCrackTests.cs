@@ -98,8 +98,7 @@ namespace Apollo11Mod.Tests
             return no.GetComponent<WallCrackAI>();
         }
 
-        // A round on 11 Apollo with both players in the facility (on the Player layer, with their
-        // cameras, as the game has them).
+        // A round on 11 Apollo with both players in the facility.
         internal static void Round(Action<PlayerControllerB, PlayerControllerB> test)
         {
             World.Boot();
@@ -107,15 +106,10 @@ namespace Apollo11Mod.Tests
             GameHost.LoadApolloScene();
             GameHost.GenerateInterior();
             PlayerControllerB host = GameHost.Players[0], mate = GameHost.Players[1];
-            int layer = host.gameObject.layer;
             try
             {
                 foreach (PlayerControllerB p in GameHost.Players)
                 {
-                    p.gameObject.layer = LayerMask.NameToLayer("Player");
-                    p.gameplayCamera = new GameObject("Camera").AddComponent<Camera>();
-                    p.gameplayCamera.transform.SetParent(p.transform, false);
-                    p.gameplayCamera.transform.localPosition = Vector3.up * 1.6f;
                     p.isInsideFactory = true;
                     p.isInHangarShipRoom = false;
                     p.transform.position = new Vector3(0f, -150f, -6f * p.playerClientId);
@@ -125,13 +119,7 @@ namespace Apollo11Mod.Tests
             finally
             {
                 GameHost.EndRound();
-                foreach (PlayerControllerB p in GameHost.Players)
-                {
-                    UnityEngine.Object.Destroy(p.gameplayCamera.gameObject);
-                    p.gameplayCamera = null;
-                    p.gameObject.layer = layer;
-                    GoldFuseTests.Revive(p);
-                }
+                foreach (PlayerControllerB p in GameHost.Players) GoldFuseTests.Revive(p);
             }
         }
     }
