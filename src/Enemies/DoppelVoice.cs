@@ -394,10 +394,10 @@ namespace Apollo11Mod.Enemies
                         }
                         else if (inSeg)
                         {
-                            silentSamples += frame.Count;
                             // Trailing silence is still buffered while recording is allowed, so
-                            // that short pauses inside a phrase are kept.
-                            if (allowed) seg.AddRange(frame);
+                            // that short pauses inside a phrase are kept; only buffered silence
+                            // is counted for the trim.
+                            if (allowed) { silentSamples += frame.Count; seg.AddRange(frame); }
                             // 0.35 s is 5600 samples, which is reached after 18 silent frames of
                             // 320. Losing permission also ends the segment right away.
                             if (silentSamples >= SampleRate * 0.35f || !allowed)

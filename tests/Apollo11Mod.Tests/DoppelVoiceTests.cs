@@ -120,6 +120,13 @@ namespace Apollo11Mod.Tests
                 GameHost.Round.voiceChatModule.IsMuted = true;
                 Speak(1.5f, 0.3f); Speak(0.5f, 0f);
                 Assert.Equal(2, DoppelVoice.CountFor(0));
+                // transmitting stops mid-phrase: the phrase ends there, none of its speech trimmed
+                from = World.Log.Length;
+                GameHost.Round.voiceChatModule.IsMuted = false;
+                Speak(1.5f, 0.3f);
+                GameHost.Round.voiceChatModule.IsMuted = true;
+                Speak(0.1f, 0.3f);
+                Assert.Matches(@"recorded own clip #\d+ 1\.50s", World.Log.Substring(from));
             }
             finally
             {
