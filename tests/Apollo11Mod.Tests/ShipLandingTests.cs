@@ -26,7 +26,7 @@ namespace Apollo11Mod.Tests
         }
 
         [Fact]
-        public void OnlyApolloLowersItOnceAndOnlyTheUnloadOfThatSceneRestores()
+        public void OnlyApolloLowersItOnceAndOnlyTheUnloadOfThatSceneOrADisconnectRestores()
         {
             World.Boot();
             Transform ship = GameHost.Round.shipAnimatorObject.transform;
@@ -40,6 +40,7 @@ namespace Apollo11Mod.Tests
             World.LoadLevel(GameHost.Apollo);
             var first = GameHost.LoadApolloScene();
             var second = GameHost.LoadApolloScene();
+            UnityEngine.SceneManagement.Scene third = default;
             try
             {
                 Assert.Equal(home.y - 0.9f, ship.localPosition.y, 4);
@@ -47,9 +48,21 @@ namespace Apollo11Mod.Tests
                 Assert.Equal(home.y - 0.9f, ship.localPosition.y, 4);
                 EngineHost.UnloadScene(first);
                 Assert.Equal(home, ship.localPosition);
+                // leaving the session puts it back too
+                third = GameHost.LoadApolloScene();
+                Assert.Equal(home.y - 0.9f, ship.localPosition.y, 4);
+                GameHost.Game.Disconnect();
+                Assert.Equal(home, ship.localPosition);
             }
             finally
             {
+                if (!GameHost.Network.IsListening)
+                {
+                    GameHost.Network.StartHost();
+                    GameHost.Network.AddClient(1);
+                    foreach (var p in GameHost.Players) p.isPlayerControlled = true;
+                }
+                EngineHost.UnloadScene(third);
                 EngineHost.UnloadScene(second);
                 EngineHost.UnloadScene(first);
                 GameHost.Round.ShipHasLeft();
