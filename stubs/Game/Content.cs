@@ -65,7 +65,6 @@ public class EnemyType : ScriptableObject
     public int spawnInGroupsOf = 1;
     public float PowerLevel = 1f;
     public int MaxCount = 1;
-    public int numberSpawned;
     public bool isOutsideEnemy;
     public bool isDaytimeEnemy;
     public bool canDie = true;
@@ -139,7 +138,6 @@ public class UnlockablesList : ScriptableObject
 [Serializable]
 public class FootstepSurface
 {
-    public string surfaceTag = "";
     public AudioClip[] clips = new AudioClip[0];
 }
 

@@ -82,7 +82,6 @@ public class EnemyAI : NetworkBehaviour
         allAINodes = GameObject.FindGameObjectsWithTag(isOutside ? "OutsideAINode" : "AINode");
         if (enemyBehaviourStates.Length > currentBehaviourStateIndex) currentBehaviourState = enemyBehaviourStates[currentBehaviourStateIndex];
         isClientCalculatingAI = IsOwner;
-        if (RoundManager.Instance != null && !RoundManager.Instance.SpawnedEnemies.Contains(this)) RoundManager.Instance.SpawnedEnemies.Add(this);
     }
 
     // The owner runs the AI: follows the target player, and every AIIntervalTime runs DoAIInterval.
@@ -315,12 +314,6 @@ public class EnemyAI : NetworkBehaviour
             r.gameObject.layer = layer;
             if (tamperWithMeshes) r.enabled = enable;
         }
-    }
-
-    public override void OnDestroy()
-    {
-        base.OnDestroy();
-        if (RoundManager.Instance != null) RoundManager.Instance.SpawnedEnemies.Remove(this);
     }
 }
 

@@ -21,12 +21,9 @@ public class StartOfRound : NetworkBehaviour
     public SelectableLevel currentLevel;
     public int currentLevelID;
     public bool inShipPhase = true;
-    public bool shipHasLanded;
     public bool allPlayersDead;
     public bool hangarDoorsClosed = true;
     public int randomMapSeed;
-    public bool overrideRandomSeed;
-    public int overrideSeedNumber;
     public UnlockablesList unlockablesList;
     public AllItemsList allItemsList;
     public FootstepSurface[] footstepSurfaces = new FootstepSurface[0];
@@ -67,7 +64,7 @@ public class StartOfRound : NetworkBehaviour
         inShipPhase = false;
         // a new day on the moon: the clock starts at 6 AM again
         if (TimeOfDay.Instance != null) TimeOfDay.Instance.currentDayTime = TimeOfDay.Instance.normalizedTimeOfDay = 0f;
-        randomMapSeed = overrideRandomSeed ? overrideSeedNumber : new System.Random().Next(1, 100000000);
+        randomMapSeed = new System.Random().Next(1, 100000000);
         RoundManager.Instance.LoadNewLevel(randomMapSeed, currentLevel);
     }
 
@@ -76,7 +73,6 @@ public class StartOfRound : NetworkBehaviour
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void ShipHasLeft()
     {
-        shipHasLanded = false;
         hangarDoorsClosed = true;
         if (IsServer && RoundManager.Instance != null)
         {
@@ -116,7 +112,6 @@ public class RoundManager : NetworkBehaviour
     public GameObject[] outsideAINodes = new GameObject[0];
     public EnemyVent[] allEnemyVents = new EnemyVent[0];
     public bool dungeonFinishedGeneratingForAllPlayers;
-    public List<EnemyAI> SpawnedEnemies = new List<EnemyAI>();
     public Transform spawnedScrapContainer;
     public NavMeshHit navHit;
     public bool GotNavMeshPositionResult;
@@ -133,10 +128,6 @@ public class RoundManager : NetworkBehaviour
         insideAINodes = new GameObject[0];
         outsideAINodes = new GameObject[0];
         AnomalyRandom = new System.Random(randomSeed + 5);
-        foreach (var list in new[] { newLevel.Enemies, newLevel.OutsideEnemies, newLevel.DaytimeEnemies })
-            if (list != null)
-                foreach (SpawnableEnemyWithRarity e in list)
-                    if (e != null && e.enemyType != null) e.enemyType.numberSpawned = 0;
     }
 
     // The dungeon has generated for every player: the AI nodes are collected, the vents found,
@@ -148,11 +139,7 @@ public class RoundManager : NetworkBehaviour
         dungeonFinishedGeneratingForAllPlayers = true;
         RefreshEnemyVents();
         if (IsServer) SpawnScrapInLevel();
-        if (StartOfRound.Instance != null)
-        {
-            StartOfRound.Instance.shipHasLanded = true;
-            StartOfRound.Instance.hangarDoorsClosed = false;
-        }
+        if (StartOfRound.Instance != null) StartOfRound.Instance.hangarDoorsClosed = false;
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
@@ -211,7 +198,6 @@ public class RoundManager : NetworkBehaviour
     {
         if (!IsServer) return;
         foreach (EnemyAI e in FindObjectsOfType<EnemyAI>()) Remove(e.gameObject);
-        SpawnedEnemies.Clear();
     }
 
     // End of the round: the host despawns the items left outside the ship (all with despawnAllItems).

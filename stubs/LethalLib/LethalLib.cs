@@ -82,10 +82,7 @@ namespace LethalLib.Modules
         {
             public EnemyType enemy;
             public int rarity;
-            public Levels.LevelTypes spawnLevels;
             public SpawnType spawnType;
-            public TerminalNode terminalNode;
-            public TerminalKeyword infoKeyword;
             public Dictionary<Levels.LevelTypes, int> levelRarities;
         }
 
@@ -102,8 +99,7 @@ namespace LethalLib.Modules
             if (enemy == null) throw new ArgumentNullException(nameof(enemy));
             spawnableEnemies.Add(new SpawnableEnemy
             {
-                enemy = enemy, rarity = rarity, spawnLevels = levelFlags, spawnType = spawnType,
-                terminalNode = infoNode, infoKeyword = infoKeyword, levelRarities = Levels.Rarities(levelFlags, rarity),
+                enemy = enemy, rarity = rarity, spawnType = spawnType, levelRarities = Levels.Rarities(levelFlags, rarity),
             });
         }
     }

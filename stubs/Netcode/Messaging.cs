@@ -27,7 +27,6 @@ namespace Unity.Netcode
         public string Name;
         public ulong[] Targets;
         public byte[] Bytes;
-        public NetworkDelivery Delivery;
     }
 
     public class CustomMessagingManager
@@ -49,7 +48,7 @@ namespace Unity.Netcode
         public void SendNamedMessage(string name, IReadOnlyList<ulong> clientIds, FastBufferWriter messageStream, NetworkDelivery networkDelivery = NetworkDelivery.ReliableSequenced)
         {
             if (clientIds == null) throw new ArgumentNullException(nameof(clientIds));
-            SentMessages.Add(new SentMessage { Name = name, Targets = clientIds.ToArray(), Bytes = messageStream.ToArray(), Delivery = networkDelivery });
+            SentMessages.Add(new SentMessage { Name = name, Targets = clientIds.ToArray(), Bytes = messageStream.ToArray() });
         }
 
         public void SendNamedMessageToAll(string name, FastBufferWriter messageStream, NetworkDelivery networkDelivery = NetworkDelivery.ReliableSequenced) =>
@@ -79,10 +78,8 @@ namespace Unity.Netcode
 
         public int Position { get; private set; }
         public int Length { get; private set; }
-        public int Capacity => buffer.Length;
-        public int MaxCapacity => maxCapacity;
 
-        // Makes room for more bytes (growing up to MaxCapacity); false when they don't fit.
+        // Makes room for more bytes (growing up to maxSize); false when they don't fit.
         public bool TryBeginWrite(int bytes)
         {
             int need = Position + bytes;

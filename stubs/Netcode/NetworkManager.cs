@@ -20,7 +20,6 @@ namespace Unity.Netcode
         public CustomMessagingManager CustomMessagingManager { get; private set; }
         public bool IsServer { get; private set; }
         public bool IsHost { get; private set; }
-        public bool IsClient { get; private set; }
         public bool IsListening { get; private set; }
         public ulong LocalClientId { get; private set; }
 
@@ -50,7 +49,7 @@ namespace Unity.Netcode
         {
             if (IsListening) return false;
             SetSingleton();
-            IsServer = IsHost = IsClient = IsListening = true;
+            IsServer = IsHost = IsListening = true;
             LocalClientId = ServerClientId;
             clients.Clear();
             clients.Add(ServerClientId);
@@ -72,7 +71,7 @@ namespace Unity.Netcode
         {
             if (IsListening) return false;
             SetSingleton();
-            IsClient = IsListening = true;
+            IsListening = true;
             LocalClientId = clientId;
             clients.Clear();
             clients.Add(clientId);
@@ -86,7 +85,7 @@ namespace Unity.Netcode
             foreach (NetworkObject no in spawned.Values.ToArray())
                 if (no != null && no.IsSpawned) no.Despawn(true);
             spawned.Clear();
-            IsServer = IsHost = IsClient = IsListening = false;
+            IsServer = IsHost = IsListening = false;
             clients.Clear();
             CustomMessagingManager = null;
         }

@@ -42,12 +42,6 @@ namespace Unity.Netcode
             if (destroy) Destroy(gameObject);
         }
 
-        public void ChangeOwnership(ulong newOwnerClientId)
-        {
-            if (!IsSpawned) throw new InvalidOperationException($"{name} is not spawned");
-            OwnerClientId = newOwnerClientId;
-        }
-
         void Unspawn(NetworkManager nm)
         {
             IsSpawned = false;
@@ -68,7 +62,6 @@ namespace Unity.Netcode
         public NetworkObject NetworkObject => gameObject != null ? GetComponentInParent<NetworkObject>(true) : null;
         public bool IsServer => NetworkManager.Singleton != null && NetworkManager.Singleton.IsServer;
         public bool IsHost => NetworkManager.Singleton != null && NetworkManager.Singleton.IsHost;
-        public bool IsClient => NetworkManager.Singleton != null && NetworkManager.Singleton.IsClient;
         public bool IsOwner => NetworkObject is NetworkObject no && no.IsOwner;
         public bool IsSpawned => NetworkObject is NetworkObject no && no.IsSpawned;
         public ulong OwnerClientId => NetworkObject is NetworkObject no ? no.OwnerClientId : 0;

@@ -1,4 +1,4 @@
-// Stand-in for UnityEngine.AI: the nav mesh covers everything, paths are straight lines, and an
+// Stand-in for UnityEngine.AI: the nav mesh covers everything, so every path is complete, and an
 // agent walks its transform straight toward its destination at its speed each frame.
 using System;
 
@@ -23,8 +23,6 @@ namespace UnityEngine.AI
 
     public class NavMeshPath
     {
-        internal Vector3[] points = new Vector3[0];
-        public Vector3[] corners => (Vector3[])points.Clone();
         public NavMeshPathStatus status { get; internal set; } = NavMeshPathStatus.PathInvalid;
     }
 
@@ -41,7 +39,6 @@ namespace UnityEngine.AI
 
         public static bool CalculatePath(Vector3 sourcePosition, Vector3 targetPosition, int areaMask, NavMeshPath path)
         {
-            path.points = new[] { sourcePosition, targetPosition };
             path.status = NavMeshPathStatus.PathComplete;
             return true;
         }
@@ -49,7 +46,6 @@ namespace UnityEngine.AI
 
     public class NavMeshObstacle : Behaviour
     {
-        public bool carving { get; set; }
         public Vector3 center { get; set; }
         public Vector3 size { get; set; } = Vector3.one;
     }
@@ -65,11 +61,8 @@ namespace UnityEngine.AI
         public float radius { get; set; } = 0.5f;
         public float height { get; set; } = 2f;
         public bool autoBraking { get; set; } = true;
-        public bool updateRotation { get; set; } = true;
-        public bool isStopped { get; set; }
         public ObstacleAvoidanceType obstacleAvoidanceType { get; set; } = ObstacleAvoidanceType.HighQualityObstacleAvoidance;
         [field: NonSerialized] public bool hasPath { get; private set; }
-        public bool pathPending => false;
         [field: NonSerialized] public Vector3 velocity { get; set; }
         public bool isOnNavMesh => enabled && gameObject.activeInHierarchy;
         public float remainingDistance => hasPath ? Vector3.Distance(transform.position, target) : 0f;
@@ -91,31 +84,18 @@ namespace UnityEngine.AI
         public bool CalculatePath(Vector3 targetPosition, NavMeshPath path)
             => isOnNavMesh && NavMesh.CalculatePath(transform.position, targetPosition, NavMesh.AllAreas, path);
 
-        public bool Warp(Vector3 newPosition)
-        {
-            transform.position = newPosition;
-            velocity = Vector3.zero;
-            return true;
-        }
-
-        public void ResetPath()
-        {
-            hasPath = false;
-            velocity = Vector3.zero;
-        }
-
         // Straight toward the destination, stopping stoppingDistance short; turns toward the
         // walking direction at angularSpeed.
         internal override void EngineTick(float dt)
         {
             Vector3 to = target - transform.position;
             float left = to.magnitude - stoppingDistance;
-            if (!hasPath || isStopped || speed <= 0f || left <= 1e-4f || dt <= 0f) { velocity = Vector3.zero; return; }
+            if (!hasPath || speed <= 0f || left <= 1e-4f || dt <= 0f) { velocity = Vector3.zero; return; }
             Vector3 step = to.normalized * Mathf.Min(speed * dt, left);
             transform.position += step;
             velocity = step / dt;
             var flat = new Vector3(to.x, 0f, to.z);
-            if (updateRotation && flat.sqrMagnitude > 1e-6f)
+            if (flat.sqrMagnitude > 1e-6f)
                 transform.rotation = Quaternion.RotateTowards(transform.rotation, Quaternion.LookRotation(flat), angularSpeed * dt);
         }
     }

@@ -19,7 +19,7 @@ namespace UnityEngine
         RuntimeAnimatorController controller;
         [NonSerialized] Dictionary<string, object> values;
 
-        /// <summary>Host side: parameter name to its last value (bool, float, int; a set trigger is true).</summary>
+        /// <summary>Host side: parameter name to its last value (bool, float; a set trigger is true).</summary>
         public Dictionary<string, object> Parameters => values ??= new Dictionary<string, object>();
 
         public float speed { get; set; } = 1f;
@@ -43,10 +43,7 @@ namespace UnityEngine
         public bool GetBool(string name) => Parameters.TryGetValue(name, out object v) && v is bool b && b;
         public void SetFloat(string name, float value) => Parameters[name] = value;
         public float GetFloat(string name) => Parameters.TryGetValue(name, out object v) && v is float f ? f : 0f;
-        public void SetInteger(string name, int value) => Parameters[name] = value;
-        public int GetInteger(string name) => Parameters.TryGetValue(name, out object v) && v is int i ? i : 0;
         public void SetTrigger(string name) => Parameters[name] = true;
-        public void ResetTrigger(string name) => Parameters[name] = false;
 
         // An active, enabled animator with a controller initializes on its first frame.
         internal override void EngineTick(float dt)

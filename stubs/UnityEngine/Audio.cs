@@ -54,7 +54,7 @@ namespace UnityEngine
         /// <summary>Host side: every sound any source started, in order (tests may clear it).</summary>
         public static readonly List<PlayedSound> History = new List<PlayedSound>();
 
-        [NonSerialized] bool playing, paused;
+        [NonSerialized] bool playing;
         [NonSerialized] float oneShotLeft;
 
         public AudioClip clip { get; set; }
@@ -71,7 +71,7 @@ namespace UnityEngine
         public float maxDistance { get; set; } = 500f;
         public Audio.AudioMixerGroup outputAudioMixerGroup { get; set; }
         public float time { get; set; }
-        public bool isPlaying => playing && !paused || oneShotLeft > 0f;
+        public bool isPlaying => playing || oneShotLeft > 0f;
 
         /// <summary>Host side: this source's entries in History.</summary>
         public IEnumerable<PlayedSound> Played => History.Where(p => p.Source == this);
@@ -79,7 +79,7 @@ namespace UnityEngine
         public void Play()
         {
             if (clip == null) return;
-            playing = true; paused = false; time = 0f;
+            playing = true; time = 0f;
             History.Add(new PlayedSound(this, clip, volume, pitch, false, UnityEngine.Time.time));
         }
 
@@ -92,15 +92,13 @@ namespace UnityEngine
             oneShotLeft = Mathf.Max(oneShotLeft, clip.length / Mathf.Max(0.01f, Mathf.Abs(pitch)));
         }
 
-        public void Stop() { playing = false; paused = false; time = 0f; oneShotLeft = 0f; }
-        public void Pause() => paused = playing;
-        public void UnPause() => paused = false;
+        public void Stop() { playing = false; time = 0f; oneShotLeft = 0f; }
 
         // Playback runs for the clip's length at the pitch, wrapping when looped.
         internal override void EngineTick(float dt)
         {
             if (oneShotLeft > 0f) oneShotLeft -= dt;
-            if (!playing || paused || clip == null) return;
+            if (!playing || clip == null) return;
             time += dt * Mathf.Abs(pitch);
             if (time < clip.length) return;
             if (loop && clip.length > 0f) time %= clip.length;

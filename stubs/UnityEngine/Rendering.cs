@@ -45,9 +45,7 @@ namespace UnityEngine
         }
 
         public void SetVertices(List<Vector3> inVertices) => verts = inVertices.ToArray();
-        public void SetNormals(List<Vector3> inNormals) => norms = inNormals.ToArray();
         public void SetUVs(int channel, List<Vector2> uvs) => this.uvs[channel] = uvs.ToArray();
-        public int[] GetTriangles(int submesh) => (int[])subs[submesh].Clone();
         public void SetTriangles(List<int> triangles, int submesh, bool calculateBounds = true) => SetTriangles(triangles.ToArray(), submesh, calculateBounds);
 
         public void SetTriangles(int[] triangles, int submesh, bool calculateBounds = true)
@@ -161,7 +159,6 @@ namespace UnityEngine
         }
 
         public Color color { get => GetColor("_Color"); set => SetColor("_Color", value); }
-        public Texture mainTexture { get => GetTexture("_MainTex"); set => SetTexture("_MainTex", value); }
 
         public string[] shaderKeywords
         {
@@ -174,12 +171,8 @@ namespace UnityEngine
         public Color GetColor(string name) => props.TryGetValue(name, out object v) && v is Color c ? c : default;
         public void SetFloat(string name, float value) => props[name] = value;
         public float GetFloat(string name) => props.TryGetValue(name, out object v) && v is float f ? f : 0f;
-        public void SetInt(string name, int value) => props[name] = (float)value;
-        public int GetInt(string name) => (int)GetFloat(name);
         public void SetTexture(string name, Texture value) => props[name] = value;
         public Texture GetTexture(string name) => props.TryGetValue(name, out object v) ? v as Texture : null;
-        public void EnableKeyword(string keyword) => keywords.Add(keyword);
-        public void DisableKeyword(string keyword) => keywords.Remove(keyword);
         public bool IsKeywordEnabled(string keyword) => keywords.Contains(keyword);
     }
 
@@ -218,10 +211,6 @@ namespace UnityEngine
             if (colors.Length != px.Length) throw new ArgumentException("SetPixels32 needs " + px.Length + " pixels, got " + colors.Length);
             Array.Copy(colors, px, px.Length);
         }
-
-        public Color32[] GetPixels32() => (Color32[])px.Clone();
-        public void SetPixel(int x, int y, Color color) => px[y * width + x] = color;
-        public Color GetPixel(int x, int y) => px[y * width + x];
 
         // Nothing to upload; the pixels stay readable here, only the flag records the request.
         public void Apply(bool updateMipmaps = true, bool makeNoLongerReadable = false) { if (makeNoLongerReadable) isReadable = false; }
@@ -293,7 +282,6 @@ namespace UnityEngine
     {
         public Mesh sharedMesh { get; set; }
         public Transform[] bones { get; set; } = new Transform[0];
-        public Transform rootBone { get; set; }
         internal override Mesh BoundsMesh => sharedMesh;
     }
 
@@ -315,13 +303,9 @@ namespace UnityEngine
     // A view into the scene; nothing renders, so only its transform and enabled state matter.
     public class Camera : Behaviour { }
 
-    public enum LightType { Spot, Directional, Point, Area }
-
     public class Light : Behaviour
     {
-        public LightType type { get; set; } = LightType.Point;
         public Color color { get; set; } = Color.white;
-        public float intensity { get; set; } = 1f;
         public float range { get; set; } = 10f;
         public Texture cookie { get; set; }
     }

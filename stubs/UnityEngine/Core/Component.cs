@@ -72,11 +72,6 @@ namespace UnityEngine
             foreach (Coroutine c in Lifecycle.coroutines.ToArray())
                 if (c.owner == this && c.stack.Count > 0 && c.stack.ToArray()[^1] == routine) c.Stop();
         }
-        public void StopAllCoroutines()
-        {
-            foreach (Coroutine c in Lifecycle.coroutines.ToArray())
-                if (c.owner == this) c.Stop();
-        }
     }
 
     public class YieldInstruction { }

@@ -16,7 +16,7 @@ namespace UnityEngine
         public static int frameCount { get; internal set; }
     }
 
-    /// The host side of the engine: advances frames, resets state, creates and unloads scenes.
+    /// The host side of the engine: advances frames, creates and unloads scenes.
     public static class EngineHost
     {
         /// Raised each frame before the Updates; the physics stand-in sends trigger messages here.
@@ -67,22 +67,6 @@ namespace UnityEngine
         public static void Run(float seconds, float dt)
         {
             for (float t = 0f; t < seconds - dt * 0.001f; t += dt) Step(dt);
-        }
-
-        /// Destroys everything, clears the scenes (a fresh "SampleScene" is active), resets Time.
-        public static void Reset()
-        {
-            foreach (Object o in Object.LiveObjects())
-                if (o is GameObject g && g.transform.parent == null && !g.destroyed) Lifecycle.DestroyNow(g);
-            foreach (Object o in Object.LiveObjects()) o.destroyed = true;
-            Object.live.Clear();
-            Lifecycle.all.Clear();
-            Lifecycle.coroutines.Clear();
-            Lifecycle.pendingDestroys.Clear();
-            SceneData.Clear();
-            Time.deltaTime = Time.time = Time.realtimeSinceStartup = 0f;
-            Time.frameCount = 0;
-            SceneData.Active = SceneData.Create("SampleScene");
         }
 
         /// A GameObject outside any scene, as a prefab in an asset bundle is: never active in

@@ -17,7 +17,7 @@ namespace UnityEngine
 
     public class Object
     {
-        // every live Object, by instance id (for Resources.FindObjectsOfTypeAll and Reset)
+        // every live Object, by instance id (for Resources.FindObjectsOfTypeAll)
         internal static readonly SortedDictionary<int, Object> live = new SortedDictionary<int, Object>();
         static int nextId = 1;
         int id;

@@ -49,13 +49,6 @@ namespace UnityEngine
             if (dontDestroy != null && dontDestroy.handle == handle) return dontDestroy;
             return Loaded.FirstOrDefault(s => s.handle == handle);
         }
-
-        internal static void Clear()
-        {
-            Loaded.Clear();
-            active = null;
-            dontDestroy = null;
-        }
     }
 }
 
@@ -87,7 +80,6 @@ namespace UnityEngine.SceneManagement
         public static event UnityAction<Scene, LoadSceneMode> sceneLoaded;
         public static event UnityAction<Scene> sceneUnloaded;
 
-        public static Scene GetActiveScene() => SceneData.Active.Scene;
         /// New GameObjects go into the active scene; a scene that is not loaded can't be made active.
         public static bool SetActiveScene(Scene scene)
         {
