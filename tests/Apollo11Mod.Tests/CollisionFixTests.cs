@@ -84,7 +84,7 @@ namespace Apollo11Mod.Tests
             try
             {
                 Assert.Null(live.transform.Find("Shell/LB_ChamferGuard"));
-                Assert.Single(twice.transform.Find("Shell").GetComponentsInChildren<Transform>().Where(t => t.name == "LB_ChamferGuard"));
+                Assert.Single(twice.transform.Find("Shell").GetComponentsInChildren<Transform>(), t => t.name == "LB_ChamferGuard");
             }
             finally
             {
