@@ -149,6 +149,43 @@ namespace Apollo11Mod.Tests
             });
         }
 
+        [Fact]
+        public void GiveUpDistanceMaxCarryTimeNoRevertAndKillableSettingsHold()
+        {
+            Round(host =>
+            {
+                S.FollowGiveUpDistance = 10f;
+                S.MaxCarryTime = 1f;
+                S.PetDamage = 100;
+                S.RevertAfterKill = S.MonsterKillable = false;
+                // following its player at Spot, it stays put once they are 15 away
+                DeanieAI d = Spawn(Near);
+                GameHost.RunFrames(0.5f);
+                Vector3 at = d.transform.position;
+                host.transform.position = Nest;
+                GameHost.RunFrames(2f);
+                Assert.True(Vector3.Distance(at, d.transform.position) < 0.1f);
+                // the carry back to the nest (Near) stops after MaxCarryTime: petted to death there
+                S.AffectionOnHit = 99f;
+                d.HitEnemy(1, host);
+                Assert.True(Until(() => d.currentBehaviourStateIndex == DeanieAI.StateCarry, S.TransformDuration + 3f));
+                Assert.True(Until(() => d.currentBehaviourStateIndex == DeanieAI.StatePetKill, S.MaxCarryTime + 0.3f));
+                Assert.True(Vector3.Distance(d.transform.position, Near) > 5f);
+                // no revert: it hunts right after the kill
+                Assert.True(Until(() => host.isPlayerDead, S.PetTickInterval + 0.1f));
+                EngineHost.Step(GameHost.Step);
+                Assert.Equal(DeanieAI.StateHunt, d.currentBehaviourStateIndex);
+                // not killable: any hit leaves it alive; killable: alive at 1 HP, dead at 0
+                d.HitEnemy(99, host);
+                Assert.False(d.isEnemyDead);
+                S.MonsterKillable = true;
+                d.HitEnemy(S.MonsterHP - 1, host);
+                Assert.False(d.isEnemyDead);
+                d.HitEnemy(1, host);
+                Assert.True(d.isEnemyDead);
+            });
+        }
+
         // A round on 11 Apollo with the local player inside the facility at Spot; the Deanie's
         // settings and the player are restored and the round ended afterwards.
         static void Round(Action<PlayerControllerB> test)
