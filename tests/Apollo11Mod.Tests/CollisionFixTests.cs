@@ -29,10 +29,12 @@ namespace Apollo11Mod.Tests
                 Assert.All(boxes, b => Assert.Equal((1.35, 2.95, 5.94), (System.Math.Round(b.size.x, 2), System.Math.Round(b.size.y, 2), System.Math.Round(b.size.z, 2))));
 
                 // 0.3 m inside a block in the facility: left alone under 0.75 s, then pushed out
-                var block = new GameObject("Debris") { layer = LayerMask.NameToLayer("Room") };
+                var block = World.InLevel(new GameObject("Debris") { layer = LayerMask.NameToLayer("Room") });
                 block.transform.position = new Vector3(5.7f, -148.5f, 0f);
                 block.AddComponent<BoxCollider>().size = new Vector3(1f, 3f, 1f);
                 p.isInsideFactory = true;
+                p.transform.position = new Vector3(5f, -150.1f, -3f);
+                GameHost.RunFrames(0.3f);
                 p.transform.position = new Vector3(5f, -150.1f, 0f);
                 GameHost.RunFrames(0.45f);
                 Assert.Equal(5f, p.transform.position.x);
@@ -48,7 +50,7 @@ namespace Apollo11Mod.Tests
                 var solid = lk.AddComponent<BoxCollider>();
                 solid.center = new Vector3(0f, 1.5f, 0f);
                 solid.size = new Vector3(2f, 3f, 0.2f);
-                var live = Object.Instantiate(door, new Vector3(0f, -150f, 5f), Quaternion.identity);
+                var live = World.InLevel(Object.Instantiate(door, new Vector3(0f, -150f, 5f), Quaternion.identity));
                 Assert.NotNull(live.GetComponent<AirlockDoorSafety>());
                 p.transform.position = new Vector3(0.3f, -150.1f, 5.05f);
                 GameHost.RunFrames(0.1f);

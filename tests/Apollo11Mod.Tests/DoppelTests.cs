@@ -110,7 +110,7 @@ namespace Apollo11Mod.Tests
                 shovel.reelingUp = false;
                 GameHost.RunFrames(1f);
                 Is(d, StateIdle);
-                var wall = new GameObject("Wall") { layer = LayerMask.NameToLayer("Room") };
+                var wall = World.InLevel(new GameObject("Wall") { layer = LayerMask.NameToLayer("Room") });
                 wall.transform.position = Corner + new Vector3(0f, 2f, 3f);
                 wall.AddComponent<BoxCollider>().size = new Vector3(4f, 4f, 0.2f);
                 shovel.reelingUp = true;

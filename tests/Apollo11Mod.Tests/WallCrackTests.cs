@@ -86,7 +86,7 @@ namespace Apollo11Mod.Tests
 
         static void Box(string name, Vector3 at, Vector3 size)
         {
-            var go = new GameObject(name) { layer = LayerMask.NameToLayer("Room") };
+            var go = World.InLevel(new GameObject(name) { layer = LayerMask.NameToLayer("Room") });
             go.transform.position = at;
             go.AddComponent<BoxCollider>().size = size;
         }

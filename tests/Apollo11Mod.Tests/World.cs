@@ -92,6 +92,14 @@ TestMoons = Vow
             GameHost.LoadLevel(level);
         }
 
+        /// <summary>Geometry a test adds to the moon's level: it lives in the moon scene and goes
+        /// with it (what the round spawns lives in the game's own scene).</summary>
+        public static GameObject InLevel(GameObject go)
+        {
+            UnityEngine.SceneManagement.SceneManager.MoveGameObjectToScene(go, GameHost.MoonScene);
+            return go;
+        }
+
         /// <summary>The level's inside weight of the enemy named, or null when it has none.</summary>
         public static int? InsideWeight(SelectableLevel level, string enemyName) =>
             level.Enemies.Where(e => e.enemyType != null && e.enemyType.enemyName == enemyName)
