@@ -208,13 +208,7 @@ namespace Apollo11Mod.Tests
             {
                 for (int i = 0; i < fields.Length; i++) fields[i].SetValue(null, saved[i]);
                 GameHost.EndRound();
-                host.isPlayerDead = host.inSpecialInteractAnimation = host.isInsideFactory = false;
-                host.isPlayerControlled = host.isInHangarShipRoom = true;
-                host.health = 100;
-                host.inAnimationWithEnemy = null;
-                host.deadBody = null;
-                host.transform.localPosition = Vector3.zero;
-                GameHost.Round.allPlayersDead = false;
+                World.Revive(host);
             }
         }
 

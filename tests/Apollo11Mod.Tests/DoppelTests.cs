@@ -222,15 +222,9 @@ namespace Apollo11Mod.Tests
             {
                 for (int i = 0; i < fields.Length; i++) fields[i].SetValue(null, saved[i]);
                 host.DropAllHeldItems();
-                host.health = 100;
                 GameHost.EndRound();
                 DoppelVoice.Init();
-                foreach (PlayerControllerB p in both)
-                {
-                    p.isInsideFactory = false;
-                    p.isInHangarShipRoom = true;
-                    p.transform.localPosition = new Vector3(p.playerClientId * 1.5f, 0f, 0f);
-                }
+                foreach (PlayerControllerB p in both) World.Revive(p);
             }
         }
 

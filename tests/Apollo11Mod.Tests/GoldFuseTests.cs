@@ -106,20 +106,8 @@ namespace Apollo11Mod.Tests
                 GameHost.Apollo.spawnableScrap.Clear();
                 GameHost.Apollo.spawnableScrap.AddRange(scrap);
                 GameHost.EndRound();
-                foreach (PlayerControllerB p in GameHost.Players) Revive(p);
+                foreach (PlayerControllerB p in GameHost.Players) World.Revive(p);
             }
-        }
-
-        internal static void Revive(PlayerControllerB p)
-        {
-            p.DropAllHeldItems();
-            p.isPlayerDead = p.isInsideFactory = p.inSpecialInteractAnimation = false;
-            p.isPlayerControlled = p.isInHangarShipRoom = true;
-            p.health = 100;
-            p.inAnimationWithEnemy = null;
-            p.deadBody = null;
-            p.transform.localPosition = Vector3.right * 1.5f * p.playerClientId;
-            StartOfRound.Instance.allPlayersDead = false;
         }
 
         static void Grab(PlayerControllerB p, GrabbableObject item) => p.GrabObjectClientRpc(true, item.NetworkObject);

@@ -163,7 +163,7 @@ namespace Apollo11Mod.Tests
                 (MoonRockRegistration.PlacedMin, MoonRockRegistration.PlacedMax, MoonRockSettings.ThrowSpread) = saved;
                 if (GameHost.MoonScene.isLoaded) GameHost.EndRound();
                 else GameHost.Round.ShipHasLeft();
-                foreach (PlayerControllerB p in GameHost.Players) GoldFuseTests.Revive(p);
+                foreach (PlayerControllerB p in GameHost.Players) World.Revive(p);
             }
         }
     }

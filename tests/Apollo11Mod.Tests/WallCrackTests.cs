@@ -119,7 +119,7 @@ namespace Apollo11Mod.Tests
             finally
             {
                 GameHost.EndRound();
-                foreach (PlayerControllerB p in GameHost.Players) GoldFuseTests.Revive(p);
+                foreach (PlayerControllerB p in GameHost.Players) World.Revive(p);
             }
         }
     }

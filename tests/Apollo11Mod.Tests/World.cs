@@ -92,6 +92,19 @@ TestMoons = Vow
             GameHost.LoadLevel(level);
         }
 
+        /// <summary>Puts a player back as the round found them: alive, empty-handed, in the ship.</summary>
+        public static void Revive(PlayerControllerB p)
+        {
+            p.DropAllHeldItems();
+            p.isPlayerDead = p.isInsideFactory = p.inSpecialInteractAnimation = false;
+            p.isPlayerControlled = p.isInHangarShipRoom = true;
+            p.health = 100;
+            p.inAnimationWithEnemy = null;
+            p.deadBody = null;
+            p.transform.localPosition = Vector3.right * 1.5f * p.playerClientId;
+            StartOfRound.Instance.allPlayersDead = false;
+        }
+
         /// <summary>Geometry a test adds to the moon's level: it lives in the moon scene and goes
         /// with it (what the round spawns lives in the game's own scene).</summary>
         public static GameObject InLevel(GameObject go)

@@ -95,7 +95,7 @@ namespace Apollo11Mod.Tests
                 host.currentSuitID = 0;
                 host.redirectToEnemy = null;
                 GameHost.EndRound();
-                foreach (PlayerControllerB p in GameHost.Players) GoldFuseTests.Revive(p);
+                foreach (PlayerControllerB p in GameHost.Players) World.Revive(p);
             }
         }
     }
