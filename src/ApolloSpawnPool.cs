@@ -201,10 +201,12 @@ namespace Apollo11Mod
                     }
 
                     // Steps 1 to 3 still run for a kind that is switched off, so its list is
-                    // repaired, de-duplicated and filtered but gets no new enemies.
+                    // repaired, de-duplicated and filtered but gets no new enemies; a surface list
+                    // that still has enemies still gets its borrowed budget.
                     bool wanted = kind == Kind.Inside ? IncludeInside : kind == Kind.Outside ? IncludeOutside : IncludeDaytime;
                     if (!wanted)
                     {
+                        if (kind == Kind.Outside) EnsurePower(newLevel, kind, levels);
                         continue;
                     }
 

@@ -177,10 +177,11 @@ namespace Apollo11Mod.Items
             // --- latch maintenance ---
             if (armed)
             {
-                // The holder is compared with the player snapshot taken when the fuse armed.
-                // Handing the item to another living player therefore counts as detachment and
+                // The holder is compared with the player snapshot taken when the fuse armed, and
+                // the fuse must still be counting. Handing the item to another living player, or
+                // pocketing it with HeldMeansInInventory off, therefore counts as detachment and
                 // resets the fuse.
-                bool heldByArmedHolder = HolderAlive && Holder == armedHolder;
+                bool heldByArmedHolder = Counting && Holder == armedHolder;
                 if (!heldByArmedHolder)
                 {
                     // Require ~0.5 s of continuous detachment before declaring a reset,
@@ -188,7 +189,7 @@ namespace Apollo11Mod.Items
                     notCountingFor += dt;
                     if (notCountingFor > 0.5f)
                     {
-                        Plugin.Log.LogInfo($"[GoldFuse] {iname}: reset ({(!isHeld ? "dropped" : Holder == null || Holder.isPlayerDead ? "holder gone/dead" : "new holder")}) at {heldTime:F1}/{fuse:F1}s");
+                        Plugin.Log.LogInfo($"[GoldFuse] {iname}: reset ({(!isHeld ? "dropped" : Holder == null || Holder.isPlayerDead ? "holder gone/dead" : Holder == armedHolder ? "pocketed" : "new holder")}) at {heldTime:F1}/{fuse:F1}s");
                         armed = false;
                         notCountingFor = 0f;
                         armedHolder = null;

@@ -221,6 +221,13 @@ namespace Apollo11Mod.Moon
             if (!registered && NetworkManager.Singleton != null && NetworkManager.Singleton.IsListening && !NetworkManager.Singleton.IsServer)
                 TryRegister();  // catches a network start after Start()
             float dt = Time.deltaTime;
+            // Every 2 s the host resends its state so clients correct drift and late joiners catch
+            // up, with cycling off too.
+            if (IsHost())
+            {
+                syncTimer += dt;
+                if (syncTimer >= 2f) { syncTimer = 0f; Broadcast(); }
+            }
             if (!cycling)
             {
                 // With cycling off the bridge is held On and the timer is frozen.
@@ -236,13 +243,6 @@ namespace Apollo11Mod.Moon
                 float over = t - Duration(phase);
                 Phase next = phase == Phase.On ? Phase.Warning : phase == Phase.Warning ? Phase.Off : Phase.On;
                 Enter(next, Mathf.Min(over, 0.5f), true);
-            }
-            // Every 2 s the host resends its state so clients correct drift and late joiners catch
-            // up.
-            if (IsHost())
-            {
-                syncTimer += dt;
-                if (syncTimer >= 2f) { syncTimer = 0f; Broadcast(); }
             }
             switch (phase)
             {

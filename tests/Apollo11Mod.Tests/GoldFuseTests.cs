@@ -45,7 +45,7 @@ namespace Apollo11Mod.Tests
         }
 
         [Fact]
-        public void DroppingTheGoldResetsTheFuseAndStopsTheBeeps()
+        public void DroppingOrPocketingTheGoldResetsTheFuseAndStopsTheBeeps()
         {
             Round((gold, host, mate) =>
             {
@@ -64,6 +64,14 @@ namespace Apollo11Mod.Tests
                 Grab(host, gold);
                 GameHost.RunFrames(3f);
                 Assert.Contains("armed, fuse", Log.Substring(before));
+                // pocketed (another item in hand): carried it counts on, else it resets as a drop
+                S.HeldMeansInInventory = true;
+                Grab(host, UnityEngine.Object.FindObjectsOfType<CursedGoldItem>().First(g => g != gold));
+                GameHost.RunFrames(1f);
+                Assert.DoesNotContain("reset (pocketed)", Log);
+                S.HeldMeansInInventory = false;
+                GameHost.RunFrames(1f);
+                Assert.Contains("reset (pocketed) at", Log);
                 Assert.DoesNotContain("EXPLODE", Log);
                 Assert.False(host.isPlayerDead);
             });
@@ -78,7 +86,7 @@ namespace Apollo11Mod.Tests
         {
             World.Boot();
             logStart = World.Log.Length;
-            var (min, max, warn, wMin, wMax) = (S.FuseMin, S.FuseMax, S.WarningSeconds, S.WhisperIntervalMin, S.WhisperIntervalMax);
+            var (min, max, warn, wMin, wMax, carried) = (S.FuseMin, S.FuseMax, S.WarningSeconds, S.WhisperIntervalMin, S.WhisperIntervalMax, S.HeldMeansInInventory);
             var scrap = GameHost.Apollo.spawnableScrap.ToList();
             S.FuseMin = S.FuseMax = 8f;
             S.WarningSeconds = 1.5f;
@@ -102,7 +110,7 @@ namespace Apollo11Mod.Tests
             }
             finally
             {
-                (S.FuseMin, S.FuseMax, S.WarningSeconds, S.WhisperIntervalMin, S.WhisperIntervalMax) = (min, max, warn, wMin, wMax);
+                (S.FuseMin, S.FuseMax, S.WarningSeconds, S.WhisperIntervalMin, S.WhisperIntervalMax, S.HeldMeansInInventory) = (min, max, warn, wMin, wMax, carried);
                 GameHost.Apollo.spawnableScrap.Clear();
                 GameHost.Apollo.spawnableScrap.AddRange(scrap);
                 GameHost.EndRound();

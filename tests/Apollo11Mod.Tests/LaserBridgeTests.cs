@@ -89,7 +89,8 @@ namespace Apollo11Mod.Tests
             World.Boot();
             var (on, warn, off, cyc) = (LaserBridge.OnTime, LaserBridge.WarningTime, LaserBridge.OffTime, LaserBridge.CycleEnabled);
             (LaserBridge.OnTime, LaserBridge.WarningTime, LaserBridge.OffTime) = (0.2f, 0.1f, 0.5f);
-            GameObject a = null, b = null;
+            GameObject a = null, b = null, c = null;
+            NetworkManager client = null;
             try
             {
                 GameHost.Network.CustomMessagingManager.SentMessages.Clear();
@@ -108,13 +109,28 @@ namespace Apollo11Mod.Tests
                 var held = b.AddComponent<LaserBridge>();
                 GameHost.RunFrames(20f);
                 Assert.Equal((Phase.On, true), (held.CurrentPhase, held.IsSolid));
-                Assert.Contains(Sent(GameHost.Network), s => s.Bytes[17] == 0);
+                // resent every 2 s with cycling off too: a client that starts late, cycling on its
+                // own settings, holds its bridge on from the host's last message
+                byte[][] resent = Sent(GameHost.Network).Where(s => s.Bytes[17] == 0).Select(s => s.Bytes).ToArray();
+                Assert.True(resent.Length >= 10);
+                LaserBridge.CycleEnabled = true;
+                UnityEngine.Object.Destroy(a);
+                UnityEngine.Object.Destroy(b);
+                GameHost.RunFrames(GameHost.Step);
+                client = new GameObject("ClientNetwork").AddComponent<NetworkManager>();
+                client.StartClient(1);
+                c = new GameObject("ClientBridge");
+                var late = c.AddComponent<LaserBridge>();
+                GameHost.RunFrames(1.5f);
+                Assert.True(client.CustomMessagingManager.Deliver(LaserBridge.MessageName, 0, resent[^1]));
+                GameHost.RunFrames(10f);
+                Assert.Equal((Phase.On, true), (late.CurrentPhase, late.IsSolid));
             }
             finally
             {
                 (LaserBridge.OnTime, LaserBridge.WarningTime, LaserBridge.OffTime, LaserBridge.CycleEnabled) = (on, warn, off, cyc);
-                if (a) UnityEngine.Object.Destroy(a);
-                if (b) UnityEngine.Object.Destroy(b);
+                GameHost.Network.SetSingleton();
+                foreach (var o in new UnityEngine.Object[] { a, b, c, client?.gameObject }) if (o) UnityEngine.Object.Destroy(o);
                 GameHost.RunFrames(GameHost.Step);
             }
         }

@@ -54,8 +54,8 @@ namespace Apollo11Mod.Tests
             LethalLib.Modules.Enemies.RegisterEnemy(modIn, 40, Levels.LevelTypes.All);
             LethalLib.Modules.Enemies.RegisterEnemy(modOut, 10, Levels.LevelTypes.Modded);
             LethalLib.Modules.Enemies.RegisterEnemy(modVow, 50, Levels.LevelTypes.VowLevel); // one moon only: not taken
-            var (modded, daytime, scale, exclude, allow) = (ApolloSpawnPool.IncludeModded, ApolloSpawnPool.IncludeDaytime,
-                ApolloSpawnPool.WeightScale, ApolloSpawnPool.Exclude, ApolloSpawnPool.OutsideAllow);
+            var (modded, daytime, outside, scale, exclude, allow) = (ApolloSpawnPool.IncludeModded, ApolloSpawnPool.IncludeDaytime,
+                ApolloSpawnPool.IncludeOutside, ApolloSpawnPool.WeightScale, ApolloSpawnPool.Exclude, ApolloSpawnPool.OutsideAllow);
             SelectableLevel current = GameHost.Manager.currentLevel;
             SelectableLevel Load((EnemyType, int)[] inside, (EnemyType, int)[] outside)
             {
@@ -94,11 +94,16 @@ namespace Apollo11Mod.Tests
                 Assert.Equal("Earth Leviathan=35,Moon Rock=20,MouthDog=50", Names(b.OutsideEnemies));
                 Assert.Equal("Circuit Bees=80", Names(b.DaytimeEnemies));
                 Assert.Equal(vow.maxDaytimeEnemyPowerCount, b.maxDaytimeEnemyPowerCount);
+
+                // outside off: nothing added, but the enemies it lists get the borrowed budget
+                ApolloSpawnPool.IncludeOutside = false;
+                var c = Load(new (EnemyType, int)[0], new[] { (dog, 5) });
+                Assert.Equal(("Moon Rock=20,MouthDog=5", vow.maxOutsideEnemyPowerCount), (Names(c.OutsideEnemies), c.maxOutsideEnemyPowerCount));
             }
             finally
             {
-                (ApolloSpawnPool.IncludeModded, ApolloSpawnPool.IncludeDaytime, ApolloSpawnPool.WeightScale, ApolloSpawnPool.Exclude,
-                    ApolloSpawnPool.OutsideAllow) = (modded, daytime, scale, exclude, allow);
+                (ApolloSpawnPool.IncludeModded, ApolloSpawnPool.IncludeDaytime, ApolloSpawnPool.IncludeOutside, ApolloSpawnPool.WeightScale,
+                    ApolloSpawnPool.Exclude, ApolloSpawnPool.OutsideAllow) = (modded, daytime, outside, scale, exclude, allow);
                 registered.RemoveRange(count, registered.Count - count);
                 GameHost.Manager.currentLevel = current;
             }
