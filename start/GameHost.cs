@@ -226,6 +226,12 @@ namespace Apollo11Start
             m.SetColor("_BaseColor", Color.white);
             m.SetFloat("_MaterialID", 1f);
             m.SetFloat("_Smoothness", 0.5f);
+            // the other HDRP/Lit properties the plug-in sets, at the shader's defaults
+            m.SetTexture("_BaseColorMap", null);
+            m.SetTexture("_NormalMap", null);
+            m.SetFloat("_NormalScale", 1f);
+            m.SetColor("_EmissiveColor", Color.black);
+            m.SetFloat("_UseEmissiveIntensity", 0f);
             return m;
         }
 
@@ -501,7 +507,9 @@ namespace Apollo11Start
         }
 
         /// <summary>An interior tile prefab as the bundle's dungeon has it: VanillaRefs (animator
-        /// controller and mixer from the live game), a corridor shell collider, a fire exit group.</summary>
+        /// controller and mixer from the live game), a corridor shell collider, a fire exit group,
+        /// an airlock door model (with VanillaRefs) past the corridor's end whose lock holds the
+        /// closed door's solid box.</summary>
         public static GameObject TilePrefab()
         {
             var p = EngineHost.NewAsset("LB_CorridorTile");
@@ -519,6 +527,14 @@ namespace Apollo11Start
             shell.RecalculateBounds();
             Child(p, "Shell").AddComponent<MeshCollider>().sharedMesh = shell;
             Child(Child(p, "FireExitGroup"), "LB_FireExitHatch").AddComponent<MeshRenderer>();
+            var door = Child(p, "LB_AirlockDoorModel_A");
+            door.transform.localPosition = new Vector3(0f, 0f, 5f);
+            door.AddComponent<VanillaRefs>();
+            var solid = Child(door, "DoorLock");
+            solid.AddComponent<DoorLock>();
+            var box = solid.AddComponent<BoxCollider>();
+            box.center = new Vector3(0f, 1.5f, 0f);
+            box.size = new Vector3(2f, 3f, 0.2f);
             return p;
         }
 

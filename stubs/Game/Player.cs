@@ -124,7 +124,8 @@ namespace GameNetcodeStuff
         }
 
         // The grab the server validated: the item goes into the current slot if it is free,
-        // else the first free one, and is held (the item held before is pocketed).
+        // else the first free one, and is held (the item held before is pocketed); the item's
+        // network ownership passes to the grabbing player's client.
         public void GrabObjectClientRpc(bool grabValidated, NetworkObjectReference grabbedObject)
         {
             if (!grabValidated || !grabbedObject.TryGet(out NetworkObject no)) return;
@@ -139,6 +140,7 @@ namespace GameNetcodeStuff
             item.isHeld = true;
             item.isPocketed = false;
             item.hasHitGround = false;
+            no.OwnerClientId = actualClientId;
         }
 
         // Drops the held item at the player's feet.

@@ -18,7 +18,6 @@ namespace Apollo11Mod.Tests
             World.LoadLevel(GameHost.Apollo);
             GameHost.LoadApolloScene();
             GameHost.GenerateInterior();
-            var door = EngineHost.NewAsset("LB_AirlockDoorModel_A");
             try
             {
                 // the corridor shell (floor edge x 1.2, side 2.5, 6 m long): a guard box per side
@@ -42,20 +41,11 @@ namespace Apollo11Mod.Tests
                 Assert.Equal(4.65f, p.transform.position.x, 3);
                 Assert.Contains("Unstick: local player was 0.30 m inside level geometry", World.Log);
 
-                // an airlock door model waking with its tile; its door box closes on the player
-                door.AddComponent<VanillaRefs>();
-                var lk = new GameObject("Lock");
-                lk.transform.SetParent(door.transform, false);
-                lk.AddComponent<DoorLock>();
-                var solid = lk.AddComponent<BoxCollider>();
-                solid.center = new Vector3(0f, 1.5f, 0f);
-                solid.size = new Vector3(2f, 3f, 0.2f);
-                var live = World.InLevel(Object.Instantiate(door, new Vector3(0f, -150f, 5f), Quaternion.identity));
-                Assert.NotNull(live.GetComponent<AirlockDoorSafety>());
-                p.transform.position = new Vector3(0.3f, -150.1f, 5.05f);
+                // the tile's airlock door (at 80, -150, 5), closed on the player standing in it
+                p.transform.position = new Vector3(80.3f, -150.1f, 5.05f);
                 GameHost.RunFrames(0.1f);
                 // out along the door's thin axis, on the side the player stood: half the door + radius + 8 cm
-                Assert.Equal((0.3f, 5.68f), (p.transform.position.x, (float)System.Math.Round(p.transform.position.z, 3)));
+                Assert.Equal((80.3f, 5.68f), (p.transform.position.x, (float)System.Math.Round(p.transform.position.z, 3)));
                 Assert.Contains("Airlock door closed on the local player; moved them out of the doorway.", World.Log);
             }
             finally
@@ -63,7 +53,6 @@ namespace Apollo11Mod.Tests
                 p.isInsideFactory = false;
                 p.transform.localPosition = home;
                 GameHost.EndRound();
-                Object.Destroy(door);
             }
         }
 

@@ -45,6 +45,27 @@ namespace Apollo11Mod.Tests
         }
 
         [Fact]
+        public void GoldHeldByTheSecondPlayerArmsWarnsAndExplodesAtThatPlayer()
+        {
+            Round((gold, host, mate) =>
+            {
+                int played = AudioSource.History.Count;
+                host.transform.position += Vector3.right * (gold.transform.position.x > 0f ? -5.9f : 5.9f);
+                Grab(mate, gold);
+                GameHost.RunFrames(0.5f);
+                Assert.Contains("armed, fuse 8.0s, holder Crewmate", Log);
+                // the host hears the whispers and the beeps nearby; the blast is at the holder
+                GameHost.RunFrames(7f);
+                Assert.Contains("WARNING", Log);
+                Assert.Contains(Sounds(played, gold), c => c == "Whisper");
+                Assert.Contains(Sounds(played, gold), c => c == "Beep");
+                GameHost.RunFrames(1.2f);
+                Assert.True(mate.isPlayerDead);
+                Assert.Equal(100 - S.NonLethalDamage, host.health);
+            });
+        }
+
+        [Fact]
         public void DroppingOrPocketingTheGoldResetsTheFuseAndStopsTheBeeps()
         {
             Round((gold, host, mate) =>

@@ -23,6 +23,10 @@ namespace Apollo11Mod.Tests
                 MoonRockAI prefab = MoonRockRegistration.RockType.enemyPrefab.GetComponent<MoonRockAI>();
                 Assert.Equal(6, prefab.bones.Length);
                 Assert.True(prefab.rumbleClip.samples > 0 && prefab.pebbles.Length > 0);
+                // its materials from the bundle's HDRP/Lit ones, with the embedded textures and the glow
+                Assert.Equal(("Apollo11_MoonRockAlbedo", "Apollo11_MoonRockNormal"),
+                    (prefab.rockMaterial.GetTexture("_BaseColorMap")?.name, prefab.rockMaterial.GetTexture("_NormalMap")?.name));
+                Assert.Equal(new Color(1f, 0.45f, 0.08f) * 600f, prefab.glowMaterial.GetColor("_EmissiveColor"));
                 // one boulder placed on the surface at landing, asleep until 15:00
                 Assert.Contains("[MoonRock] placed 1/1 boulders", Land());
                 MoonRockAI rock = Rocks().Single();
