@@ -13,55 +13,38 @@ namespace Apollo11Mod.Tests
     // picked up and held by the local player through frames.
     public class GoldFuseTests
     {
-        [Fact]
-        public void HeldGoldArmsWhispersBeepsAndExplodesAtItsHolder()
+        // Held by the host, or by the second player, whose client then owns the gold.
+        [Theory]
+        [InlineData(0, "Host")]
+        [InlineData(1, "Crewmate")]
+        public void HeldGoldArmsWhispersBeepsAndExplodesAtItsHolder(int by, string name)
         {
             Round((gold, host, mate) =>
             {
+                PlayerControllerB holder = GameHost.Players[by], other = GameHost.Players[1 - by];
                 int played = AudioSource.History.Count;
-                mate.transform.position += Vector3.right * (gold.transform.position.x > 0f ? -5.9f : 5.9f);
-                Grab(host, gold);
+                other.transform.position += Vector3.right * (gold.transform.position.x > 0f ? -5.9f : 5.9f);
+                Grab(holder, gold);
                 GameHost.RunFrames(0.5f);
-                Assert.Contains("armed, fuse 8.0s, holder Host", Log);
-                // whispers in the holder's ear; beeps over the last WarningSeconds
+                Assert.Contains($"armed, fuse 8.0s, holder {name}", Log);
+                // whispers (in the holder's ear, or nearby); beeps over the last WarningSeconds
                 GameHost.RunFrames(5.8f);
                 Assert.Contains(Sounds(played, gold), c => c == "Whisper");
                 Assert.DoesNotContain(Sounds(played, gold), c => c == "Beep");
                 GameHost.RunFrames(0.7f);
                 Assert.Contains("WARNING", Log);
                 Assert.Contains(Sounds(played, gold), c => c == "Beep");
-                Assert.True(host.isPlayerControlled && !host.isPlayerDead);
-                // the blast at the holder: the holder dies, the crewmate 6 m off takes the damage
+                Assert.True(holder.isPlayerControlled && !holder.isPlayerDead);
+                // the blast at the holder: the holder dies, the other player 6 m off takes the damage
                 GameHost.RunFrames(1.2f);
                 Assert.Contains("EXPLODE", Log);
-                Assert.True(host.isPlayerDead);
-                Assert.Equal(CauseOfDeath.Blast, host.causeOfDeath);
-                Assert.Equal(100 - S.NonLethalDamage, mate.health);
-                Assert.DoesNotContain(gold, host.ItemSlots);
+                Assert.True(holder.isPlayerDead);
+                Assert.Equal(CauseOfDeath.Blast, holder.causeOfDeath);
+                Assert.Equal(100 - S.NonLethalDamage, other.health);
+                Assert.DoesNotContain(gold, holder.ItemSlots);
                 Assert.True(gold.deactivated && !gold.grabbable);
                 GameHost.RunFrames(0.5f);
                 Assert.True(gold == null);
-            });
-        }
-
-        [Fact]
-        public void GoldHeldByTheSecondPlayerArmsWarnsAndExplodesAtThatPlayer()
-        {
-            Round((gold, host, mate) =>
-            {
-                int played = AudioSource.History.Count;
-                host.transform.position += Vector3.right * (gold.transform.position.x > 0f ? -5.9f : 5.9f);
-                Grab(mate, gold);
-                GameHost.RunFrames(0.5f);
-                Assert.Contains("armed, fuse 8.0s, holder Crewmate", Log);
-                // the host hears the whispers and the beeps nearby; the blast is at the holder
-                GameHost.RunFrames(7f);
-                Assert.Contains("WARNING", Log);
-                Assert.Contains(Sounds(played, gold), c => c == "Whisper");
-                Assert.Contains(Sounds(played, gold), c => c == "Beep");
-                GameHost.RunFrames(1.2f);
-                Assert.True(mate.isPlayerDead);
-                Assert.Equal(100 - S.NonLethalDamage, host.health);
             });
         }
 
