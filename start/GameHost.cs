@@ -174,11 +174,9 @@ namespace Apollo11Start
             deanie.grabClip = Clip("DeanieGrab");
 
             var doppel = Enemy<DoppelAI>("Doppel", "Doppel", assets, controller: anim);
-            Child(doppel.gameObject, "Body").AddComponent<SkinnedMeshRenderer>();
             doppel.radioClips = new[] { Clip("DoppelRadio") };
             doppel.flashlightModel = Child(doppel.gameObject, "Flashlight");
             doppel.shovelModel = Child(doppel.gameObject, "Shovel");
-            Scan(doppel.gameObject, "Employee");
 
             var zombie = Enemy<ZombieAI>("Zombie", "Zombie", assets, controller: anim);
             zombie.animationContainer = Child(zombie.gameObject, "AnimContainer").transform;
@@ -302,7 +300,6 @@ namespace Apollo11Start
             var item = ScriptableObject.CreateInstance<Item>();
             item.name = name;
             item.itemName = itemName;
-            item.isScrap = true;
             item.minValue = 40;
             item.maxValue = 80;
             var p = EngineHost.NewAsset(name);
@@ -339,7 +336,7 @@ namespace Apollo11Start
         /// <summary>The level loader registers the 11 Apollo mod, completes setup and opens the lobby.</summary>
         public static void RegisterLevels()
         {
-            if (ApolloMod != null) LethalBundleManager.RegisterExtendedMod(ApolloMod);
+            LethalBundleManager.RegisterExtendedMod(ApolloMod);
             LethalLevelLoader.Plugin.CompleteSetup();
             LethalLevelLoader.Plugin.InitializeLobby();
         }
@@ -493,7 +490,7 @@ namespace Apollo11Start
                 node.transform.position = new Vector3(Mathf.Cos(a), 0f, Mathf.Sin(a)) * (50f + 10f * i);
             }
 
-            var tile = Object.Instantiate(Tile ?? TilePrefab(), new Vector3(80f, -150f, 0f), Quaternion.identity);
+            var tile = Object.Instantiate(Tile, new Vector3(80f, -150f, 0f), Quaternion.identity);
             tile.name = "LB_CorridorTile";
             // what the round spawns from now on lives in the game's own scene, as in the game
             SceneManager.SetActiveScene(Round.gameObject.scene);

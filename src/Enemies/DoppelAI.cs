@@ -8,10 +8,10 @@ using UnityEngine.AI;
 namespace Apollo11Mod.Enemies
 {
     /// <summary>
-    /// The Doppel. It wears a player's suit and name and idles near the group with a flashlight.
-    /// While nobody looks at it, it sneaks up on a victim with a shovel, crouches close in and
-    /// hits. When hit or threatened it runs off, hides a while and comes back. Every so often it
-    /// speaks with the copied player's recorded voice, or a garbled radio clip.
+    /// The Doppel. It copies a player and idles near the group with a flashlight. While nobody
+    /// looks at it, it sneaks up on a victim with a shovel, crouches close in and hits. When hit
+    /// or threatened it runs off, hides a while and comes back. Every so often it speaks with the
+    /// copied player's recorded voice, or a garbled radio clip.
     /// </summary>
     public class DoppelAI : EnemyAI
     {
@@ -66,31 +66,14 @@ namespace Apollo11Mod.Enemies
                 return;
             }
             PlayerControllerB pick = alive[UnityEngine.Random.Range(0, alive.Length)];
-            CopyClientRpc((int)pick.playerClientId, pick.currentSuitID);
+            CopyClientRpc((int)pick.playerClientId);
         }
 
         [ClientRpc]
-        private void CopyClientRpc(int playerId, int suitId)
+        private void CopyClientRpc(int playerId)
         {
             copiedId = playerId;
-            PlayerControllerB[] players = StartOfRound.Instance.allPlayerScripts;
-            PlayerControllerB player = playerId >= 0 && playerId < players.Length ? players[playerId] : null;
-            List<UnlockableItem> unlockables = StartOfRound.Instance.unlockablesList?.unlockables;
-            // The body wears the player's suit; the held items keep their own materials, since
-            // they are not skinned.
-            if (unlockables != null && suitId >= 0 && suitId < unlockables.Count && unlockables[suitId].suitMaterial)
-            {
-                foreach (SkinnedMeshRenderer smr in GetComponentsInChildren<SkinnedMeshRenderer>(true))
-                {
-                    smr.sharedMaterial = unlockables[suitId].suitMaterial;
-                }
-            }
-            ScanNodeProperties scan = GetComponentInChildren<ScanNodeProperties>();
-            if (scan && player)
-            {
-                scan.headerText = player.playerUsername;
-            }
-            Debug.Log($"[Apollo11] Doppel copies player {playerId} (suit {suitId}) ({(IsServer ? "host" : "client")})");
+            Debug.Log($"[Apollo11] Doppel copies player {playerId} ({(IsServer ? "host" : "client")})");
         }
 
         // ---------------------------------------------------------------- AI (host)

@@ -35,21 +35,13 @@ namespace BepInEx
             SoftDependency = 2,
         }
 
-        public string DependencyGUID { get; }
-        public DependencyFlags Flags { get; }
-
-        public BepInDependency(string DependencyGUID, DependencyFlags Flags = DependencyFlags.HardDependency)
-        {
-            this.DependencyGUID = DependencyGUID;
-            this.Flags = Flags;
-        }
+        public BepInDependency(string DependencyGUID, DependencyFlags Flags = DependencyFlags.HardDependency) { }
     }
 
     public class PluginInfo
     {
         public BepInPlugin Metadata { get; set; }
         public string Location { get; set; }
-        public BaseUnityPlugin Instance { get; set; }
     }
 
     public static class Paths
@@ -73,7 +65,6 @@ namespace BepInEx
                 info = new PluginInfo();
             info.Metadata ??= meta;
             info.Location ??= GetType().Assembly.Location;
-            info.Instance = this;
             Info = info;
             Logger = new ManualLogSource(meta.Name);
             Config = new ConfigFile(Path.Combine(Paths.ConfigPath, meta.GUID + ".cfg"), true, meta);

@@ -5,7 +5,6 @@ namespace BepInEx.Logging
 {
     public enum LogLevel
     {
-        None = 0,
         Error = 2,
         Warning = 4,
         Info = 16,

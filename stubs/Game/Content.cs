@@ -1,6 +1,6 @@
 // Stand-in for the game's content data: moons (SelectableLevel) and their spawn lists, enemy and
 // item types, terminal entries, unlockables, footstep surfaces, and the small scene markers
-// (EntranceTeleport, DoorLock, EnemyVent, ScanNodeProperties, InteractTrigger).
+// (EntranceTeleport, DoorLock, ScanNodeProperties, InteractTrigger).
 using System;
 using System.Collections.Generic;
 using GameNetcodeStuff;
@@ -33,7 +33,6 @@ public class SpawnableEnemyWithRarity
     public EnemyType enemyType;
     public int rarity;
 
-    public SpawnableEnemyWithRarity() { }
     public SpawnableEnemyWithRarity(EnemyType enemyType, int rarity)
     {
         this.enemyType = enemyType;
@@ -47,7 +46,6 @@ public class SpawnableItemWithRarity
     public Item spawnableItem;
     public int rarity;
 
-    public SpawnableItemWithRarity() { }
     public SpawnableItemWithRarity(Item spawnableItem, int rarity)
     {
         this.spawnableItem = spawnableItem;
@@ -91,10 +89,8 @@ public class Item : ScriptableObject
 {
     public string itemName = "";
     public GameObject spawnPrefab;
-    public bool isScrap;
     public int minValue;
     public int maxValue;
-    public float weight = 1f;
 }
 
 public class AllItemsList : ScriptableObject
@@ -152,9 +148,6 @@ public class EntranceTeleport : MonoBehaviour
 
 // A locked door in the facility (its box colliders block the doorway).
 public class DoorLock : MonoBehaviour { }
-
-// A vent enemies come out of; RoundManager.RefreshEnemyVents collects them.
-public class EnemyVent : MonoBehaviour { }
 
 public class ScanNodeProperties : MonoBehaviour
 {

@@ -15,7 +15,6 @@ using UnityEngine.AI;
 public class AISearchRoutine
 {
     public List<GameObject> unsearchedNodes = new List<GameObject>();
-    public GameObject currentTargetNode;
     public Vector3 currentSearchStartPosition;
     public bool inProgress;
     public bool loopSearch = true;
@@ -55,7 +54,6 @@ public class EnemyAI : NetworkBehaviour
     public GameObject[] allAINodes = new GameObject[0];
 
     public EnemyBehaviourState[] enemyBehaviourStates = new EnemyBehaviourState[0];
-    public EnemyBehaviourState currentBehaviourState;
     public int currentBehaviourStateIndex;
 
     public bool inSpecialAnimation;
@@ -76,12 +74,9 @@ public class EnemyAI : NetworkBehaviour
         if (agent == null) agent = GetComponentInChildren<NavMeshAgent>();
         skinnedMeshRenderers = GetComponentsInChildren<SkinnedMeshRenderer>();
         meshRenderers = GetComponentsInChildren<MeshRenderer>();
-        serverPosition = transform.position;
         destination = transform.position;
         isOutside = transform.position.y > -80f;
         allAINodes = GameObject.FindGameObjectsWithTag(isOutside ? "OutsideAINode" : "AINode");
-        if (enemyBehaviourStates.Length > currentBehaviourStateIndex) currentBehaviourState = enemyBehaviourStates[currentBehaviourStateIndex];
-        isClientCalculatingAI = IsOwner;
     }
 
     // The owner runs the AI: follows the target player, and every AIIntervalTime runs DoAIInterval.
@@ -91,8 +86,7 @@ public class EnemyAI : NetworkBehaviour
             stunNormalizedTimer -= Time.deltaTime / Mathf.Max(0.01f, enemyType != null ? enemyType.stunTimeMultiplier : 1f);
         if (isEnemyDead)
         {
-            // a dead enemy stops calculating and moving
-            isClientCalculatingAI = false;
+            // a dead enemy stops moving
             if (agent != null) agent.enabled = false;
             return;
         }
@@ -121,21 +115,16 @@ public class EnemyAI : NetworkBehaviour
         updateDestinationInterval = AIIntervalTime;
     }
 
-    // Sends the agent to the destination and syncs the position.
+    // Sends the agent to the destination.
     public virtual void DoAIInterval()
     {
         if (inSpecialAnimation) return;
         if (moveTowardsDestination && agent != null && agent.enabled && agent.isOnNavMesh) agent.SetDestination(destination);
-        serverPosition = transform.position;
     }
 
     public void SwitchToBehaviourState(int stateIndex) => SwitchToBehaviourStateOnLocalClient(stateIndex);
 
-    public void SwitchToBehaviourStateOnLocalClient(int stateIndex)
-    {
-        currentBehaviourStateIndex = stateIndex;
-        currentBehaviourState = stateIndex >= 0 && stateIndex < enemyBehaviourStates.Length ? enemyBehaviourStates[stateIndex] : null;
-    }
+    public void SwitchToBehaviourStateOnLocalClient(int stateIndex) => currentBehaviourStateIndex = stateIndex;
 
     // Heads for position (the nearest nav mesh point); with checkForPath only if a full path exists.
     public bool SetDestinationToPosition(Vector3 position, bool checkForPath = false)
@@ -170,11 +159,7 @@ public class EnemyAI : NetworkBehaviour
     {
         if (search == null) return;
         search.inProgress = false;
-        if (clear)
-        {
-            search.unsearchedNodes = NodesToSearch(search);
-            search.currentTargetNode = null;
-        }
+        if (clear) search.unsearchedNodes = NodesToSearch(search);
         if (search != currentSearch) return;
         if (searchCoroutine != null) StopCoroutine(searchCoroutine);
         searchCoroutine = null;
@@ -202,7 +187,6 @@ public class EnemyAI : NetworkBehaviour
                 continue;
             }
             GameObject node = s.unsearchedNodes.OrderBy(n => Vector3.Distance(n.transform.position, transform.position)).First();
-            s.currentTargetNode = node;
             SetDestinationToPosition(node.transform.position);
             // on to the node, giving up after 20 s
             for (float t = 0f; t < 20f && node != null && Vector3.Distance(transform.position, node.transform.position) > 1.5f; t += Time.deltaTime)
@@ -296,7 +280,6 @@ public class EnemyAI : NetworkBehaviour
         if (inSpecialAnimationWithPlayer != null)
         {
             inSpecialAnimationWithPlayer.inSpecialInteractAnimation = false;
-            inSpecialAnimationWithPlayer.snapToServerPosition = false;
             inSpecialAnimationWithPlayer.inAnimationWithEnemy = null;
             inSpecialAnimationWithPlayer = null;
         }

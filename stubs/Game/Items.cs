@@ -14,16 +14,13 @@ public class GrabbableObject : NetworkBehaviour
     public bool grabbableToEnemies = true;
     public bool deactivated;
     public bool isHeld;
-    public bool isPocketed;
     public PlayerControllerB playerHeldBy;
     public Transform parentObject;
     public int scrapValue;
     public bool isInFactory = true;
     public bool isInShipRoom;
-    public bool isInElevator;
     public Transform radarIcon;
     public float fallTime = 1f;
-    public bool hasHitGround = true;
     public Vector3 startFallingPosition;
     public Vector3 targetFloorPosition;
 
@@ -43,13 +40,11 @@ public class GrabbableObject : NetworkBehaviour
             transform.rotation = anchor.rotation;
             isInFactory = playerHeldBy.isInsideFactory;
             isInShipRoom = playerHeldBy.isInHangarShipRoom;
-            isInElevator = playerHeldBy.isInElevator;
         }
         else if (parentObject == null && fallTime < 1f)
         {
             fallTime = Mathf.Min(1f, fallTime + Time.deltaTime * 4f);
             transform.position = Vector3.Lerp(startFallingPosition, targetFloorPosition, fallTime);
-            hasHitGround = fallTime >= 1f;
         }
     }
 
@@ -61,7 +56,6 @@ public class GrabbableObject : NetworkBehaviour
         targetFloorPosition = Physics.Raycast(startFallingPosition, Vector3.down, out RaycastHit hit, 80f, mask, QueryTriggerInteraction.Ignore)
             ? hit.point : startFallingPosition;
         fallTime = 0f;
-        hasHitGround = false;
     }
 
     // The value and the scan node that shows it.

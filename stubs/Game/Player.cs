@@ -6,13 +6,10 @@ using System.Runtime.CompilerServices;
 using Unity.Netcode;
 using UnityEngine;
 
-public enum CauseOfDeath { Unknown, Bludgeoning, Gravity, Blast, Strangulation, Suffocation, Mauling, Gunshots, Crushing, Drowning, Abandoned, Electrocution, Kicking, Burning, Stabbing }
+public enum CauseOfDeath { Unknown, Bludgeoning, Blast, Mauling, Crushing, Stabbing }
 
 public class DeadBodyInfo : MonoBehaviour
 {
-    public GameNetcodeStuff.PlayerControllerB playerScript;
-    public CauseOfDeath causeOfDeath;
-
     public void DeactivateBody(bool setActive) => gameObject.SetActive(setActive);
 }
 
@@ -110,8 +107,6 @@ namespace GameNetcodeStuff
                 var body = new GameObject(playerUsername + " body");
                 body.transform.position = transform.position + positionOffset;
                 deadBody = body.AddComponent<DeadBodyInfo>();
-                deadBody.playerScript = this;
-                deadBody.causeOfDeath = causeOfDeath;
             }
             if (StartOfRound.Instance != null) StartOfRound.Instance.UpdatePlayersDead();
         }
@@ -124,21 +119,18 @@ namespace GameNetcodeStuff
         }
 
         // The grab the server validated: the item goes into the current slot if it is free,
-        // else the first free one, and is held (the item held before is pocketed).
+        // else the first free one, and is held.
         public void GrabObjectClientRpc(bool grabValidated, NetworkObjectReference grabbedObject)
         {
             if (!grabValidated || !grabbedObject.TryGet(out NetworkObject no)) return;
             GrabbableObject item = no.GetComponentInChildren<GrabbableObject>();
             int slot = ItemSlots[currentItemSlot] == null ? currentItemSlot : Array.IndexOf(ItemSlots, null);
             if (item == null || !item.grabbable || item.isHeld || slot < 0) return;
-            if (currentlyHeldObjectServer != null) currentlyHeldObjectServer.isPocketed = true;
             ItemSlots[slot] = item;
             currentItemSlot = slot;
             currentlyHeldObjectServer = item;
             item.playerHeldBy = this;
             item.isHeld = true;
-            item.isPocketed = false;
-            item.hasHitGround = false;
         }
 
         // Drops the held item at the player's feet.
@@ -177,7 +169,6 @@ namespace GameNetcodeStuff
             if (currentlyHeldObjectServer == item) currentlyHeldObjectServer = null;
             item.parentObject = null;
             item.isHeld = false;
-            item.isPocketed = false;
             item.playerHeldBy = null;
             item.transform.position = transform.position;
             item.FallToGround();

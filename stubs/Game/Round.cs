@@ -16,7 +16,6 @@ public class StartOfRound : NetworkBehaviour
     public static StartOfRound Instance { get; private set; }
 
     public PlayerControllerB[] allPlayerScripts = new PlayerControllerB[0];
-    public PlayerControllerB localPlayerController;
     public SelectableLevel[] levels = new SelectableLevel[0];
     public SelectableLevel currentLevel;
     public int currentLevelID;
@@ -46,7 +45,6 @@ public class StartOfRound : NetworkBehaviour
     [MethodImpl(MethodImplOptions.NoInlining)]
     void Start()
     {
-        if (GameNetworkManager.Instance != null) localPlayerController = GameNetworkManager.Instance.localPlayerController;
         if (currentLevel == null && currentLevelID >= 0 && currentLevelID < levels.Length) currentLevel = levels[currentLevelID];
     }
 
@@ -109,8 +107,6 @@ public class RoundManager : NetworkBehaviour
 
     public SelectableLevel currentLevel;
     public GameObject[] insideAINodes = new GameObject[0];
-    public GameObject[] outsideAINodes = new GameObject[0];
-    public EnemyVent[] allEnemyVents = new EnemyVent[0];
     public bool dungeonFinishedGeneratingForAllPlayers;
     public Transform spawnedScrapContainer;
     public NavMeshHit navHit;
@@ -126,24 +122,23 @@ public class RoundManager : NetworkBehaviour
         currentLevel = newLevel;
         dungeonFinishedGeneratingForAllPlayers = false;
         insideAINodes = new GameObject[0];
-        outsideAINodes = new GameObject[0];
         AnomalyRandom = new System.Random(randomSeed + 5);
     }
 
-    // The dungeon has generated for every player: the AI nodes are collected, the vents found,
-    // the host spawns the scrap, and the ship lands.
+    // The dungeon has generated for every player: the inside AI nodes are collected,
+    // RefreshEnemyVents runs, the host spawns the scrap, and the ship lands.
     public void FinishGeneratingNewLevelClientRpc()
     {
         insideAINodes = GameObject.FindGameObjectsWithTag("AINode");
-        outsideAINodes = GameObject.FindGameObjectsWithTag("OutsideAINode");
         dungeonFinishedGeneratingForAllPlayers = true;
         RefreshEnemyVents();
         if (IsServer) SpawnScrapInLevel();
         if (StartOfRound.Instance != null) StartOfRound.Instance.hangarDoorsClosed = false;
     }
 
+    // The plug-in's spawners hook in here; the vents themselves are not kept.
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public void RefreshEnemyVents() => allEnemyVents = FindObjectsOfType<EnemyVent>();
+    public void RefreshEnemyVents() { }
 
     // Scrap inside the facility: a count between the level's min and max, each item drawn from
     // spawnableScrap by weight, at random inside nodes, with a value between the item's min and max.
@@ -283,7 +278,6 @@ public class TimeOfDay : MonoBehaviour
     public float globalTimeSpeedMultiplier = 1f;
     public float currentDayTime;
     public float normalizedTimeOfDay;
-    public int hour;
 
     public float totalTime => lengthOfHours * numberOfHours;
 
@@ -295,11 +289,10 @@ public class TimeOfDay : MonoBehaviour
         if (sor == null || sor.inShipPhase) return;
         currentDayTime = Mathf.Min(currentDayTime + Time.deltaTime * globalTimeSpeedMultiplier, totalTime);
         normalizedTimeOfDay = currentDayTime / totalTime;
-        hour = (int)(normalizedTimeOfDay * numberOfHours);
     }
 }
 
-public enum ScreenShakeType { Small, Big, Long, VeryStrong }
+public enum ScreenShakeType { Small, Big }
 
 public class HUDManager : MonoBehaviour
 {
@@ -311,8 +304,6 @@ public class HUDManager : MonoBehaviour
     public void ShakeCamera(ScreenShakeType shakeType)
     {
         if (playerScreenShakeAnimator == null) return;
-        playerScreenShakeAnimator.SetTrigger(shakeType == ScreenShakeType.Small ? "shake"
-            : shakeType == ScreenShakeType.Big ? "bigShake"
-            : shakeType == ScreenShakeType.Long ? "longShake" : "veryStrongShake");
+        playerScreenShakeAnimator.SetTrigger(shakeType == ScreenShakeType.Small ? "shake" : "bigShake");
     }
 }

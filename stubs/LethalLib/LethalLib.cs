@@ -11,7 +11,7 @@ using UnityEngine.Audio;
 
 namespace LethalLib.Modules
 {
-    public enum StoreType { None, ShipUpgrade, Decor }
+    public enum StoreType { None, ShipUpgrade }
 
     public static class Levels
     {
@@ -19,21 +19,9 @@ namespace LethalLib.Modules
         public enum LevelTypes
         {
             None = 1 << 0,
-            ExperimentationLevel = 1 << 1,
-            AssuranceLevel = 1 << 2,
             VowLevel = 1 << 3,
-            OffenseLevel = 1 << 4,
-            MarchLevel = 1 << 5,
-            AdamanceLevel = 1 << 6,
-            RendLevel = 1 << 7,
-            DineLevel = 1 << 8,
-            TitanLevel = 1 << 9,
-            ArtificeLevel = 1 << 10,
-            EmbrionLevel = 1 << 11,
             Modded = 1 << 12,
-            Vanilla = ExperimentationLevel | AssuranceLevel | VowLevel | OffenseLevel | MarchLevel | AdamanceLevel
-                | RendLevel | DineLevel | TitanLevel | ArtificeLevel | EmbrionLevel,
-            All = Vanilla | Modded,
+            All = VowLevel | Modded,
         }
 
         // each single level flag set in the given flags (and All itself when all are set) -> rarity
@@ -81,7 +69,6 @@ namespace LethalLib.Modules
         public class SpawnableEnemy
         {
             public EnemyType enemy;
-            public int rarity;
             public SpawnType spawnType;
             public Dictionary<Levels.LevelTypes, int> levelRarities;
         }
@@ -99,7 +86,7 @@ namespace LethalLib.Modules
             if (enemy == null) throw new ArgumentNullException(nameof(enemy));
             spawnableEnemies.Add(new SpawnableEnemy
             {
-                enemy = enemy, rarity = rarity, spawnType = spawnType, levelRarities = Levels.Rarities(levelFlags, rarity),
+                enemy = enemy, spawnType = spawnType, levelRarities = Levels.Rarities(levelFlags, rarity),
             });
         }
     }
@@ -110,8 +97,6 @@ namespace LethalLib.Modules
         {
             public Item item;
             public int rarity;
-            public Levels.LevelTypes spawnLevels;
-            public Dictionary<Levels.LevelTypes, int> levelRarities;
         }
 
         public static List<ScrapItem> scrapItems = new List<ScrapItem>();
@@ -119,7 +104,7 @@ namespace LethalLib.Modules
         public static void RegisterScrap(Item spawnableItem, int rarity, Levels.LevelTypes levelFlags)
         {
             if (spawnableItem == null) throw new ArgumentNullException(nameof(spawnableItem));
-            scrapItems.Add(new ScrapItem { item = spawnableItem, rarity = rarity, spawnLevels = levelFlags, levelRarities = Levels.Rarities(levelFlags, rarity) });
+            scrapItems.Add(new ScrapItem { item = spawnableItem, rarity = rarity });
         }
     }
 

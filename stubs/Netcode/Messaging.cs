@@ -12,9 +12,6 @@ namespace Unity.Netcode
 {
     public enum NetworkDelivery
     {
-        Unreliable,
-        UnreliableSequenced,
-        Reliable,
         ReliableSequenced,
         ReliableFragmentedSequenced,
     }
@@ -41,9 +38,6 @@ namespace Unity.Netcode
 
         public void RegisterNamedMessageHandler(string name, HandleNamedMessageDelegate callback) => handlers[name] = callback;
         public void UnregisterNamedMessageHandler(string name) => handlers.Remove(name);
-
-        public void SendNamedMessage(string name, ulong clientId, FastBufferWriter messageStream, NetworkDelivery networkDelivery = NetworkDelivery.ReliableSequenced) =>
-            SendNamedMessage(name, new[] { clientId }, messageStream, networkDelivery);
 
         public void SendNamedMessage(string name, IReadOnlyList<ulong> clientIds, FastBufferWriter messageStream, NetworkDelivery networkDelivery = NetworkDelivery.ReliableSequenced)
         {
@@ -130,10 +124,7 @@ namespace Unity.Netcode
             this.buffer = buffer.AsSpan(offset, length < 0 ? buffer.Length - offset : length).ToArray();
         }
 
-        public FastBufferReader(FastBufferWriter writer, Allocator allocator) : this(writer.ToArray(), allocator) { }
-
         public int Position { get; private set; }
-        public int Length => buffer.Length;
 
         public bool TryBeginRead(int bytes) => Position + bytes <= buffer.Length;
 

@@ -58,12 +58,9 @@ namespace Unity.Netcode
 
     public abstract class NetworkBehaviour : MonoBehaviour
     {
-        public NetworkManager NetworkManager => NetworkManager.Singleton;
         public NetworkObject NetworkObject => gameObject != null ? GetComponentInParent<NetworkObject>(true) : null;
         public bool IsServer => NetworkManager.Singleton != null && NetworkManager.Singleton.IsServer;
-        public bool IsHost => NetworkManager.Singleton != null && NetworkManager.Singleton.IsHost;
         public bool IsOwner => NetworkObject is NetworkObject no && no.IsOwner;
-        public bool IsSpawned => NetworkObject is NetworkObject no && no.IsSpawned;
         public ulong OwnerClientId => NetworkObject is NetworkObject no ? no.OwnerClientId : 0;
         public ulong NetworkObjectId => NetworkObject is NetworkObject no ? no.NetworkObjectId : 0;
 
@@ -85,9 +82,6 @@ namespace Unity.Netcode
             NetworkObjectId = networkObject.NetworkObjectId;
         }
 
-        public NetworkObjectReference(GameObject gameObject)
-            : this(gameObject != null ? gameObject.GetComponent<NetworkObject>() : null) { }
-
         public bool TryGet(out NetworkObject networkObject, NetworkManager networkManager = null)
         {
             networkObject = null;
@@ -98,7 +92,6 @@ namespace Unity.Netcode
         }
 
         public static implicit operator NetworkObjectReference(NetworkObject networkObject) => new NetworkObjectReference(networkObject);
-        public static implicit operator NetworkObjectReference(GameObject gameObject) => new NetworkObjectReference(gameObject);
     }
 
     [AttributeUsage(AttributeTargets.Method)]

@@ -4,21 +4,13 @@ using System;
 
 namespace UnityEngine.AI
 {
-    public enum NavMeshPathStatus { PathComplete, PathPartial, PathInvalid }
+    public enum NavMeshPathStatus { PathComplete, PathInvalid }
 
-    public enum ObstacleAvoidanceType
-    {
-        NoObstacleAvoidance, LowQualityObstacleAvoidance, MedQualityObstacleAvoidance,
-        GoodQualityObstacleAvoidance, HighQualityObstacleAvoidance
-    }
+    public enum ObstacleAvoidanceType { LowQualityObstacleAvoidance }
 
     public struct NavMeshHit
     {
         public Vector3 position { get; set; }
-        public Vector3 normal { get; set; }
-        public float distance { get; set; }
-        public int mask { get; set; }
-        public bool hit { get; set; }
     }
 
     public class NavMeshPath
@@ -33,7 +25,7 @@ namespace UnityEngine.AI
         // Every point is on the nav mesh, so the nearest nav mesh point is the point itself.
         public static bool SamplePosition(Vector3 sourcePosition, out NavMeshHit hit, float maxDistance, int areaMask)
         {
-            hit = new NavMeshHit { position = sourcePosition, normal = Vector3.up, distance = 0f, mask = areaMask, hit = true };
+            hit = new NavMeshHit { position = sourcePosition };
             return true;
         }
 
@@ -44,11 +36,7 @@ namespace UnityEngine.AI
         }
     }
 
-    public class NavMeshObstacle : Behaviour
-    {
-        public Vector3 center { get; set; }
-        public Vector3 size { get; set; } = Vector3.one;
-    }
+    public class NavMeshObstacle : Behaviour { }
 
     public class NavMeshAgent : Behaviour
     {
@@ -61,17 +49,11 @@ namespace UnityEngine.AI
         public float radius { get; set; } = 0.5f;
         public float height { get; set; } = 2f;
         public bool autoBraking { get; set; } = true;
-        public ObstacleAvoidanceType obstacleAvoidanceType { get; set; } = ObstacleAvoidanceType.HighQualityObstacleAvoidance;
+        public ObstacleAvoidanceType obstacleAvoidanceType { get; set; }
         [field: NonSerialized] public bool hasPath { get; private set; }
         [field: NonSerialized] public Vector3 velocity { get; set; }
         public bool isOnNavMesh => enabled && gameObject.activeInHierarchy;
         public float remainingDistance => hasPath ? Vector3.Distance(transform.position, target) : 0f;
-
-        public Vector3 destination
-        {
-            get => hasPath ? target : transform.position;
-            set => SetDestination(value);
-        }
 
         public bool SetDestination(Vector3 target)
         {

@@ -9,8 +9,6 @@ namespace UnityEngine
 
     public class AnimatorOverrideController : RuntimeAnimatorController
     {
-        public AnimatorOverrideController() { }
-        public AnimatorOverrideController(RuntimeAnimatorController controller) { runtimeAnimatorController = controller; }
         public RuntimeAnimatorController runtimeAnimatorController { get; set; }
     }
 
@@ -42,7 +40,6 @@ namespace UnityEngine
         public void SetBool(string name, bool value) => Parameters[name] = value;
         public bool GetBool(string name) => Parameters.TryGetValue(name, out object v) && v is bool b && b;
         public void SetFloat(string name, float value) => Parameters[name] = value;
-        public float GetFloat(string name) => Parameters.TryGetValue(name, out object v) && v is float f ? f : 0f;
         public void SetTrigger(string name) => Parameters[name] = true;
 
         // An active, enabled animator with a controller initializes on its first frame.

@@ -41,10 +41,8 @@ namespace UnityEngine
             || string.Equals(a.name, Path.GetFileNameWithoutExtension(name), StringComparison.OrdinalIgnoreCase);
 
         public Object LoadAsset(string name, Type type) => assets.FirstOrDefault(a => a && type.IsInstanceOfType(a) && Matches(a, name));
-        public Object LoadAsset(string name) => LoadAsset(name, typeof(Object));
         public T LoadAsset<T>(string name) where T : Object => (T)LoadAsset(name, typeof(T));
         public T[] LoadAllAssets<T>() where T : Object => assets.OfType<T>().Where(a => a).ToArray();
-        public Object[] LoadAllAssets() => LoadAllAssets<Object>();
         public string[] GetAllAssetNames() => assets.Where(a => a).Select(PathOf).ToArray();
     }
 }

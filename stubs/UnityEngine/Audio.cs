@@ -1,4 +1,4 @@
-// Stand-in for UnityEngine's audio: clips hold their samples; sources record what they play
+// Stand-in for UnityEngine's audio: clips know their length; sources record what they play
 // (AudioSource.History, host side) and play for the clip's length. Nothing is heard.
 using System;
 using System.Collections.Generic;
@@ -16,40 +16,25 @@ namespace UnityEngine.Audio
 
 namespace UnityEngine
 {
-    public enum AudioRolloffMode { Logarithmic, Linear, Custom }
+    public enum AudioRolloffMode { Logarithmic, Linear }
 
     public class AudioClip : Object
     {
-        float[] data = new float[0];
         public int samples { get; private set; }
-        public int channels { get; private set; }
         public int frequency { get; private set; }
         public float length => frequency > 0 ? samples / (float)frequency : 0f;
 
         public static AudioClip Create(string name, int lengthSamples, int channels, int frequency, bool stream)
-            => new AudioClip { name = name, samples = lengthSamples, channels = channels, frequency = frequency,
-                               data = new float[lengthSamples * channels] };
+            => new AudioClip { name = name, samples = lengthSamples, frequency = frequency };
 
-        // Interleaved samples from offsetSamples on; what does not fit is dropped.
-        public bool SetData(float[] data, int offsetSamples)
-        {
-            int start = offsetSamples * channels, n = Math.Min(data.Length, this.data.Length - start);
-            if (n > 0) Array.Copy(data, 0, this.data, start, n);
-            return true;
-        }
-
-        public bool GetData(float[] data, int offsetSamples)
-        {
-            int start = offsetSamples * channels, n = Math.Min(data.Length, this.data.Length - start);
-            if (n > 0) Array.Copy(this.data, start, data, 0, n);
-            return true;
-        }
+        // Nothing reads the samples back, so they are not kept.
+        public bool SetData(float[] data, int offsetSamples) => true;
     }
 
     public class AudioSource : Behaviour
     {
         /// <summary>One Play or PlayOneShot; Volume is the source volume times the one-shot scale.</summary>
-        public record PlayedSound(AudioSource Source, AudioClip Clip, float Volume, float Pitch, bool OneShot, float Time);
+        public record PlayedSound(AudioSource Source, AudioClip Clip, float Volume, float Time);
 
         /// <summary>Host side: every sound any source started, in order (tests may clear it).</summary>
         public static readonly List<PlayedSound> History = new List<PlayedSound>();
@@ -61,7 +46,6 @@ namespace UnityEngine
         public float volume { get; set; } = 1f;
         public float pitch { get; set; } = 1f;
         public bool loop { get; set; }
-        public bool mute { get; set; }
         public bool playOnAwake { get; set; } = true;
         public float panStereo { get; set; }
         public float spatialBlend { get; set; }
@@ -80,7 +64,7 @@ namespace UnityEngine
         {
             if (clip == null) return;
             playing = true; time = 0f;
-            History.Add(new PlayedSound(this, clip, volume, pitch, false, UnityEngine.Time.time));
+            History.Add(new PlayedSound(this, clip, volume, UnityEngine.Time.time));
         }
 
         public void PlayOneShot(AudioClip clip) => PlayOneShot(clip, 1f);
@@ -88,7 +72,7 @@ namespace UnityEngine
         public void PlayOneShot(AudioClip clip, float volumeScale)
         {
             if (clip == null) return;
-            History.Add(new PlayedSound(this, clip, volume * volumeScale, pitch, true, UnityEngine.Time.time));
+            History.Add(new PlayedSound(this, clip, volume * volumeScale, UnityEngine.Time.time));
             oneShotLeft = Mathf.Max(oneShotLeft, clip.length / Mathf.Max(0.01f, Mathf.Abs(pitch)));
         }
 

@@ -33,10 +33,7 @@ namespace UnityEngine.Rendering
         public BoolParameter(bool value, bool overrideState = false) : base(value, overrideState) { }
     }
 
-    public class VolumeComponent : ScriptableObject
-    {
-        public bool active { get; set; } = true;
-    }
+    public class VolumeComponent : ScriptableObject { }
 
     public class VolumeProfile : ScriptableObject
     {

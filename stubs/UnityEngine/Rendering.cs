@@ -6,26 +6,22 @@ using System.Linq;
 
 namespace UnityEngine.Rendering
 {
-    public enum IndexFormat { UInt16, UInt32 }
+    public enum IndexFormat { UInt32 }
 }
 
 namespace UnityEngine
 {
     public class Mesh : Object
     {
-        Vector3[] verts = new Vector3[0], norms = new Vector3[0];
-        Vector4[] tans = new Vector4[0];
-        readonly Vector2[][] uvs = new Vector2[8][];
+        Vector3[] verts = new Vector3[0];
         List<int[]> subs = new List<int[]> { new int[0] };
 
         public Rendering.IndexFormat indexFormat { get; set; }
         public Bounds bounds { get; set; }
-        public bool isReadable { get; private set; } = true;
         public int vertexCount => verts.Length;
         public Vector3[] vertices { get => (Vector3[])verts.Clone(); set => verts = (Vector3[])value.Clone(); }
-        public Vector3[] normals { get => (Vector3[])norms.Clone(); set => norms = (Vector3[])value.Clone(); }
-        public Vector4[] tangents { get => (Vector4[])tans.Clone(); set => tans = (Vector4[])value.Clone(); }
-        public Vector2[] uv { get => (Vector2[])(uvs[0] ?? new Vector2[0]).Clone(); set => uvs[0] = (Vector2[])value.Clone(); }
+        public Vector3[] normals { get; set; }
+        public Vector2[] uv { get; set; }
 
         // All submeshes' triangles in order; setting them makes one submesh.
         public int[] triangles
@@ -45,7 +41,7 @@ namespace UnityEngine
         }
 
         public void SetVertices(List<Vector3> inVertices) => verts = inVertices.ToArray();
-        public void SetUVs(int channel, List<Vector2> uvs) => this.uvs[channel] = uvs.ToArray();
+        public void SetUVs(int channel, List<Vector2> uvs) { }
         public void SetTriangles(List<int> triangles, int submesh, bool calculateBounds = true) => SetTriangles(triangles.ToArray(), submesh, calculateBounds);
 
         public void SetTriangles(int[] triangles, int submesh, bool calculateBounds = true)
@@ -55,14 +51,6 @@ namespace UnityEngine
             if (triangles.Any(i => i < 0 || i >= verts.Length)) throw new ArgumentException("triangle index out of the " + verts.Length + " vertices");
             subs[submesh] = (int[])triangles.Clone();
             if (calculateBounds) RecalculateBounds();
-        }
-
-        public void Clear()
-        {
-            verts = new Vector3[0]; norms = new Vector3[0]; tans = new Vector4[0];
-            Array.Clear(uvs, 0, uvs.Length);
-            subs = new List<int[]> { new int[0] };
-            bounds = default;
         }
 
         public void RecalculateBounds()
@@ -77,52 +65,12 @@ namespace UnityEngine
             bounds = new Bounds((lo + hi) * 0.5f, hi - lo);
         }
 
-        // Area-weighted face normals summed per vertex.
-        public void RecalculateNormals()
-        {
-            var n = new Vector3[verts.Length];
-            foreach (int[] t in subs)
-                for (int i = 0; i + 2 < t.Length; i += 3)
-                {
-                    Vector3 f = Vector3.Cross(verts[t[i + 1]] - verts[t[i]], verts[t[i + 2]] - verts[t[i]]);
-                    n[t[i]] += f; n[t[i + 1]] += f; n[t[i + 2]] += f;
-                }
-            for (int i = 0; i < n.Length; i++) n[i] = n[i].normalized;
-            norms = n;
-        }
+        // Nothing reads normals or tangents back, so none are computed.
+        public void RecalculateNormals() { }
+        public void RecalculateTangents() { }
 
-        // Tangents from the UV directions of each face, made orthogonal to the normal; w is the
-        // handedness.
-        public void RecalculateTangents()
-        {
-            Vector2[] uv0 = uvs[0];
-            if (uv0 == null || uv0.Length != verts.Length || norms.Length != verts.Length) return;
-            var tan = new Vector3[verts.Length];
-            var bit = new Vector3[verts.Length];
-            foreach (int[] t in subs)
-                for (int i = 0; i + 2 < t.Length; i += 3)
-                {
-                    int a = t[i], b = t[i + 1], c = t[i + 2];
-                    Vector3 e1 = verts[b] - verts[a], e2 = verts[c] - verts[a];
-                    Vector2 d1 = uv0[b] - uv0[a], d2 = uv0[c] - uv0[a];
-                    float det = d1.x * d2.y - d2.x * d1.y;
-                    if (Mathf.Abs(det) < 1e-12f) continue;
-                    float r = 1f / det;
-                    Vector3 s = (e1 * d2.y - e2 * d1.y) * r, u = (e2 * d1.x - e1 * d2.x) * r;
-                    tan[a] += s; tan[b] += s; tan[c] += s;
-                    bit[a] += u; bit[b] += u; bit[c] += u;
-                }
-            tans = new Vector4[verts.Length];
-            for (int i = 0; i < verts.Length; i++)
-            {
-                Vector3 n = norms[i], t = (tan[i] - n * Vector3.Dot(n, tan[i])).normalized;
-                float w = Vector3.Dot(Vector3.Cross(n, t), bit[i]) < 0f ? -1f : 1f;
-                tans[i] = new Vector4(t.x, t.y, t.z, w);
-            }
-        }
-
-        // Nothing to upload; the data stays readable here, only the flag records the request.
-        public void UploadMeshData(bool markNoLongerReadable) { if (markNoLongerReadable) isReadable = false; }
+        // Nothing to upload; the data stays readable here.
+        public void UploadMeshData(bool markNoLongerReadable) { }
     }
 
     public class Shader : Object
@@ -158,8 +106,6 @@ namespace UnityEngine
             keywords = new HashSet<string>(source.keywords);
         }
 
-        public Color color { get => GetColor("_Color"); set => SetColor("_Color", value); }
-
         public string[] shaderKeywords
         {
             get => keywords.ToArray();
@@ -176,35 +122,22 @@ namespace UnityEngine
         public bool IsKeywordEnabled(string keyword) => keywords.Contains(keyword);
     }
 
-    public enum TextureFormat { Alpha8 = 1, RGB24 = 3, RGBA32 = 4, ARGB32 = 5, DXT1 = 10, DXT5 = 12 }
-    public enum TextureWrapMode { Repeat, Clamp, Mirror, MirrorOnce }
-    public enum FilterMode { Point, Bilinear, Trilinear }
+    public enum TextureFormat { RGBA32 = 4 }
+    public enum TextureWrapMode { Repeat }
+    public enum FilterMode { Trilinear }
 
     public class Texture : Object
     {
-        public int width { get; protected set; }
-        public int height { get; protected set; }
         public TextureWrapMode wrapMode { get; set; }
-        public FilterMode filterMode { get; set; } = FilterMode.Bilinear;
+        public FilterMode filterMode { get; set; }
         public int anisoLevel { get; set; } = 1;
     }
 
     public class Texture2D : Texture
     {
         readonly Color32[] px;
-        public TextureFormat format { get; }
-        public int mipmapCount { get; }
-        public bool isReadable { get; private set; } = true;
 
-        public Texture2D(int width, int height) : this(width, height, TextureFormat.RGBA32, true, false) { }
-        public Texture2D(int width, int height, TextureFormat textureFormat, bool mipChain) : this(width, height, textureFormat, mipChain, false) { }
-
-        public Texture2D(int width, int height, TextureFormat textureFormat, bool mipChain, bool linear)
-        {
-            this.width = width; this.height = height; format = textureFormat;
-            mipmapCount = mipChain ? 1 + (int)Math.Floor(Math.Log2(Math.Max(1, Math.Max(width, height)))) : 1;
-            px = new Color32[width * height];
-        }
+        public Texture2D(int width, int height, TextureFormat textureFormat, bool mipChain, bool linear) => px = new Color32[width * height];
 
         public void SetPixels32(Color32[] colors)
         {
@@ -212,8 +145,8 @@ namespace UnityEngine
             Array.Copy(colors, px, px.Length);
         }
 
-        // Nothing to upload; the pixels stay readable here, only the flag records the request.
-        public void Apply(bool updateMipmaps = true, bool makeNoLongerReadable = false) { if (makeNoLongerReadable) isReadable = false; }
+        // Nothing to upload; the pixels stay readable here.
+        public void Apply(bool updateMipmaps = true, bool makeNoLongerReadable = false) { }
     }
 
     public class Sprite : Object { }
@@ -222,7 +155,7 @@ namespace UnityEngine
     public class Renderer : Component
     {
         Material[] mats = new Material[0];
-        [NonSerialized] Material[] own;   // copies this renderer made for .material / .materials
+        [NonSerialized] Material[] own;   // copies this renderer made for .materials
 
         public bool enabled { get; set; } = true;
         // No cameras cull here: an enabled renderer on an active object counts as seen.
@@ -240,12 +173,9 @@ namespace UnityEngine
             set => mats = value != null ? (Material[])value.Clone() : new Material[0];
         }
 
-        public Material material { get => mats.Length > 0 ? Own(0) : null; set => sharedMaterial = value; }
-
         public Material[] materials
         {
             get { for (int i = 0; i < mats.Length; i++) Own(i); return (Material[])mats.Clone(); }
-            set => sharedMaterials = value;
         }
 
         // The renderer's own copy of slot i, made on first use as the engine does.
@@ -281,7 +211,6 @@ namespace UnityEngine
     public class SkinnedMeshRenderer : Renderer
     {
         public Mesh sharedMesh { get; set; }
-        public Transform[] bones { get; set; } = new Transform[0];
         internal override Mesh BoundsMesh => sharedMesh;
     }
 
@@ -306,7 +235,6 @@ namespace UnityEngine
     public class Light : Behaviour
     {
         public Color color { get; set; } = Color.white;
-        public float range { get; set; } = 10f;
         public Texture cookie { get; set; }
     }
 }

@@ -13,7 +13,6 @@ namespace UnityEngine
         public GameObject gameObject => go;
         public Transform transform => go?.transform;
         public override string name { get => go != null ? go.name : base.name; set { if (go != null) go.name = value; else base.name = value; } }
-        public string tag { get => go.tag; set => go.tag = value; }
         public bool CompareTag(string t) => go.CompareTag(t);
 
         // per-frame engine work of built-in components (see DESIGN.md); run before the Updates
@@ -67,11 +66,6 @@ namespace UnityEngine
         }
 
         public void StopCoroutine(Coroutine routine) { if (routine != null && routine.owner == this) routine.Stop(); }
-        public void StopCoroutine(IEnumerator routine)
-        {
-            foreach (Coroutine c in Lifecycle.coroutines.ToArray())
-                if (c.owner == this && c.stack.Count > 0 && c.stack.ToArray()[^1] == routine) c.Stop();
-        }
     }
 
     public class YieldInstruction { }

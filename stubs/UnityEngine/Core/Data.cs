@@ -12,11 +12,7 @@ namespace UnityEngine
         public static Color black => new Color(0f, 0f, 0f, 1f);
         public static Color white => new Color(1f, 1f, 1f, 1f);
         public static Color operator *(Color c, float d) => new Color(c.r * d, c.g * d, c.b * d, c.a * d);
-        public static Color operator *(float d, Color c) => c * d;
         public static Color operator *(Color x, Color y) => new Color(x.r * y.r, x.g * y.g, x.b * y.b, x.a * y.a);
-        public static bool operator ==(Color x, Color y) => x.Equals(y);
-        public static bool operator !=(Color x, Color y) => !x.Equals(y);
-        public static implicit operator Color(Color32 c) => new Color(c.r / 255f, c.g / 255f, c.b / 255f, c.a / 255f);
         public bool Equals(Color o) => r == o.r && g == o.g && b == o.b && a == o.a;
         public override bool Equals(object o) => o is Color c && Equals(c);
         public override int GetHashCode() => HashCode.Combine(r, g, b, a);
@@ -27,8 +23,6 @@ namespace UnityEngine
     {
         public byte r, g, b, a;
         public Color32(byte r, byte g, byte b, byte a) { this.r = r; this.g = g; this.b = b; this.a = a; }
-        static byte B(float f) => (byte)Mathf.RoundToInt(Mathf.Clamp01(f) * 255f);
-        public static implicit operator Color32(Color c) => new Color32(B(c.r), B(c.g), B(c.b), B(c.a));
         public override string ToString() => FormattableString.Invariant($"RGBA({r}, {g}, {b}, {a})");
     }
 
@@ -37,18 +31,13 @@ namespace UnityEngine
         public Vector3 center;
         Vector3 ext;
         public Bounds(Vector3 center, Vector3 size) { this.center = center; ext = size * 0.5f; }
-        public Vector3 size { get => ext * 2f; set => ext = value * 0.5f; }
-        public Vector3 extents { get => ext; set => ext = value; }
-        public Vector3 min { get => center - ext; set => SetMinMax(value, max); }
-        public Vector3 max { get => center + ext; set => SetMinMax(min, value); }
+        public Vector3 size => ext * 2f;
+        public Vector3 extents => ext;
+        public Vector3 min => center - ext;
+        public Vector3 max => center + ext;
         public void SetMinMax(Vector3 mn, Vector3 mx) { ext = (mx - mn) * 0.5f; center = mn + ext; }
         public void Encapsulate(Vector3 p) => SetMinMax(Vector3.Min(min, p), Vector3.Max(max, p));
         public void Encapsulate(Bounds b) { Encapsulate(b.min); Encapsulate(b.max); }
-        public bool Contains(Vector3 p)
-        {
-            Vector3 a = min, b = max;
-            return p.x >= a.x && p.x <= b.x && p.y >= a.y && p.y <= b.y && p.z >= a.z && p.z <= b.z;
-        }
         public bool Intersects(Bounds o)
         {
             Vector3 a = min, b = max, c = o.min, d = o.max;
@@ -84,7 +73,6 @@ namespace UnityEngine
             get => (Keyframe[])k.Clone();
             set => k = (value ?? new Keyframe[0]).OrderBy(x => x.time).ToArray();
         }
-        public int length => k.Length;
 
         public static AnimationCurve Constant(float timeStart, float timeEnd, float value) =>
             new AnimationCurve(new Keyframe(timeStart, value), new Keyframe(timeEnd, value));
@@ -116,11 +104,6 @@ namespace UnityEngine
             "NavigationSurface", "RoomLight", "Anomaly", "LineOfSight", "Enemies", "PlayerRagdoll",
             "MapHazards", "ScanNode", "EnemiesNotRendered", "Terrain"
         };
-
-        int mask;
-        public int value { get => mask; set => mask = value; }
-        public static implicit operator int(LayerMask m) => m.mask;
-        public static implicit operator LayerMask(int i) => new LayerMask { mask = i };
 
         public static int NameToLayer(string name) => Array.IndexOf(layers, name);
         public static string LayerToName(int layer) => layer >= 0 && layer < layers.Length ? layers[layer] : "";

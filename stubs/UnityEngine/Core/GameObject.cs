@@ -28,7 +28,6 @@ namespace UnityEngine
         }
 
         public Transform transform => components.Count > 0 ? (Transform)components[0] : null;
-        public GameObject gameObject => this;
         public int layer { get; set; }
         public string tag { get; set; } = "Untagged";
         public bool CompareTag(string t) => tag == t;

@@ -14,44 +14,26 @@ namespace UnityEngine
         public static void LogException(Exception e) => LogError(e);
     }
 
-    /// The engine's seedable generator (xorshift128, seeded by InitState).
+    /// Hands the engine's generator on to System.Random.
     public static class Random
     {
-        static uint s0, s1, s2, s3;
-        static Random() => InitState(Environment.TickCount);
-
-        public static void InitState(int seed)
-        {
-            // the four state words follow from the seed
-            s0 = (uint)seed;
-            s1 = s0 * 1812433253u + 1u;
-            s2 = s1 * 1812433253u + 1u;
-            s3 = s2 * 1812433253u + 1u;
-        }
-
-        static uint Next()
-        {
-            uint t = s0 ^ (s0 << 11);
-            s0 = s1; s1 = s2; s2 = s3;
-            return s3 = s3 ^ (s3 >> 19) ^ t ^ (t >> 8);
-        }
+        static readonly System.Random rng = new System.Random();
 
         /// In [0, 1], both ends included.
-        public static float value => (Next() & 0x7FFFFF) / (float)0x7FFFFF;
+        public static float value => (float)rng.NextDouble();
         /// In [min, max] (floats).
         public static float Range(float min, float max) => min + (max - min) * value;
         /// In [min, max) (ints); min when max <= min.
-        public static int Range(int min, int max) => max <= min ? min : min + (int)(Next() % (uint)(max - min));
+        public static int Range(int min, int max) => max <= min ? min : rng.Next(min, max);
 
-        public static Vector3 onUnitSphere
+        public static Vector3 insideUnitSphere
         {
             get
             {
                 float z = Range(-1f, 1f), a = Range(0f, 2f * Mathf.PI), r = Mathf.Sqrt(1f - z * z);
-                return new Vector3(r * Mathf.Cos(a), r * Mathf.Sin(a), z);
+                return new Vector3(r * Mathf.Cos(a), r * Mathf.Sin(a), z) * Mathf.Pow(value, 1f / 3f);
             }
         }
-        public static Vector3 insideUnitSphere => onUnitSphere * Mathf.Pow(value, 1f / 3f);
         public static Vector2 insideUnitCircle
         {
             get
@@ -73,8 +55,7 @@ namespace UnityEngine
     [AttributeUsage(AttributeTargets.Field, AllowMultiple = true)]
     public class HeaderAttribute : Attribute
     {
-        public readonly string header;
-        public HeaderAttribute(string header) => this.header = header;
+        public HeaderAttribute(string header) { }
     }
 
     [AttributeUsage(AttributeTargets.Method)]
