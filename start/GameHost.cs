@@ -363,9 +363,11 @@ namespace Apollo11Start
         public static void RunFrames(float seconds) => EngineHost.Run(seconds, Step);
 
         /// <summary>StartOfRound.Start on the first frame; then the ship is routed to the level and
-        /// the lever pulled (StartGame: a new map seed, RoundManager.LoadNewLevel).</summary>
+        /// the lever pulled (StartGame: a new map seed, RoundManager.LoadNewLevel). A ship still on
+        /// a moon first leaves it.</summary>
         public static void LoadLevel(SelectableLevel level)
         {
+            if (!Round.inShipPhase) Round.ShipHasLeft();
             EngineHost.Step(Step);
             Round.ChangeLevel(Array.IndexOf(Round.levels, level));
             Round.StartGame();
@@ -543,12 +545,18 @@ namespace Apollo11Start
             EngineHost.UnloadScene(MoonScene);
         }
 
-        /// <summary>One round on 11 Apollo as the game plays it.</summary>
-        public static void PlayRound(float seconds)
+        /// <summary>The ship lands on 11 Apollo: the level, its scene, the interior.</summary>
+        public static void Land()
         {
             LoadLevel(Apollo);
             LoadApolloScene();
             GenerateInterior();
+        }
+
+        /// <summary>One round on 11 Apollo as the game plays it.</summary>
+        public static void PlayRound(float seconds)
+        {
+            Land();
             RunFrames(seconds);
             EndRound();
         }

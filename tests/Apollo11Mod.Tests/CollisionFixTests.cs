@@ -15,9 +15,7 @@ namespace Apollo11Mod.Tests
             World.Boot();
             var p = GameHost.LocalPlayer;
             Vector3 home = p.transform.localPosition;
-            World.LoadLevel(GameHost.Apollo);
-            GameHost.LoadApolloScene();
-            GameHost.GenerateInterior();
+            GameHost.Land();
             try
             {
                 // the corridor shell (floor edge x 1.2, side 2.5, 6 m long): a guard box per side

@@ -9,31 +9,25 @@ namespace Apollo11Mod.Tests
     // killY (ring centre (0, 120), radius 13-37, killY -6; its trigger box spans y -10 to -6).
     public class CraterHazardTests
     {
-        static void Revive(PlayerControllerB p)
-        {
-            p.isPlayerDead = false;
-            p.isPlayerControlled = true;
-            p.health = 100;
-            p.causeOfDeath = CauseOfDeath.Unknown;
-        }
-
         static void Restore()
         {
-            foreach (var p in GameHost.Players)
-            {
-                Revive(p);
-                p.isInHangarShipRoom = true;
-                p.transform.localPosition = new Vector3(p.playerClientId * 1.5f, 0f, 0f);
-                p.ResetFallGravity();
-            }
             GameHost.EndRound();
+            foreach (var p in GameHost.Players) World.Revive(p);
+        }
+
+        // The player alive again, on the surface at the spot.
+        static void Back(PlayerControllerB p, Vector3 at)
+        {
+            World.Revive(p);
+            p.isInHangarShipRoom = false;
+            p.transform.position = at;
         }
 
         [Fact]
         public void TheLocalPlayerFallingIntoTheCraterIsImpaled()
         {
             World.Boot();
-            World.LoadLevel(GameHost.Apollo);
+            GameHost.LoadLevel(GameHost.Apollo);
             GameHost.LoadApolloScene();
             var p = GameHost.LocalPlayer;
             try
@@ -52,7 +46,7 @@ namespace Apollo11Mod.Tests
         public void TheDepthCheckKillsInTheRingOnlyOnceASecondAndOnlyTheLocalPlayer()
         {
             World.Boot();
-            World.LoadLevel(GameHost.Apollo);
+            GameHost.LoadLevel(GameHost.Apollo);
             GameHost.LoadApolloScene();
             var p = GameHost.LocalPlayer;
             var other = GameHost.Players[1];
@@ -67,14 +61,13 @@ namespace Apollo11Mod.Tests
                 Assert.True(p.isPlayerDead);
                 Assert.False(other.isPlayerDead);
                 Assert.Contains("CraterHazard: Host impaled (depth)", World.Log.Substring(from));
-                Revive(p);
+                Back(p, p.transform.position);
                 GameHost.RunFrames(0.5f);
                 Assert.False(p.isPlayerDead);
                 GameHost.RunFrames(0.6f);
                 Assert.True(p.isPlayerDead);
                 // in the middle of the ring, however deep: no kill
-                Revive(p);
-                p.transform.position = new Vector3(0f, -30f, 120f);
+                Back(p, new Vector3(0f, -30f, 120f));
                 GameHost.RunFrames(1.2f);
                 Assert.False(p.isPlayerDead);
             }

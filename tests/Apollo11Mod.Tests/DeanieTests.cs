@@ -38,27 +38,27 @@ namespace Apollo11Mod.Tests
                 Assert.True(anim.GetBool("Twitch") && anim.GetBool("RedEyes"));
                 Assert.Equal(DeanieAI.StateCute, d.currentBehaviourStateIndex);
                 Pet(d, host);
-                Assert.True(Until(() => d.currentBehaviourStateIndex == DeanieAI.StateTransforming, 0.1f));
+                Assert.True(World.Until(() => d.currentBehaviourStateIndex == DeanieAI.StateTransforming, 0.1f));
                 Assert.True(anim.GetBool("Monster"));
                 Assert.Equal(S.MonsterHP, d.enemyHP);
                 GameHost.RunFrames(S.TransformDuration - 0.2f);
                 Assert.Equal(DeanieAI.StateTransforming, d.currentBehaviourStateIndex);
                 // hunts and grabs the player, carries them to the nest, held in its arms
-                Assert.True(Until(() => d.currentBehaviourStateIndex == DeanieAI.StateCarry, 1.5f));
+                Assert.True(World.Until(() => d.currentBehaviourStateIndex == DeanieAI.StateCarry, 1.5f));
                 Assert.Same(d, host.inAnimationWithEnemy);
                 Assert.Contains("Deanie grabs Host", World.Log);
-                Assert.True(Until(() => d.currentBehaviourStateIndex == DeanieAI.StatePetKill, 6f));
+                Assert.True(World.Until(() => d.currentBehaviourStateIndex == DeanieAI.StatePetKill, 6f));
                 Assert.True(Vector3.Distance(d.transform.position, Nest) < 2f);
                 Assert.True(Gap(d, host) < 1f);
                 // petted to death: PetDamage every PetTickInterval
                 GameHost.RunFrames(S.PetTickInterval + 0.05f);
                 Assert.Equal(100 - S.PetDamage, host.health);
-                Assert.True(Until(() => host.isPlayerDead, S.PetTickInterval + 0.1f));
+                Assert.True(World.Until(() => host.isPlayerDead, S.PetTickInterval + 0.1f));
                 Assert.Equal(CauseOfDeath.Crushing, host.causeOfDeath);
                 // cute again RevertDelay after the kill
                 GameHost.RunFrames(S.RevertDelay - 0.3f);
                 Assert.Equal(DeanieAI.StatePetKill, d.currentBehaviourStateIndex);
-                Assert.True(Until(() => d.currentBehaviourStateIndex == DeanieAI.StateCute, 0.5f));
+                Assert.True(World.Until(() => d.currentBehaviourStateIndex == DeanieAI.StateCute, 0.5f));
                 Assert.False(anim.GetBool("Monster") || anim.GetBool("RedEyes"));
                 Assert.Null(host.inAnimationWithEnemy);
             });
@@ -84,7 +84,7 @@ namespace Apollo11Mod.Tests
                 Assert.False(anim.GetBool("Twitch"));
                 Pet(d, host);
                 Pet(d, host);
-                Assert.True(Until(() => d.currentBehaviourStateIndex == DeanieAI.StateTransforming, 0.1f));
+                Assert.True(World.Until(() => d.currentBehaviourStateIndex == DeanieAI.StateTransforming, 0.1f));
                 Despawn(d);
 
                 // red eyes (20 of 24) start RedEyeTimer: it transforms with no more petting
@@ -95,7 +95,7 @@ namespace Apollo11Mod.Tests
                 GameHost.RunFrames(1.7f);
                 Assert.Equal(DeanieAI.StateCute, d.currentBehaviourStateIndex);
                 Assert.True(d.creatureAnimator.GetBool("RedEyes"));
-                Assert.True(Until(() => d.currentBehaviourStateIndex == DeanieAI.StateTransforming, 0.5f));
+                Assert.True(World.Until(() => d.currentBehaviourStateIndex == DeanieAI.StateTransforming, 0.5f));
                 Despawn(d);
 
                 // RedEyeTimer 0: the eyes fade with the affection and it stays cute; a hit on the
@@ -110,7 +110,7 @@ namespace Apollo11Mod.Tests
                 int hp = d.enemyHP;
                 d.HitEnemy(1, host, true);
                 Assert.Equal(hp, d.enemyHP);
-                Assert.True(Until(() => d.currentBehaviourStateIndex == DeanieAI.StateTransforming, 0.1f));
+                Assert.True(World.Until(() => d.currentBehaviourStateIndex == DeanieAI.StateTransforming, 0.1f));
             });
         }
 
@@ -123,7 +123,7 @@ namespace Apollo11Mod.Tests
                 S.AffectionThresholdMin = S.AffectionThresholdMax = 40f;
                 DeanieAI d = Spawn(Nest);
                 d.HitEnemy(1, host);   // AffectionOnHit 45 passes 40: it turns, hunts, grabs
-                Assert.True(Until(() => d.currentBehaviourStateIndex == DeanieAI.StateCarry, S.TransformDuration + 4f));
+                Assert.True(World.Until(() => d.currentBehaviourStateIndex == DeanieAI.StateCarry, S.TransformDuration + 4f));
                 for (int i = 1; i < S.HitsToDrop; i++) d.HitEnemy(1, host, true);
                 Assert.Equal(DeanieAI.StateCarry, d.currentBehaviourStateIndex);
                 d.HitEnemy(1, host, true);
@@ -143,7 +143,7 @@ namespace Apollo11Mod.Tests
                 host.isInsideFactory = false;
                 GameHost.RunFrames(S.CalmDownTime - 0.3f);
                 Assert.Equal(DeanieAI.StateHunt, d.currentBehaviourStateIndex);
-                Assert.True(Until(() => d.currentBehaviourStateIndex == DeanieAI.StateCute, 0.6f));
+                Assert.True(World.Until(() => d.currentBehaviourStateIndex == DeanieAI.StateCute, 0.6f));
                 Assert.False(d.creatureAnimator.GetBool("Monster"));
                 Assert.Contains("Deanie calms down", World.Log);
             });
@@ -168,11 +168,11 @@ namespace Apollo11Mod.Tests
                 // the carry back to the nest (Near) stops after MaxCarryTime: petted to death there
                 S.AffectionOnHit = 99f;
                 d.HitEnemy(1, host);
-                Assert.True(Until(() => d.currentBehaviourStateIndex == DeanieAI.StateCarry, S.TransformDuration + 3f));
-                Assert.True(Until(() => d.currentBehaviourStateIndex == DeanieAI.StatePetKill, S.MaxCarryTime + 0.3f));
+                Assert.True(World.Until(() => d.currentBehaviourStateIndex == DeanieAI.StateCarry, S.TransformDuration + 3f));
+                Assert.True(World.Until(() => d.currentBehaviourStateIndex == DeanieAI.StatePetKill, S.MaxCarryTime + 0.3f));
                 Assert.True(Vector3.Distance(d.transform.position, Near) > 5f);
                 // no revert: it hunts right after the kill
-                Assert.True(Until(() => host.isPlayerDead, S.PetTickInterval + 0.1f));
+                Assert.True(World.Until(() => host.isPlayerDead, S.PetTickInterval + 0.1f));
                 EngineHost.Step(GameHost.Step);
                 Assert.Equal(DeanieAI.StateHunt, d.currentBehaviourStateIndex);
                 // not killable: any hit leaves it alive; killable: alive at 1 HP, dead at 0
@@ -194,9 +194,7 @@ namespace Apollo11Mod.Tests
             var fields = typeof(S).GetFields();
             object[] saved = fields.Select(f => f.GetValue(null)).ToArray();
             PlayerControllerB host = GameHost.LocalPlayer;
-            World.LoadLevel(GameHost.Apollo);
-            GameHost.LoadApolloScene();
-            GameHost.GenerateInterior();
+            GameHost.Land();
             try
             {
                 host.isInsideFactory = true;
@@ -231,11 +229,5 @@ namespace Apollo11Mod.Tests
         }
 
         static float Gap(DeanieAI d, PlayerControllerB p) => Vector3.Distance(d.transform.position, p.transform.position);
-
-        static bool Until(Func<bool> done, float seconds)
-        {
-            for (float t = 0f; t < seconds && !done(); t += GameHost.Step) EngineHost.Step(GameHost.Step);
-            return done();
-        }
     }
 }

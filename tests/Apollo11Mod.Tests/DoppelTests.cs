@@ -20,13 +20,12 @@ namespace Apollo11Mod.Tests
         static readonly Vector3 Corner = At(-9f, -9f), Far = At(9f, 9f), Front = At(-9f, -3f);
 
         [Fact]
-        public void DoppelIdlesSneaksUpHitsFleesFromASwingHidesReturnsAndSpeaksTheCopiedVoice()
+        public void DoppelIdlesSneaksUpHitsAndSpeaksTheCopiedVoice()
         {
             Round((host, crew) =>
             {
                 S.VoiceIntervalMin = S.VoiceIntervalMax = 2f;
                 S.MimicVoiceVolume = 0.8f;
-                S.HideSecondsMin = S.HideSecondsMax = 2f;
                 S.HitCooldown = 30f;
                 Say();
                 DoppelAI d = Spawn(Far, crew);
@@ -48,19 +47,8 @@ namespace Apollo11Mod.Tests
                 Assert.True(Reaches(d, StateCrouch, 2f));
                 Assert.True(d.creatureAnimator.GetBool("Crouching"));
                 Assert.Equal(S.CrouchSpeed, d.agent.speed);
-                Assert.True(Until(() => host.health == 100 - S.ShovelDamage, 3f));
+                Assert.True(World.Until(() => host.health == 100 - S.ShovelDamage, 3f));
                 Is(d, StateIdle);
-                // the host turns and winds up a swing: it runs, hides, returns
-                Look(host, d, 0f);
-                Shovel shovel = Swing(host);
-                shovel.reelingUp = true;
-                Assert.True(Reaches(d, StateFlee, 0.5f));
-                Assert.Equal(S.FleeSpeed, d.agent.speed);
-                shovel.reelingUp = false;
-                Assert.True(Reaches(d, StateHide, 6f));
-                Assert.True(Gap(d, host) >= S.FleeDistance - 1.5f);
-                Assert.True(Reaches(d, StateIdle, 2.5f));
-                Assert.True(Until(() => Gap(d, host) < S.FollowDistance + 0.5f, 8f));
                 // it spoke the host's recorded line, at MimicVoiceVolume
                 AudioClip line = DoppelVoice.Random(0).Clip;
                 Assert.NotEmpty(d.creatureVoice.Played);
@@ -118,6 +106,7 @@ namespace Apollo11Mod.Tests
                 Is(d, StateIdle);
                 wall.SetActive(false);
                 Assert.True(Reaches(d, StateFlee, 0.5f));
+                Assert.Equal(S.FleeSpeed, d.agent.speed);
                 shovel.reelingUp = false;
 
                 // hits: MaxHP is its health; with FleeWhenAttacked off it stands its ground
@@ -158,7 +147,7 @@ namespace Apollo11Mod.Tests
                 Is(d, StateHide);
                 Assert.True(Vector3.Distance(at, d.transform.position) < 0.01f);
                 Assert.True(Reaches(d, StateIdle, S.HideSecondsMax - S.HideSecondsMin + 0.3f));
-                Assert.True(Until(() => d.transform.position.z < 1f, 4f));
+                Assert.True(World.Until(() => d.transform.position.z < 1f, 4f));
                 // no spot that far: the one farthest from its nearest player
                 S.FleeDistance = 80f;
                 crew.isInsideFactory = false;
@@ -207,9 +196,7 @@ namespace Apollo11Mod.Tests
             object[] saved = fields.Select(f => f.GetValue(null)).ToArray();
             PlayerControllerB[] both = { GameHost.LocalPlayer, GameHost.Players[1] };
             PlayerControllerB host = both[0], crew = both[1];
-            World.LoadLevel(GameHost.Apollo);
-            GameHost.LoadApolloScene();
-            GameHost.GenerateInterior();
+            GameHost.Land();
             DoppelVoice.Init();
             try
             {
@@ -271,7 +258,7 @@ namespace Apollo11Mod.Tests
         static AudioSource.PlayedSound Next(DoppelAI d)
         {
             int n = d.creatureVoice.Played.Count();
-            Assert.True(Until(() => d.creatureVoice.Played.Count() > n, 4f));
+            Assert.True(World.Until(() => d.creatureVoice.Played.Count() > n, 4f));
             return d.creatureVoice.Played.Last();
         }
 
@@ -279,12 +266,6 @@ namespace Apollo11Mod.Tests
 
         static void Is(DoppelAI d, int state) => Assert.Equal(state, d.currentBehaviourStateIndex);
 
-        static bool Reaches(DoppelAI d, int state, float seconds) => Until(() => d.currentBehaviourStateIndex == state, seconds);
-
-        static bool Until(Func<bool> done, float seconds)
-        {
-            for (float t = 0f; t < seconds && !done(); t += GameHost.Step) EngineHost.Step(GameHost.Step);
-            return done();
-        }
+        static bool Reaches(DoppelAI d, int state, float seconds) => World.Until(() => d.currentBehaviourStateIndex == state, seconds);
     }
 }

@@ -99,9 +99,7 @@ namespace Apollo11Mod.Tests
             PlayerControllerB host = GameHost.Players[0], mate = GameHost.Players[1];
             try
             {
-                World.LoadLevel(GameHost.Apollo);
-                GameHost.LoadApolloScene();
-                GameHost.GenerateInterior();
+                GameHost.Land();
                 GameHost.RunFrames(1f);
                 CursedGoldItem gold = UnityEngine.Object.FindObjectsOfType<CursedGoldItem>().First();
                 foreach (PlayerControllerB p in GameHost.Players)

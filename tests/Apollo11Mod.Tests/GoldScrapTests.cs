@@ -23,13 +23,13 @@ namespace Apollo11Mod.Tests
                 Assert.Equal((1250, 1250), (item.minValue, item.maxValue)); // 500 before the 0.4 scrap multiplier
                 Assert.Contains(LethalLib.Modules.Items.scrapItems, s => s.item == item && s.rarity == 0);
             }
-            World.LoadLevel(GameHost.Apollo);
+            GameHost.LoadLevel(GameHost.Apollo);
             Assert.Equal(new[] { 3, 3, 3 }, Gold(GameHost.Apollo));
             int rarity = GoldScrapRegistration.ApolloRarity;
             GoldScrapRegistration.ApolloRarity = 1000; // nearly every roll gold, so there are extras
             try
             {
-                World.LoadLevel(GameHost.Apollo); // replaced, not stacked
+                GameHost.LoadLevel(GameHost.Apollo); // replaced, not stacked
                 Assert.Equal(new[] { 1000, 1000, 1000 }, Gold(GameHost.Apollo));
             }
             finally { GoldScrapRegistration.ApolloRarity = rarity; }
@@ -56,10 +56,10 @@ namespace Apollo11Mod.Tests
             string moons = GoldScrapRegistration.VanillaMoons;
             try
             {
-                World.LoadLevel(exp);
+                GameHost.LoadLevel(exp);
                 Assert.Equal(new[] { 1, 1, 1 }, Gold(exp));
                 GoldScrapRegistration.VanillaMoons = "Vow,March";
-                World.LoadLevel(exp);
+                GameHost.LoadLevel(exp);
                 Assert.Empty(Gold(exp));
             }
             finally { GoldScrapRegistration.VanillaMoons = moons; }

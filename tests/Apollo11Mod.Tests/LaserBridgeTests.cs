@@ -20,7 +20,7 @@ namespace Apollo11Mod.Tests
         public void TheBridgeCyclesWithTheSetTimesAndAClientFollowsTheHost()
         {
             World.Boot();
-            World.LoadLevel(GameHost.Apollo);
+            GameHost.LoadLevel(GameHost.Apollo);
             var scene = GameHost.LoadApolloScene();
             var host = GameHost.Network;
             NetworkManager client = null;

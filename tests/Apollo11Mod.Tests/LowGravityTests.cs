@@ -37,7 +37,7 @@ namespace Apollo11Mod.Tests
         public void AnAirborneLocalPlayerOutdoorsOnApolloFallsAtTheGravityScale()
         {
             World.Boot();
-            World.LoadLevel(GameHost.Apollo);
+            GameHost.LoadLevel(GameHost.Apollo);
             try { Assert.Equal(-38f * 0.65f, FallRate(() => { }), 1); }
             finally { GameHost.Round.ShipHasLeft(); }
         }
@@ -46,22 +46,26 @@ namespace Apollo11Mod.Tests
         public void NoLowGravityInsideInTheShipOnTheGroundOffApolloOrWithTheSettingOff()
         {
             World.Boot();
-            World.LoadLevel(GameHost.Apollo);
+            GameHost.LoadLevel(GameHost.Apollo);
             var p = GameHost.LocalPlayer;
             try
             {
                 Assert.Equal(-38f, FallRate(() => p.isInsideFactory = true), 1);
                 Assert.Equal(-38f, FallRate(() => p.isInHangarShipRoom = true), 1);
                 // standing on the floor (the ship's, outside its room) the game's grounded value stays
-                Assert.Equal(0f, FallRate(() => p.transform.localPosition = Vector3.zero));
+                p.isInHangarShipRoom = false;
+                p.transform.localPosition = Vector3.zero;
+                GameHost.RunFrames(0.1f);
+                Assert.Equal(-7f, p.fallValue);
                 MoonFeatures.LowGravity = false;
                 Assert.Equal(-38f, FallRate(() => { }), 1);
                 MoonFeatures.LowGravity = true;
-                World.LoadLevel(GameHost.Moons[0]);
+                GameHost.LoadLevel(GameHost.Moons[0]);
                 Assert.Equal(-38f, FallRate(() => { }), 1);
             }
             finally
             {
+                p.isInHangarShipRoom = true;
                 MoonFeatures.LowGravity = true;
                 GameHost.Round.ShipHasLeft();
             }

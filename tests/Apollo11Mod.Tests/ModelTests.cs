@@ -14,9 +14,8 @@ namespace Apollo11Mod.Tests
         public void ADropshipHullDoorsAndFireExitsGetTheNewModels()
         {
             World.Boot();
-            World.LoadLevel(GameHost.Apollo);
-            var env = GameHost.LoadApolloScene().GetRootGameObjects()[0].transform;
-            GameHost.GenerateInterior();
+            GameHost.Land();
+            var env = GameHost.MoonScene.GetRootGameObjects()[0].transform;
             try
             {
                 Transform hull = env.Find("ItemShip/LB_DropshipHull");
@@ -51,7 +50,7 @@ namespace Apollo11Mod.Tests
             Shader lit = Shader.Find("HDRP/Lit");
             var dark = new Material(lit) { name = "LB_Dark" };          // LB_DropshipDark -> LB_Dark
             var stripe = new Material(lit) { name = "Bunker_Stripe" };  // LB_Hazard -> LB_DropshipStripe (absent), Bunker_Stripe
-            World.LoadLevel(GameHost.Apollo);
+            GameHost.LoadLevel(GameHost.Apollo);
             var env = GameHost.LoadApolloScene().GetRootGameObjects()[0].transform;
             try
             {

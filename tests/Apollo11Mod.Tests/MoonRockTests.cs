@@ -36,9 +36,9 @@ namespace Apollo11Mod.Tests
                 Assert.Equal(MoonRockAI.StateDormant, rock.currentBehaviourStateIndex);
                 Assert.Equal("Boulder", rock.scan.headerText);
                 Assert.True(rock.solid.enabled);
-                Assert.True(Until(() => rock.currentBehaviourStateIndex == MoonRockAI.StateAwake, 9f));
+                Assert.True(World.Until(() => rock.currentBehaviourStateIndex == MoonRockAI.StateAwake, 9f));
                 // it stands up and throws; the rock lands on the player
-                Assert.True(Until(() => host.health < 100, 15f));
+                Assert.True(World.Until(() => host.health < 100, 15f));
                 Assert.Equal(100 - MoonRockSettings.ThrowDamage, host.health);
                 Assert.Equal("Moon Rock", rock.scan.headerText);
                 Assert.False(rock.solid.enabled);
@@ -72,7 +72,7 @@ namespace Apollo11Mod.Tests
                 GameHost.RunFrames(0.5f);
                 Assert.Equal(MoonRockAI.StateAwake, late.currentBehaviourStateIndex);
                 // off 11 Apollo it goes at once
-                World.LoadLevel(GameHost.Moons[0]);
+                GameHost.LoadLevel(GameHost.Moons[0]);
                 int mark = World.Log.Length;
                 MoonRockAI off = Spawn(Vector3.zero);
                 GameHost.RunFrames(0.1f);
@@ -125,9 +125,7 @@ namespace Apollo11Mod.Tests
         static string Land()
         {
             int mark = World.Log.Length;
-            World.LoadLevel(GameHost.Apollo);
-            GameHost.LoadApolloScene();
-            GameHost.GenerateInterior();
+            GameHost.Land();
             GameHost.RunFrames(0.1f);
             return World.Log.Substring(mark);
         }
@@ -144,12 +142,6 @@ namespace Apollo11Mod.Tests
             TimeOfDay t = TimeOfDay.Instance;
             t.normalizedTimeOfDay = (h - 6f) / t.numberOfHours;
             t.currentDayTime = t.normalizedTimeOfDay * t.totalTime;
-        }
-
-        static bool Until(Func<bool> done, float seconds)
-        {
-            for (float t = 0f; t < seconds && !done(); t += GameHost.Step) EngineHost.Step(GameHost.Step);
-            return done();
         }
 
         // One boulder placed per landing, throws aimed true; the host outside.

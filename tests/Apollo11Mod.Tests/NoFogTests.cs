@@ -19,7 +19,7 @@ namespace Apollo11Mod.Tests
         public void TheApolloSceneGetsAGlobalNoFogVolumeWeightedByWhereThePlayerIs()
         {
             World.Boot();
-            World.LoadLevel(GameHost.Apollo);
+            GameHost.LoadLevel(GameHost.Apollo);
             var scene = GameHost.LoadApolloScene();
             var p = GameHost.LocalPlayer;
             try
@@ -49,7 +49,7 @@ namespace Apollo11Mod.Tests
         public void WithNoFogOffTheSceneKeepsItsFog()
         {
             World.Boot();
-            World.LoadLevel(GameHost.Apollo);
+            GameHost.LoadLevel(GameHost.Apollo);
             MoonFog.Enabled = false;
             try
             {

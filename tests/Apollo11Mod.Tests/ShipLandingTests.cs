@@ -13,7 +13,7 @@ namespace Apollo11Mod.Tests
             World.Boot();
             Transform ship = GameHost.Round.shipAnimatorObject.transform;
             Vector3 home = ship.localPosition;
-            World.LoadLevel(GameHost.Apollo);
+            GameHost.LoadLevel(GameHost.Apollo);
             var env = GameHost.LoadApolloScene().GetRootGameObjects()[0].transform;
             try
             {
@@ -31,13 +31,13 @@ namespace Apollo11Mod.Tests
             World.Boot();
             Transform ship = GameHost.Round.shipAnimatorObject.transform;
             Vector3 home = ship.localPosition;
-            World.LoadLevel(GameHost.Moons.Find(m => m.PlanetName == "Vow"));
+            GameHost.LoadLevel(GameHost.Moons.Find(m => m.PlanetName == "Vow"));
             var vow = EngineHost.CreateScene("Level3Vow");
             EngineHost.FinishLoading(vow);
             Assert.Equal(home, ship.localPosition);
             EngineHost.UnloadScene(vow);
 
-            World.LoadLevel(GameHost.Apollo);
+            GameHost.LoadLevel(GameHost.Apollo);
             var first = GameHost.LoadApolloScene();
             var second = GameHost.LoadApolloScene();
             UnityEngine.SceneManagement.Scene third = default;

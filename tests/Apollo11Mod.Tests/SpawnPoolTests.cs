@@ -19,7 +19,7 @@ namespace Apollo11Mod.Tests
         public void ApolloIsRepairedWidenedFilteredAndGivenAnOutsideBudget()
         {
             World.Boot();
-            World.LoadLevel(GameHost.Apollo);
+            GameHost.LoadLevel(GameHost.Apollo);
             SelectableLevel apollo = GameHost.Apollo;
             // the bundle's broken Bracken entry resolved by name (weight kept), the doubled Thumper once
             Assert.Same(Type(Moon("Experimentation"), "Flowerman"), Type(apollo, "Flowerman"));

@@ -14,7 +14,7 @@ namespace Apollo11Mod.Tests
         public void TheSunQuadBecomesA64SegmentDiscWithItsMaterialKept()
         {
             World.Boot();
-            World.LoadLevel(GameHost.Apollo);
+            GameHost.LoadLevel(GameHost.Apollo);
             var scene = GameHost.LoadApolloScene();
             try
             {

@@ -55,7 +55,7 @@ TestForceSpawn = true
             // Deanie, Doppel and Zombie test on Vow already (World.Settings); Wall Cracks, gold and rocks too now
             (TestSpawner.Enabled, TestSpawner.Moons, TestSpawner.Count, GoldScrapRegistration.TestForceSpawn,
                 GoldScrapRegistration.TestMoons, MoonRockRegistration.TestForce) = (true, "Vow", 2, true, "Vow", true);
-            World.LoadLevel(vow);
+            GameHost.LoadLevel(vow);
             var scene = EngineHost.CreateScene(vow.sceneName);
             try
             {
@@ -70,11 +70,11 @@ TestForceSpawn = true
                 Assert.Equal(spawned, Alive());
                 Assert.All(Object.FindObjectsOfType<EnemyAI>(), e => Assert.InRange(Vector3.Distance(e.transform.position, GameHost.MainEntrance.transform.position), 0f, 15f));
                 Assert.Equal(4, Count(World.Log.Substring(at), @"\[GoldTest\] spawned"));
-                World.LoadLevel(vow); // a new seed: again
+                GameHost.LoadLevel(vow); // a new seed: again
                 GameHost.Manager.FinishGeneratingNewLevelClientRpc();
                 Assert.Equal(spawned, Alive());
                 Assert.Equal(8, Count(World.Log.Substring(at), @"\[GoldTest\] spawned"));
-                World.LoadLevel(exp); // not a test moon
+                GameHost.LoadLevel(exp); // not a test moon
                 GameHost.Manager.FinishGeneratingNewLevelClientRpc();
                 Assert.Equal(none, Alive());
                 Assert.Equal(8, Count(World.Log.Substring(at), @"\[GoldTest\] spawned"));

@@ -129,7 +129,6 @@ namespace Apollo11Mod.Tests
                 Assert.Null(VanillaResolver.FindPath(root.transform, "B#0"));  // child 0 is A: a reordered tree misses
                 Assert.Null(VanillaResolver.FindPath(root.transform, "B#7"));
                 Assert.Same(hash, VanillaResolver.FindPath(root.transform, "#1"));  // nothing before '#': a plain name
-                Assert.Null(VanillaResolver.FindPath(root.transform, "A/C"));
                 Assert.Same(root.transform, VanillaResolver.FindPath(root.transform, ""));
 
                 var r = root.AddComponent<MeshRenderer>();

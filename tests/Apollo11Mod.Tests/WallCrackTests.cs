@@ -76,7 +76,7 @@ namespace Apollo11Mod.Tests
                 Assert.Contains("snap (relaxed): HIT 'WallLow'", hit);
                 Assert.Contains("bad height=", hit);
                 // off 11 Apollo a crack with no wall despawns
-                World.LoadLevel(GameHost.Moons[0]);
+                GameHost.LoadLevel(GameHost.Moons[0]);
                 int mark = World.Log.Length;
                 crack = Spawn(at);
                 Assert.Contains("no wall here, despawning", World.Log.Substring(mark));
@@ -102,9 +102,7 @@ namespace Apollo11Mod.Tests
         internal static void Round(Action<PlayerControllerB, PlayerControllerB> test)
         {
             World.Boot();
-            World.LoadLevel(GameHost.Apollo);
-            GameHost.LoadApolloScene();
-            GameHost.GenerateInterior();
+            GameHost.Land();
             PlayerControllerB host = GameHost.Players[0], mate = GameHost.Players[1];
             try
             {

@@ -85,11 +85,11 @@ TestMoons = Vow
             return File.ReadAllText(Path.Combine(line.Substring("[Host] settings: ".Length).Trim(), "alravio.apollo11mod.cfg"));
         }
 
-        /// <summary>Routes to the level and pulls the lever (the ship first leaves the moon it is on).</summary>
-        public static void LoadLevel(SelectableLevel level)
+        /// <summary>Runs frames until done holds or the seconds pass; whether it holds.</summary>
+        public static bool Until(Func<bool> done, float seconds)
         {
-            if (!GameHost.Round.inShipPhase) GameHost.Round.ShipHasLeft();
-            GameHost.LoadLevel(level);
+            for (float t = 0f; t < seconds && !done(); t += GameHost.Step) EngineHost.Step(GameHost.Step);
+            return done();
         }
 
         /// <summary>Puts a player back as the round found them: alive, empty-handed, in the ship.</summary>
@@ -102,6 +102,7 @@ TestMoons = Vow
             p.inAnimationWithEnemy = null;
             p.deadBody = null;
             p.transform.localPosition = Vector3.right * 1.5f * p.playerClientId;
+            p.ResetFallGravity();
             StartOfRound.Instance.allPlayersDead = false;
         }
 

@@ -24,7 +24,7 @@ namespace Apollo11Mod.Tests
                 GameHost.RunFrames(1f);
                 Assert.Equal(ZombieAI.StateChase, z.currentBehaviourStateIndex);
                 Assert.Same(host, z.targetPlayer);
-                Assert.True(Until(() => host.isPlayerDead, 12f));
+                Assert.True(World.Until(() => host.isPlayerDead, 12f));
                 Assert.Equal(CauseOfDeath.Mauling, host.causeOfDeath);
                 // the victim rises where they died, in their suit paled
                 GameHost.RunFrames(0.1f);
@@ -49,7 +49,7 @@ namespace Apollo11Mod.Tests
             {
                 S.MaxTotal = 1;
                 ZombieAI z = Spawn(new Vector3(4f, -150f, 0f));
-                Assert.True(Until(() => host.isPlayerDead, 6f));
+                Assert.True(World.Until(() => host.isPlayerDead, 6f));
                 GameHost.RunFrames(0.5f);
                 Assert.Contains("cap 1 reached, victim does not rise", World.Log);
                 Assert.Equal(new[] { z }, Alive());
@@ -64,12 +64,6 @@ namespace Apollo11Mod.Tests
             return no.GetComponent<ZombieAI>();
         }
 
-        static bool Until(Func<bool> done, float seconds)
-        {
-            for (float t = 0f; t < seconds && !done(); t += GameHost.Step) EngineHost.Step(GameHost.Step);
-            return done();
-        }
-
         // A round on 11 Apollo: the host in the facility in the last suit of the rack, the
         // crewmate on the surface.
         static void Round(Action<PlayerControllerB, PlayerControllerB> test)
@@ -77,9 +71,7 @@ namespace Apollo11Mod.Tests
             World.Boot();
             int max = S.MaxTotal;
             PlayerControllerB host = GameHost.Players[0], mate = GameHost.Players[1];
-            World.LoadLevel(GameHost.Apollo);
-            GameHost.LoadApolloScene();
-            GameHost.GenerateInterior();
+            GameHost.Land();
             try
             {
                 host.currentSuitID = GameHost.Round.unlockablesList.unlockables.FindLastIndex(u => u.suitMaterial != null);
