@@ -213,9 +213,9 @@ namespace Apollo11Mod.Tests
         // As the game spawns an enemy; its Start runs on the next frame.
         static DeanieAI Spawn(Vector3 at)
         {
-            Assert.True(GameHost.Manager.SpawnEnemyGameObject(at, 0f, -1, DeanieRegistration.DeanieType).TryGet(out NetworkObject no));
+            var d = World.Spawn<DeanieAI>(DeanieRegistration.DeanieType, at);
             EngineHost.Step(GameHost.Step);
-            return no.GetComponent<DeanieAI>();
+            return d;
         }
 
         static void Despawn(DeanieAI d) => d.NetworkObject.Despawn(true);

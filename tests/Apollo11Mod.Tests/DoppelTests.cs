@@ -220,11 +220,11 @@ namespace Apollo11Mod.Tests
         {
             int mark = World.Log.Length;
             absent.isPlayerControlled = false;
-            Assert.True(GameHost.Manager.SpawnEnemyGameObject(at, 0f, -1, DoppelRegistration.DoppelType).TryGet(out NetworkObject no));
+            var d = World.Spawn<DoppelAI>(DoppelRegistration.DoppelType, at);
             EngineHost.Step(GameHost.Step);
             absent.isPlayerControlled = true;
             Assert.Contains($"Doppel copies player {1 - (int)absent.playerClientId}", World.Log.Substring(mark));
-            return no.GetComponent<DoppelAI>();
+            return d;
         }
 
         // The player's camera turned degrees (about up) off the Doppel's body.

@@ -3,7 +3,6 @@ using System.Linq;
 using Apollo11Mod.Enemies;
 using Apollo11Start;
 using GameNetcodeStuff;
-using Unity.Netcode;
 using UnityEngine;
 using UnityEngine.SceneManagement;
 using Xunit;
@@ -130,11 +129,7 @@ namespace Apollo11Mod.Tests
             return World.Log.Substring(mark);
         }
 
-        static MoonRockAI Spawn(Vector3 at)
-        {
-            Assert.True(GameHost.Manager.SpawnEnemyGameObject(at, 0f, -1, MoonRockRegistration.RockType).TryGet(out NetworkObject no));
-            return no.GetComponent<MoonRockAI>();
-        }
+        static MoonRockAI Spawn(Vector3 at) => World.Spawn<MoonRockAI>(MoonRockRegistration.RockType, at);
 
         // Sets the day clock to the hour (6 AM is 0).
         static void Hour(float h)

@@ -93,9 +93,9 @@ namespace Apollo11Mod.Tests
 
         static WallCrackAI Spawn(Vector3 at)
         {
-            Assert.True(GameHost.Manager.SpawnEnemyGameObject(at, 0f, -1, MoonFeatures.CrackType).TryGet(out NetworkObject no));
+            var crack = World.Spawn<WallCrackAI>(MoonFeatures.CrackType, at);
             GameHost.RunFrames(0.1f);
-            return no.GetComponent<WallCrackAI>();
+            return crack;
         }
 
         // A round on 11 Apollo with both players in the facility.

@@ -85,6 +85,13 @@ TestMoons = Vow
             return File.ReadAllText(Path.Combine(line.Substring("[Host] settings: ".Length).Trim(), "alravio.apollo11mod.cfg"));
         }
 
+        /// <summary>Spawns the enemy as the game does (its Start runs on the next frame).</summary>
+        public static T Spawn<T>(EnemyType type, Vector3 at) where T : Component
+        {
+            Assert.True(GameHost.Manager.SpawnEnemyGameObject(at, 0f, -1, type).TryGet(out Unity.Netcode.NetworkObject no));
+            return no.GetComponent<T>();
+        }
+
         /// <summary>Runs frames until done holds or the seconds pass; whether it holds.</summary>
         public static bool Until(Func<bool> done, float seconds)
         {

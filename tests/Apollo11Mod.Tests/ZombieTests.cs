@@ -3,7 +3,6 @@ using System.Linq;
 using Apollo11Mod.Enemies;
 using Apollo11Start;
 using GameNetcodeStuff;
-using Unity.Netcode;
 using UnityEngine;
 using Xunit;
 using S = Apollo11Mod.Enemies.ZombieSettings;
@@ -58,11 +57,7 @@ namespace Apollo11Mod.Tests
 
         static ZombieAI[] Alive() => UnityEngine.Object.FindObjectsOfType<ZombieAI>().Where(a => !a.isEnemyDead).ToArray();
 
-        static ZombieAI Spawn(Vector3 at)
-        {
-            Assert.True(GameHost.Manager.SpawnEnemyGameObject(at, 0f, -1, ZombieRegistration.ZombieType).TryGet(out NetworkObject no));
-            return no.GetComponent<ZombieAI>();
-        }
+        static ZombieAI Spawn(Vector3 at) => World.Spawn<ZombieAI>(ZombieRegistration.ZombieType, at);
 
         // A round on 11 Apollo: the host in the facility in the last suit of the rack, the
         // crewmate on the surface.
