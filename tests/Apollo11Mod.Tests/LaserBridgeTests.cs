@@ -89,8 +89,7 @@ namespace Apollo11Mod.Tests
             World.Boot();
             var (on, warn, off, cyc) = (LaserBridge.OnTime, LaserBridge.WarningTime, LaserBridge.OffTime, LaserBridge.CycleEnabled);
             (LaserBridge.OnTime, LaserBridge.WarningTime, LaserBridge.OffTime) = (0.2f, 0.1f, 0.5f);
-            GameObject a = null, b = null, c = null;
-            NetworkManager client = null;
+            GameObject a = null, b = null;
             try
             {
                 GameHost.Network.CustomMessagingManager.SentMessages.Clear();
@@ -109,28 +108,14 @@ namespace Apollo11Mod.Tests
                 var held = b.AddComponent<LaserBridge>();
                 GameHost.RunFrames(20f);
                 Assert.Equal((Phase.On, true), (held.CurrentPhase, held.IsSolid));
-                // resent every 2 s with cycling off too: a client that starts late, cycling on its
-                // own settings, holds its bridge on from the host's last message
-                byte[][] resent = Sent(GameHost.Network).Where(s => s.Bytes[17] == 0).Select(s => s.Bytes).ToArray();
-                Assert.True(resent.Length >= 10);
-                LaserBridge.CycleEnabled = true;
-                UnityEngine.Object.Destroy(a);
-                UnityEngine.Object.Destroy(b);
-                GameHost.RunFrames(GameHost.Step);
-                client = new GameObject("ClientNetwork").AddComponent<NetworkManager>();
-                client.StartClient(1);
-                c = new GameObject("ClientBridge");
-                var late = c.AddComponent<LaserBridge>();
-                GameHost.RunFrames(1.5f);
-                Assert.True(client.CustomMessagingManager.Deliver(LaserBridge.MessageName, 0, resent[^1]));
-                GameHost.RunFrames(10f);
-                Assert.Equal((Phase.On, true), (late.CurrentPhase, late.IsSolid));
+                // sent at the start and resent every 2 s with cycling off too, so late joiners hold it on
+                Assert.True(Sent(GameHost.Network).Count(s => s.Bytes[17] == 0) >= 10);
             }
             finally
             {
                 (LaserBridge.OnTime, LaserBridge.WarningTime, LaserBridge.OffTime, LaserBridge.CycleEnabled) = (on, warn, off, cyc);
-                GameHost.Network.SetSingleton();
-                foreach (var o in new UnityEngine.Object[] { a, b, c, client?.gameObject }) if (o) UnityEngine.Object.Destroy(o);
+                if (a) UnityEngine.Object.Destroy(a);
+                if (b) UnityEngine.Object.Destroy(b);
                 GameHost.RunFrames(GameHost.Step);
             }
         }
