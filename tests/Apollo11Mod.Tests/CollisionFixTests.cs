@@ -1,5 +1,4 @@
 using System.Linq;
-using Apollo11Mod.Moon;
 using Apollo11Start;
 using UnityEngine;
 using Xunit;
