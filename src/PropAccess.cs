@@ -25,7 +25,7 @@ namespace Apollo11Mod
         public static object Get(object owner, string path)
         { if (owner == null) return null; if (path.StartsWith("tex:")) return (owner as Material)?.GetTexture(path.Substring(4));
           var (head, idx, rest) = Split(path);
-          if (TryBuiltinGet(owner, head, idx, out var v)) return v;
+          if (TryBuiltinGet(owner, head, idx, out var v)) return rest.Length == 0 ? v : Get(v, rest);
           // A missing member or an out-of-range index yields null. The recursion then returns null
           // on that null owner.
           var val = GetMember(owner, head); if (idx >= 0) { var l = val as IList; val = (l != null && idx < l.Count) ? l[idx] : null; }
@@ -33,7 +33,11 @@ namespace Apollo11Mod
         public static bool Set(object owner, string path, object value)
         { if (owner == null) return false; if (path.StartsWith("tex:")) { var m = owner as Material; if (!m) return false; m.SetTexture(path.Substring(4), value as Texture); return true; }
           var (head, idx, rest) = Split(path);
-          if (TrySpecialSet(owner, head, idx, value, out bool ok)) return ok;
+          if (rest.Length == 0 && TrySpecialSet(owner, head, idx, value, out bool ok)) return ok;
+          // Below a built-in accessor or alias the rest is written into the value it gives; a
+          // struct is a copy and is set back the same way.
+          if (rest.Length > 0 && TryBuiltinGet(owner, head, idx, out var inner))
+          { if (inner == null || !Set(inner, rest, value)) return false; return !inner.GetType().IsValueType || (TrySpecialSet(owner, head, idx, inner, out bool back) && back); }
           // When the path ends here, the value is written to the member directly or into the list
           // slot. An out-of-range index returns false.
           if (rest.Length == 0) { if (idx < 0) return SetMember(owner, head, value);

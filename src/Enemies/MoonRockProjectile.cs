@@ -97,8 +97,8 @@ public class MoonRockProjectile : MonoBehaviour
                 int falloff = Mathf.Max(1, Mathf.RoundToInt(MoonRockSettings.ThrowDamage * Mathf.Lerp(1f, 0.4f, d / MoonRockSettings.ImpactRadius)));
                 lp.DamagePlayer(falloff, true, true, CauseOfDeath.Crushing, 0, false, (lp.transform.position - pos).normalized * 10f + Vector3.up * 5f);
             }
-            // Within 6 m this uses Small and from 6 to 14 m Big, as written.
-            if (d < 14f && HUDManager.Instance != null) HUDManager.Instance.ShakeCamera(d < 6f ? ScreenShakeType.Small : ScreenShakeType.Big);
+            // Within 6 m this uses Big and from 6 to 14 m Small.
+            if (d < 14f && HUDManager.Instance != null) HUDManager.Instance.ShakeCamera(d < 6f ? ScreenShakeType.Big : ScreenShakeType.Small);
         }
 
         // Sit at the impact point briefly, then go away.

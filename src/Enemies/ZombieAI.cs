@@ -585,6 +585,8 @@ namespace Apollo11Mod.Enemies
             base.Update();
             // Kept above zero because it divides velocity below and scales lerps.
             float deltaTime = Mathf.Max(Time.deltaTime, 0.0001f);
+            // Measured before CalculateAnimationDirection moves previousPosition up to now.
+            float moved = Vector3.Distance(transform.position, previousPosition);
             CalculateAnimationDirection(deltaTime);
             if (isEnemyDead)
             {
@@ -614,7 +616,7 @@ namespace Apollo11Mod.Enemies
             {
                 agent.speed = stunned || inSpecialAnimation ? 0f : ZombieSettings.Speed;
             }
-            Footsteps(deltaTime);
+            Footsteps(deltaTime, moved);
             if (IsServer)
             {
                 ServerGroanTick(deltaTime);
@@ -639,11 +641,11 @@ namespace Apollo11Mod.Enemies
             velZ = Mathf.Lerp(velZ, velocity.z, 10f * dt);
             creatureAnimator.SetFloat("VelocityX", Mathf.Clamp(velX, -1f, 1f));
             creatureAnimator.SetFloat("VelocityZ", Mathf.Clamp(velZ, -1f, 1f));
-            // Updated here, before Footsteps runs later in the same Update.
+            // Updated here; Update hands Footsteps the distance measured before this.
             previousPosition = transform.position;
         }
 
-        void Footsteps(float dt)
+        void Footsteps(float dt, float moved)
         {
             if (!movementAudio || inSpecialAnimation)
             {
@@ -653,7 +655,7 @@ namespace Apollo11Mod.Enemies
             // 0.001 units since last frame.
             if (!agent || agent.velocity.sqrMagnitude <= 0.3f)
             {
-                if (Vector3.Distance(transform.position, previousPosition) < 0.001f)
+                if (moved < 0.001f)
                 {
                     return;
                 }

@@ -383,9 +383,9 @@ namespace Apollo11Mod.Moon
             int lampMat;
             Color lamp;
             float lampLevel = 1f;
-            // frac >= 0 is the On/Warning countdown, with segments rounded up; negative is Off,
-            // counting up from its magnitude and rounded down.
-            if (frac >= 0f)
+            // On/Warning take frac as the countdown, with segments rounded up; Off passes it
+            // negated (-0 at its start), counting up from its magnitude and rounded down.
+            if (phase != Phase.Off)
             {
                 lit = Mathf.Clamp(Mathf.CeilToInt(frac * per), 0, per);
                 if (phase == Phase.On)

@@ -11,7 +11,8 @@ namespace Apollo11Mod.Moon;
 internal static class SunDiscFix
 {
     internal static bool Enabled = true;
-    private static Mesh disc;
+    // One disc per source bounds, reused on every load of the scene.
+    private static readonly Dictionary<Bounds, Mesh> discs = new Dictionary<Bounds, Mesh>();
 
     internal static void Init()
     {
@@ -41,7 +42,7 @@ internal static class SunDiscFix
                 if (mf == null) continue;
                 // Without a source mesh, a unit square in the XY plane is assumed.
                 var bounds = srcMesh != null ? srcMesh.bounds : new Bounds(Vector3.zero, new Vector3(1f, 1f, 0f));
-                mf.sharedMesh = Disc(bounds);
+                mf.sharedMesh = discs.TryGetValue(bounds, out var disc) && disc ? disc : (discs[bounds] = Disc(bounds));
                 n++;
             }
         }

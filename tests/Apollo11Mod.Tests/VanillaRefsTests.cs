@@ -138,6 +138,12 @@ namespace Apollo11Mod.Tests
                 Assert.Same(mat, PropAccess.Get(r, "m_Materials.Array.data[1]"));
                 Assert.False(PropAccess.Set(r, "m_Materials.Array.data[2]", mat));
                 Assert.Null(PropAccess.Get(r, "m_Materials.Array.data[2]"));
+                // a path below a built-in accessor or alias reads and writes into what it gives
+                Assert.True(PropAccess.Set(r, "m_Materials.Array.data[1].name", "T9bMat2"));
+                Assert.Equal("T9bMat2", PropAccess.Get(r, "m_Materials.Array.data[1].name"));
+                Assert.Same(mat, r.sharedMaterials[1]);
+                Assert.True(PropAccess.Set(a, "m_LocalPosition.x", 3f));  // the alias's struct is set back
+                Assert.Equal(3f, PropAccess.Get(a, "m_LocalPosition.x"));
                 Assert.True(PropAccess.Set(r, "m_Enabled", false));  // m_ name -> its property
                 Assert.False(r.enabled);
                 Assert.True(PropAccess.Set(a, "localPosition.y", 2f));  // a struct member is written back

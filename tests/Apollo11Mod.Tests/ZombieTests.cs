@@ -55,6 +55,29 @@ namespace Apollo11Mod.Tests
             });
         }
 
+        [Fact]
+        public void MovedWithoutItsAgentAsOnAClientTheZombieSteps()
+        {
+            Round((host, mate) =>
+            {
+                FootstepSurface[] surfaces = StartOfRound.Instance.footstepSurfaces;
+                AudioClip step = AudioClip.Create("Step", 1, 1, 16000, false);
+                StartOfRound.Instance.footstepSurfaces = new[] { new FootstepSurface { clips = new[] { step } } };
+                try
+                {
+                    ZombieAI z = Spawn(new Vector3(-10f, -150f, 0f));
+                    z.agent.enabled = false;
+                    for (int i = 0; i < 10; i++)
+                    {
+                        z.transform.position += Vector3.right * 0.02f;
+                        EngineHost.Step(GameHost.Step);
+                    }
+                    Assert.Contains(z.movementAudio.Played, p => p.Clip == step);
+                }
+                finally { StartOfRound.Instance.footstepSurfaces = surfaces; }
+            });
+        }
+
         static ZombieAI[] Alive() => UnityEngine.Object.FindObjectsOfType<ZombieAI>().Where(a => !a.isEnemyDead).ToArray();
 
         static ZombieAI Spawn(Vector3 at) => World.Spawn<ZombieAI>(ZombieRegistration.ZombieType, at);
