@@ -292,8 +292,8 @@ namespace Apollo11Mod.Moon
                             flickerTimer = UnityEngine.Random.Range(0.03f, 0.12f);
                         }
                         SetVisible(flickerVisible, u * 0.7f);
-                        // A negative fraction makes UpdateIndicators draw the red Off bar instead
-                        // of the countdown.
+                        // In Off, UpdateIndicators draws the red Off bar from the negated fraction
+                        // instead of the countdown.
                         UpdateIndicators(-Mathf.Clamp01(t / offT));  // red bar, blinking cyan once it charges
                     }
                     else
