@@ -164,10 +164,10 @@ namespace Apollo11Mod.Enemies
         private static DoppelVoiceClip pendingSend;
         private static float lastSendTime = -999f;
 
-        /// <param name="b">mu-law bytes from one peer; total = decoded sample count</param>
-        private static float[] MuLawDecode(byte[] b, int total)
+        /// <param name="b">mu-law bytes from one peer; sampleCount = decoded sample count</param>
+        private static float[] MuLawDecode(byte[] b, int sampleCount)
         {
-            var outv = new float[Mathf.Min(total, b.Length)];
+            var outv = new float[Mathf.Min(sampleCount, b.Length)];
             for (int i = 0; i < outv.Length; i++)
             {
                 float y = (b[i] & 0x7F) / 127f;
@@ -197,8 +197,8 @@ namespace Apollo11Mod.Enemies
             var bytes = MuLawEncode(c.Samples);
             // This rounds the chunk count up. For example, 30000 bytes become 3 chunks of 12000,
             // 12000 and 6000 bytes.
-            int total = (bytes.Length + ChunkBytes - 1) / ChunkBytes;
-            for (int seq = 0; seq < total; seq++)
+            int chunkCount = (bytes.Length + ChunkBytes - 1) / ChunkBytes;
+            for (int seq = 0; seq < chunkCount; seq++)
             {
                 int off = seq * ChunkBytes;
                 int len = Mathf.Min(ChunkBytes, bytes.Length - off);
@@ -206,21 +206,19 @@ namespace Apollo11Mod.Enemies
                 // the header plus the payload.
                 using (var w = new FastBufferWriter(len + 32, Allocator.Temp))
                 {
-                    int pid = c.PlayerId, cid = c.ClipId, n = c.Samples.Length;
+                    w.WriteValueSafe(c.PlayerId);
+                    w.WriteValueSafe(c.ClipId);
+                    w.WriteValueSafe(c.Samples.Length);
                     // The sequence number and chunk count travel as shorts, and the receiver reads
                     // them back as shorts.
-                    short seqS = (short)seq, totalS = (short)total;
-                    w.WriteValueSafe(pid);
-                    w.WriteValueSafe(cid);
-                    w.WriteValueSafe(n);
-                    w.WriteValueSafe(seqS);
-                    w.WriteValueSafe(totalS);
+                    w.WriteValueSafe((short)seq);
+                    w.WriteValueSafe((short)chunkCount);
                     w.WriteValueSafe(len);
                     w.WriteBytesSafe(bytes, len, off);
                     nm.CustomMessagingManager.SendNamedMessage(MsgName, targets, w, NetworkDelivery.ReliableFragmentedSequenced);
                 }
             }
-            Debug.Log($"[Apollo11] DoppelVoice sent clip #{c.ClipId} ({bytes.Length} B, {total} chunks) to {targets.Count} peer(s)");
+            Debug.Log($"[Apollo11] DoppelVoice sent clip #{c.ClipId} ({bytes.Length} B, {chunkCount} chunks) to {targets.Count} peer(s)");
         }
 
         /// <summary>
@@ -233,15 +231,14 @@ namespace Apollo11Mod.Enemies
         {
             try
             {
-                r.ReadValueSafe(out int pid); r.ReadValueSafe(out int cid); r.ReadValueSafe(out int total);
+                r.ReadValueSafe(out int pid); r.ReadValueSafe(out int cid); r.ReadValueSafe(out int sampleCount);
                 // These fields are read in the same order the sender writes them: player, clip,
-                // sample count, sequence, chunk count, byte length. The local names differ from
-                // the sender's, but the positions line up.
-                r.ReadValueSafe(out short seq); r.ReadValueSafe(out short n); r.ReadValueSafe(out int len);
+                // sample count, sequence, chunk count, byte length.
+                r.ReadValueSafe(out short seq); r.ReadValueSafe(out short chunkCount); r.ReadValueSafe(out int len);
                 // Anything outside these limits is dropped before any allocation. There are at
                 // most 128000 samples (8 s at 16 kHz), at most 64 chunks, and each chunk holds no
                 // more than ChunkBytes.
-                if (total <= 0 || total > 128000 || n <= 0 || n > 64 || seq < 0 || seq >= n || len <= 0 || len > ChunkBytes) return;
+                if (sampleCount <= 0 || sampleCount > 128000 || chunkCount <= 0 || chunkCount > 64 || seq < 0 || seq >= chunkCount || len <= 0 || len > ChunkBytes) return;
                 var data = new byte[len];
                 r.ReadBytesSafe(ref data, len);
 
@@ -263,9 +260,9 @@ namespace Apollo11Mod.Enemies
                         {
                             w.WriteValueSafe(pid);
                             w.WriteValueSafe(cid);
-                            w.WriteValueSafe(total);
+                            w.WriteValueSafe(sampleCount);
                             w.WriteValueSafe(seq);
-                            w.WriteValueSafe(n);
+                            w.WriteValueSafe(chunkCount);
                             w.WriteValueSafe(len);
                             w.WriteBytesSafe(data, len);
                             nm.CustomMessagingManager.SendNamedMessage(MsgName, others, w, NetworkDelivery.ReliableFragmentedSequenced);
@@ -279,14 +276,14 @@ namespace Apollo11Mod.Enemies
                 long key = ((long)pid << 32) | (uint)cid;
                 // A new slot array is made when the chunk count changes for a key, so a resent
                 // clip with a different length starts fresh and does not mix with the old chunks.
-                if (!partial.TryGetValue(key, out var parts) || parts.Length != n) partial[key] = parts = new byte[n][];
+                if (!partial.TryGetValue(key, out var parts) || parts.Length != chunkCount) partial[key] = parts = new byte[chunkCount][];
                 parts[seq] = data;
                 if (parts.All(p => p != null))
                 {
                     partial.Remove(key);
                     // The chunks are joined in sequence order. The decoder stops at the declared
                     // sample count, or at the byte count if that is smaller.
-                    var samples = MuLawDecode(parts.SelectMany(p => p).ToArray(), total);
+                    var samples = MuLawDecode(parts.SelectMany(p => p).ToArray(), sampleCount);
                     Add(new DoppelVoiceClip { PlayerId = pid, ClipId = cid, Samples = samples });
                     Debug.Log($"[Apollo11] DoppelVoice received clip #{cid} of player {pid} ({samples.Length / (float)SampleRate:F2}s, have {CountFor(pid)})");
                 }
@@ -320,7 +317,7 @@ namespace Apollo11Mod.Enemies
             private readonly object gate = new object();
             private readonly List<float> incoming = new List<float>(SampleRate);
             private readonly List<float> seg = new List<float>(SampleRate * 4);
-            private readonly List<float> frame = new List<float>(320);
+            private readonly List<float> frame = new List<float>(FrameSamples);
             private double phase;
             private float acc;
             private int accN;
