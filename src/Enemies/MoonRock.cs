@@ -177,10 +177,10 @@ namespace Apollo11Mod.Enemies
                 // An empty bone name means the piece stays on the root; any other name not in
                 // BoneOrder gives IndexOf -1 and an out-of-range exception.
                 var parent = string.IsNullOrEmpty(md.bone) ? root.transform : bones[Array.IndexOf(BoneOrder, md.bone)];
-                var go2 = new GameObject((md.bone == "" ? "Ground" : md.bone) + "_" + md.mat);
-                go2.transform.SetParent(parent, false);
-                go2.AddComponent<MeshFilter>().sharedMesh = mesh;
-                var r = go2.AddComponent<MeshRenderer>();
+                var piece = new GameObject((md.bone == "" ? "Ground" : md.bone) + "_" + md.mat);
+                piece.transform.SetParent(parent, false);
+                piece.AddComponent<MeshFilter>().sharedMesh = mesh;
+                var r = piece.AddComponent<MeshRenderer>();
                 // Pieces tagged "glow" start with the dark crack material; the glow material is
                 // handed to the AI separately, so the seam only lights up when the AI swaps it in.
                 r.sharedMaterial = md.mat == "glow" ? crackMat : (md.mat == "dust" ? dustMat : rockMat);
@@ -222,8 +222,8 @@ namespace Apollo11Mod.Enemies
             var detector = hit.AddComponent<EnemyAICollisionDetect>();
 
             // solid body collider: stops the player walking through the rock
-            var cell = new GameObject("Solid"); cell.transform.SetParent(root.transform, false); cell.layer = 0;
-            var solid = cell.AddComponent<BoxCollider>();
+            var solidObject = new GameObject("Solid"); solidObject.transform.SetParent(root.transform, false); solidObject.layer = 0;
+            var solid = solidObject.AddComponent<BoxCollider>();
             solid.center = new Vector3(0f, 0.6f, 0.2f); solid.size = new Vector3(3.4f, 1.5f, 4.2f);
             // A kinematic body without gravity lets the trigger colliders report contacts while
             // the rock is moved only by script.
@@ -236,7 +236,7 @@ namespace Apollo11Mod.Enemies
             scanRoot.layer = LayerMask.NameToLayer("ScanNode");
             scanRoot.transform.localPosition = new Vector3(0f, 2f, 0.3f);
             var scanCol = scanRoot.AddComponent<BoxCollider>();
-            scanCol.isTrigger = true; scanCol.size = Vector3.one * 1f;
+            scanCol.isTrigger = true; scanCol.size = Vector3.one;
             var scan = scanRoot.AddComponent<ScanNodeProperties>();
             // The scan label shows a plain boulder; creatureScanID -1 keeps a scan from unlocking
             // the bestiary entry.
@@ -527,7 +527,7 @@ namespace Apollo11Mod.Enemies
         {
             br = 0f;
             return Make("MoonRockWhoosh", 0.7f, (t, u, r) =>
-                ((float)r.NextDouble() * 2f - 1f) * 0.25f * (Mathf.Sin(Mathf.PI * u) * 1f) * u +
+                ((float)r.NextDouble() * 2f - 1f) * 0.25f * Mathf.Sin(Mathf.PI * u) * u +
                 Brown(r) * 0.6f * Mathf.Sin(Mathf.PI * u), 12);
         }
         /// <summary>Stone-on-stone knock + debris: death and projectile impact.</summary>

@@ -1,5 +1,6 @@
 using System;
 using System.Collections;
+using System.Linq;
 using GameNetcodeStuff;
 using Unity.Netcode;
 using UnityEngine;
@@ -139,18 +140,14 @@ namespace Apollo11Mod.Enemies
                 int verts = 0;
                 foreach (var f in GetComponentsInChildren<MeshFilter>(true))
                     if (f.sharedMesh != null) verts += f.sharedMesh.vertexCount;
-                string layers = string.Join(",", System.Linq.Enumerable.Distinct(
-                    System.Linq.Enumerable.Select(rs, r => LayerMask.LayerToName(r.gameObject.layer))));
-                var mat = System.Linq.Enumerable.FirstOrDefault(
-                    System.Linq.Enumerable.Select(rs, r => r.sharedMaterial), m => m != null);
+                string layers = string.Join(",", rs.Select(r => LayerMask.LayerToName(r.gameObject.layer)).Distinct());
+                var mat = rs.Select(r => r.sharedMaterial).FirstOrDefault(m => m != null);
 
                 // Where is the ground, and where is the rock in relation to it?
                 string gInfo = "no hit";
                 var gh = Physics.RaycastAll(transform.position + Vector3.up * 60f, Vector3.down, 200f,
                     StartOfRound.Instance.collidersAndRoomMaskAndDefault, QueryTriggerInteraction.Ignore);
-                var ghit = System.Linq.Enumerable.ToArray(System.Linq.Enumerable.OrderBy(
-                    System.Linq.Enumerable.Where(gh, h => !h.collider.transform.IsChildOf(transform)),
-                    h => h.distance));
+                var ghit = gh.Where(h => !h.collider.transform.IsChildOf(transform)).OrderBy(h => h.distance).ToArray();
                 if (ghit.Length > 0)
                     gInfo = $"ground y={ghit[0].point.y:F2} ('{ghit[0].collider.name}'), rock y={transform.position.y:F2}, "
                           + $"top of rock {(b.max.y) - ghit[0].point.y:F2} m above ground";
@@ -179,14 +176,12 @@ namespace Apollo11Mod.Enemies
                 // lands on, less 4 cm so it sits slightly sunk in.
                 float off = t.localPosition.y;
                 Vector3 wp = t.position;
-                RaycastHit[] hits = System.Linq.Enumerable.ToArray(System.Linq.Enumerable.OrderBy(
-                    System.Linq.Enumerable.Where(
-                        Physics.RaycastAll(new Vector3(wp.x, transform.position.y + 6f, wp.z),
-                            Vector3.down, 20f,
-                            StartOfRound.Instance.collidersAndRoomMaskAndDefault,
-                            QueryTriggerInteraction.Ignore),
-                        h => !h.collider.transform.IsChildOf(transform)),
-                    h => h.distance));
+                RaycastHit[] hits = Physics.RaycastAll(new Vector3(wp.x, transform.position.y + 6f, wp.z),
+                        Vector3.down, 20f,
+                        StartOfRound.Instance.collidersAndRoomMaskAndDefault,
+                        QueryTriggerInteraction.Ignore)
+                    .Where(h => !h.collider.transform.IsChildOf(transform))
+                    .OrderBy(h => h.distance).ToArray();
                 // Detach the pebble from the rock and hand it to the cleanup tracker.
                 t.SetParent(null, true);
                 MoonRockCleanup.TrackLoose(t.gameObject);
@@ -595,28 +590,28 @@ namespace Apollo11Mod.Enemies
                                                 Quaternion.Euler(upRot[i]), w);
                 switch (i)
                 {
-                    case 0: // bobs and rolls with each stride
+                    case MoonRockFactory.Body: // bobs and rolls with each stride
                         p.y += bob;
                         r *= Quaternion.Euler(0f, 0f, swing * 4f);
                         break;
-                    case 1:
+                    case MoonRockFactory.Head:
                         p.y += bob;
                         break;
-                    case 2:
+                    case MoonRockFactory.ArmL:
                         p.y += bob;
                         r *= Quaternion.Euler(-swing * 14f, 0f, 0f);
                         break;
-                    case 3: // swings with the stride, plus the throw
+                    case MoonRockFactory.ArmR: // swings with the stride, plus the throw
                         p.y += bob;
                         r *= Quaternion.Euler(swing * 14f + armSwing, 0f, 0f);
                         break;
-                    case 4: // lifts on one half of the stride
+                    case MoonRockFactory.LegL: // lifts on one half of the stride
                         r *= Quaternion.Euler(swing * 22f, 0f, 0f);
                         // Joints 4 and 5 lift on opposite signs of swing, so only one of them is
                         // raised at a time.
                         p.y += Mathf.Max(0f, swing) * 0.15f;
                         break;
-                    case 5: // lifts on the other half
+                    case MoonRockFactory.LegR: // lifts on the other half
                         r *= Quaternion.Euler(-swing * 22f, 0f, 0f);
                         p.y += Mathf.Max(0f, -swing) * 0.15f;
                         break;

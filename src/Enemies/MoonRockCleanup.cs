@@ -43,8 +43,7 @@ internal static class MoonRockCleanup
         if (go == null) return;
         foreach (Transform t in go.GetComponentsInChildren<Transform>(true))
         {
-            var g = t.gameObject;
-            g.hideFlags = HideFlags.None;
+            t.gameObject.hideFlags = HideFlags.None;
         }
     }
 

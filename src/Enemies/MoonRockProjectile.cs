@@ -60,8 +60,7 @@ public class MoonRockProjectile : MonoBehaviour
         // it was thrown from.
         if (t > 0.30f)
         {
-            RaycastHit rh;
-            hitWall = Physics.Linecast(prev, ballistic, out rh, StartOfRound.Instance.collidersAndRoomMaskAndDefault, QueryTriggerInteraction.Ignore);
+            hitWall = Physics.Linecast(prev, ballistic, out _, StartOfRound.Instance.collidersAndRoomMaskAndDefault, QueryTriggerInteraction.Ignore);
         }
         if (t >= flight || hitWall) Impact(ballistic, lp);
     }
@@ -94,8 +93,8 @@ public class MoonRockProjectile : MonoBehaviour
             {
                 // Damage falls off linearly from full at the centre to 40% at the radius edge,
                 // with at least 1. At ThrowDamage 30 halfway out: 30*0.7 = 21.
-                int falloff = Mathf.Max(1, Mathf.RoundToInt(MoonRockSettings.ThrowDamage * Mathf.Lerp(1f, 0.4f, d / MoonRockSettings.ImpactRadius)));
-                lp.DamagePlayer(falloff, true, true, CauseOfDeath.Crushing, 0, false, (lp.transform.position - pos).normalized * 10f + Vector3.up * 5f);
+                int splashDamage = Mathf.Max(1, Mathf.RoundToInt(MoonRockSettings.ThrowDamage * Mathf.Lerp(1f, 0.4f, d / MoonRockSettings.ImpactRadius)));
+                lp.DamagePlayer(splashDamage, true, true, CauseOfDeath.Crushing, 0, false, (lp.transform.position - pos).normalized * 10f + Vector3.up * 5f);
             }
             // Within 6 m this uses Big and from 6 to 14 m Small.
             if (d < 14f && HUDManager.Instance != null) HUDManager.Instance.ShakeCamera(d < 6f ? ScreenShakeType.Big : ScreenShakeType.Small);
