@@ -298,24 +298,24 @@ namespace Apollo11Mod.Enemies
             {
                 StopSearch(searchForPlayers, true);
             }
-            PlayerControllerB targetPlayer = StartOfRound.Instance.allPlayerScripts[playerId];
-            if (targetPlayer == GameNetworkManager.Instance.localPlayerController)
+            PlayerControllerB victim = StartOfRound.Instance.allPlayerScripts[playerId];
+            if (victim == GameNetworkManager.Instance.localPlayerController)
             {
                 startingKillLocal = false;
             }
             // Checked again on each client because state may have changed since the host's
             // decision; a failed check ends the kill on that client.
-            if (targetPlayer == null || targetPlayer.isPlayerDead || targetPlayer.isInsideFactory == isOutside)
+            if (victim == null || victim.isPlayerDead || victim.isInsideFactory == isOutside)
             {
                 FinishKill(false);
                 return;
             }
-            inSpecialAnimationWithPlayer = targetPlayer;
-            targetPlayer.inAnimationWithEnemy = this;
-            if (targetPlayer == GameNetworkManager.Instance.localPlayerController)
+            inSpecialAnimationWithPlayer = victim;
+            victim.inAnimationWithEnemy = this;
+            if (victim == GameNetworkManager.Instance.localPlayerController)
             {
                 // Only the victim's own client can cancel its interact animations.
-                targetPlayer.CancelSpecialTriggerAnimations();
+                victim.CancelSpecialTriggerAnimations();
             }
             inKillAnimation = true;
             inSpecialAnimation = true;
@@ -331,15 +331,15 @@ namespace Apollo11Mod.Enemies
                 // FinishKill snaps back to the navmesh before turning it on again.
                 agent.enabled = false;
             }
-            targetPlayer.inSpecialInteractAnimation = true;
-            targetPlayer.snapToServerPosition = true;
+            victim.inSpecialInteractAnimation = true;
+            victim.snapToServerPosition = true;
             // A kill restarted before the last ended would otherwise run two coroutines on one
             // creature.
             if (killRoutine != null)
             {
                 StopCoroutine(killRoutine);
             }
-            killRoutine = StartCoroutine(KillAnimation(targetPlayer));
+            killRoutine = StartCoroutine(KillAnimation(victim));
         }
 
         private System.Collections.IEnumerator KillAnimation(PlayerControllerB p)
@@ -369,9 +369,8 @@ namespace Apollo11Mod.Enemies
             p.disableSyncInAnimation = true;
             p.disableLookInput = true;
             Quaternion playerStart = p.transform.rotation;
-            // The two negations cancel, so this is the approach direction itself: the player is
-            // turned to face the creature.
-            Quaternion playerTarget = Quaternion.LookRotation(new Vector3(-approach.x, 0f, -approach.z) * -1f, Vector3.up);
+            // The flat approach direction: the player is turned to face the creature.
+            Quaternion playerTarget = Quaternion.LookRotation(new Vector3(approach.x, 0f, approach.z), Vector3.up);
             Vector3 start = transform.position;
             const int swingSteps = 8;
             // Nine frames, t = 0, 0.125 … 1, so the lunge finishes exactly on endPos and the
