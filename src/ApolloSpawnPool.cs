@@ -69,8 +69,7 @@ namespace Apollo11Mod
                 "Comma-separated enemy names never added to 11 Apollo (exact enemyName, e.g. "
                 + "Earth Leviathan,Bush Wolf). Bush Wolf = Kidnapper Fox, which needs Vain Shrouds "
                 + "that 11 Apollo doesn't grow.").Value;
-            var h = new Harmony("alravio.apollo11mod.apollopool");
-            h.PatchAll(typeof(ApolloSpawnPool));
+            new Harmony("alravio.apollo11mod.apollopool").PatchAll(typeof(ApolloSpawnPool));
             Plugin.Log.LogInfo($"Apollo spawn pool: inside={IncludeInside} outside={IncludeOutside} "
                 + $"daytime={IncludeDaytime} modded={IncludeModded} scale={WeightScale} exclude='{Exclude}'");
         }

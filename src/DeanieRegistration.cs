@@ -96,8 +96,7 @@ namespace Apollo11Mod
 
             // enemyHP is set on the prefab, so every spawned Deanie starts with the configured
             // MonsterHP.
-            var ai = type.enemyPrefab.GetComponent<Enemies.DeanieAI>();
-            ai.enemyHP = Enemies.DeanieSettings.MonsterHP;
+            type.enemyPrefab.GetComponent<Enemies.DeanieAI>().enemyHP = Enemies.DeanieSettings.MonsterHP;
 
             // LevelTypes.None adds it to no moon through LethalLib; the per-moon weight is set
             // instead by Inject on each level load.
@@ -105,8 +104,7 @@ namespace Apollo11Mod
             // Set only after registration succeeds; the spawn pool uses this value to keep Deanie
             // out of its merge and exclusions.
             DeanieType = type;
-            var h = new Harmony("alravio.apollo11mod.deanie");
-            h.PatchAll(typeof(DeanieRegistration));
+            new Harmony("alravio.apollo11mod.deanie").PatchAll(typeof(DeanieRegistration));
             Plugin.Log.LogInfo($"Deanie registered (Apollo rarity {Rarity}, other moons {OtherRarity} on '{OtherMoons}'" +
                 (testForce ? $", TEST weight {TestRarity} on '{TestMoons}'" : "") + ").");
         }

@@ -84,9 +84,8 @@ namespace Apollo11Mod
             int forcedRarity = Config.Bind("Testing", "ForceSpawnRarity", 1000, "Spawn weight used when ForceSpawn is true.").Value;
             string forceMoons = Config.Bind("Testing", "ForceSpawnMoons", "Experimentation,Apollo", "Comma-separated planet-name fragments that get the forced weight / test spawns (e.g. Experimentation,Apollo), or All.").Value;
 
-            int maxCount = Config.Bind("Testing", "MaxCount", 2, "Max Wall Cracks alive at once.").Value;
             // Stored on the EnemyType itself, so the limit applies wherever this enemy spawns.
-            enemy.MaxCount = maxCount;
+            enemy.MaxCount = Config.Bind("Testing", "MaxCount", 2, "Max Wall Cracks alive at once.").Value;
 
             TestSpawner.CrackType = enemy;
             TestSpawner.Moons = forceMoons;

@@ -104,10 +104,10 @@ namespace Apollo11Mod
                 string key = lvl.levelID + ":" + StartOfRound.Instance.randomMapSeed;
                 if (key == lastKey) return;
                 lastKey = key;
-                var spawnIdx = UnityEngine.Object.FindObjectsOfType<EntranceTeleport>().FirstOrDefault(e => e.entranceId == 0 && !e.isEntranceToBuilding);
+                var mainEntrance = UnityEngine.Object.FindObjectsOfType<EntranceTeleport>().FirstOrDefault(e => e.entranceId == 0 && !e.isEntranceToBuilding);
                 // With no main entrance, the origin falls back to the first inside AI node, then
                 // to the world origin.
-                var origin = spawnIdx != null ? spawnIdx.entrancePoint.position : (__instance.insideAINodes.Length > 0 ? __instance.insideAINodes[0].transform.position : Vector3.zero);
+                var origin = mainEntrance != null ? mainEntrance.entrancePoint.position : (__instance.insideAINodes.Length > 0 ? __instance.insideAINodes[0].transform.position : Vector3.zero);
                 // The three nodes nearest the entrance are skipped so test Zombies don't land on
                 // the door. Take is at least 1, so TestCount 0 still spawns one. With fewer than
                 // four nodes, fewer Zombies (or none) spawn.
