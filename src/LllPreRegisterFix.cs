@@ -295,8 +295,7 @@ namespace Apollo11Mod
                     c.name.StartsWith("Apollo11", StringComparison.Ordinal))) ??
                 all.FirstOrDefault();
 
-            RuntimeAnimatorController fromBundle = chosen;
-            if (fromBundle == null && Plugin.Bundle != null)
+            if (chosen == null && Plugin.Bundle != null)
             {
                 // The bundle is searched only when nothing usable is loaded; asset names ending in
                 // .controller or containing "deanie" or "anim" are tried before loading every
@@ -310,27 +309,27 @@ namespace Apollo11Mod
                     RuntimeAnimatorController ac = Plugin.Bundle.LoadAsset<RuntimeAnimatorController>(n);
                     if (ac != null)
                     {
-                        fromBundle = ac;
+                        chosen = ac;
                         break;
                     }
                 }
 
-                if (fromBundle == null)
+                if (chosen == null)
                 {
                     foreach (var ac in Plugin.Bundle.LoadAllAssets<RuntimeAnimatorController>())
                     {
                         if (ac != null)
                         {
-                            fromBundle = ac;
+                            chosen = ac;
                             break;
                         }
                     }
                 }
             }
 
-            if (fromBundle != null)
-                cachedStub = fromBundle;
-            return fromBundle;
+            if (chosen != null)
+                cachedStub = chosen;
+            return chosen;
         }
     }
 }

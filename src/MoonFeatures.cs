@@ -31,7 +31,7 @@ namespace Apollo11Mod{
             var frags = list.Split(',').Select(s => s.Trim())
                 .Where(s => s.Length > 0)
                 .ToList();
-            System.Func<string, bool> ff = (frag) =>
+            System.Func<string, bool> matchesFragment = (frag) =>
             {
                 if(l.PlanetName != null && l.PlanetName.IndexOf(frag, StringComparison.OrdinalIgnoreCase) >= 0)
                     return true;
@@ -40,11 +40,11 @@ namespace Apollo11Mod{
                 return l.sceneName != null && l.sceneName.IndexOf(frag, StringComparison.OrdinalIgnoreCase) >= 0;
             };
             // A "!Fragment" entry excludes any moon whose name or scene contains Fragment.
-            if(frags.Where(t => t.StartsWith("!")).Select(t => t.Substring(1).Trim()).Any(f => f.Length > 0 && ff(f)))
+            if(frags.Where(t => t.StartsWith("!")).Select(t => t.Substring(1).Trim()).Any(f => f.Length > 0 && matchesFragment(f)))
                 return false;
             // "All" matches any moon, and other entries match by case-insensitive substring, so an
             // empty or blank list matches nothing.
-            return frags.Where(t => !t.StartsWith("!")).Any(t => t.Equals("All", StringComparison.OrdinalIgnoreCase) || ff(t));
+            return frags.Where(t => !t.StartsWith("!")).Any(t => t.Equals("All", StringComparison.OrdinalIgnoreCase) || matchesFragment(t));
         }
 
         internal static bool IsOtherMoon(SelectableLevel l, string list)

@@ -10,7 +10,7 @@ namespace Apollo11Mod
     // resolved at runtime through built-in accessors, property aliases and reflection.
     public static class PropAccess
     {
-        private const BindingFlags F = BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance;
+        private const BindingFlags InstanceFlags = BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance;
         /// <summary>
         /// This splits off the first segment plus an optional "Array.data[n]" index. idx is -1 when
         /// there is no index.
@@ -56,12 +56,12 @@ namespace Apollo11Mod
             case MeshCollider mc when head == "m_Mesh": v = mc.sharedMesh; return true;
             // An out-of-range index still counts as handled. It yields null without falling
             // through to reflection.
-            case Renderer r1 when head == "m_Materials": { var mats = r1.sharedMaterials; v = (idx >= 0 && idx < mats.Length) ? mats[idx] : null; return true; }
+            case Renderer renderer when head == "m_Materials": { var mats = renderer.sharedMaterials; v = (idx >= 0 && idx < mats.Length) ? mats[idx] : null; return true; }
             case SpriteRenderer sr when head == "m_Sprite": v = sr.sprite; return true;
-            case AudioSource au1 when head == "m_audioClip": v = au1.clip; return true;
-            case AudioSource au2 when head == "OutputAudioMixerGroup": v = au2.outputAudioMixerGroup; return true;
-            case Animator an1 when head == "m_Controller": v = an1.runtimeAnimatorController; return true;
-            case Animator an2 when head == "m_Avatar": v = an2.avatar; return true;
+            case AudioSource audio when head == "m_audioClip": v = audio.clip; return true;
+            case AudioSource audio when head == "OutputAudioMixerGroup": v = audio.outputAudioMixerGroup; return true;
+            case Animator animator when head == "m_Controller": v = animator.runtimeAnimatorController; return true;
+            case Animator animator when head == "m_Avatar": v = animator.avatar; return true;
             case Light l when head == "m_Cookie": v = l.cookie; return true;
             case ParticleSystemRenderer ps when head == "m_Mesh": v = ps.mesh; return true; }
           if (head.StartsWith("m_") && o is Component)
@@ -76,12 +76,12 @@ namespace Apollo11Mod
             // sharedMaterials returns an array copy, so the changed array must be assigned back.
             // An out-of-range index is handled (returns true) but reports failure through ok =
             // false.
-            case Renderer r1 when head == "m_Materials": { var mats = r1.sharedMaterials; if (idx < 0 || idx >= mats.Length) { ok = false; return true; } mats[idx] = value as Material; r1.sharedMaterials = mats; return true; }
+            case Renderer renderer when head == "m_Materials": { var mats = renderer.sharedMaterials; if (idx < 0 || idx >= mats.Length) { ok = false; return true; } mats[idx] = value as Material; renderer.sharedMaterials = mats; return true; }
             case SpriteRenderer sr when head == "m_Sprite": sr.sprite = value as Sprite; return true;
-            case AudioSource au1 when head == "m_audioClip": au1.clip = value as AudioClip; return true;
-            case AudioSource au2 when head == "OutputAudioMixerGroup": au2.outputAudioMixerGroup = value as UnityEngine.Audio.AudioMixerGroup; return true;
-            case Animator an1 when head == "m_Controller": an1.runtimeAnimatorController = value as RuntimeAnimatorController; return true;
-            case Animator an2 when head == "m_Avatar": an2.avatar = value as Avatar; return true;
+            case AudioSource audio when head == "m_audioClip": audio.clip = value as AudioClip; return true;
+            case AudioSource audio when head == "OutputAudioMixerGroup": audio.outputAudioMixerGroup = value as UnityEngine.Audio.AudioMixerGroup; return true;
+            case Animator animator when head == "m_Controller": animator.runtimeAnimatorController = value as RuntimeAnimatorController; return true;
+            case Animator animator when head == "m_Avatar": animator.avatar = value as Avatar; return true;
             case Light l when head == "m_Cookie": l.cookie = value as Texture; return true;
             case ParticleSystemRenderer ps when head == "m_Mesh": ps.mesh = value as Mesh; return true; }
           if (head.StartsWith("m_") && o is Component)
@@ -94,10 +94,10 @@ namespace Apollo11Mod
           // Mesh. The shared variant comes first.
           yield return "shared" + n; yield return lc; yield return n; }
         private static object GetMember(object o, string n)
-        { for (var t = o.GetType(); t != null; t = t.BaseType) { var f = t.GetField(n, F | BindingFlags.DeclaredOnly); if (f != null) return f.GetValue(o); }
-          var p = o.GetType().GetProperty(n, BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance); return (p != null && p.CanRead) ? p.GetValue(o) : null; }
+        { for (var t = o.GetType(); t != null; t = t.BaseType) { var f = t.GetField(n, InstanceFlags | BindingFlags.DeclaredOnly); if (f != null) return f.GetValue(o); }
+          var p = o.GetType().GetProperty(n, InstanceFlags); return (p != null && p.CanRead) ? p.GetValue(o) : null; }
         private static bool SetMember(object o, string n, object v)
-        { for (var t = o.GetType(); t != null; t = t.BaseType) { var f = t.GetField(n, F | BindingFlags.DeclaredOnly); if (f != null) { f.SetValue(o, v); return true; } }
-          var p = o.GetType().GetProperty(n, BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance); if (p != null && p.CanWrite) { p.SetValue(o, v); return true; } return false; }
+        { for (var t = o.GetType(); t != null; t = t.BaseType) { var f = t.GetField(n, InstanceFlags | BindingFlags.DeclaredOnly); if (f != null) { f.SetValue(o, v); return true; } }
+          var p = o.GetType().GetProperty(n, InstanceFlags); if (p != null && p.CanWrite) { p.SetValue(o, v); return true; } return false; }
     }
 }

@@ -155,7 +155,7 @@ namespace Apollo11Mod
                     break;
                 }
                 case "itemSO":
-                    root = FindItem(arg) as UnityEngine.Object;
+                    root = FindItem(arg);
                     break;
                 case "player":
                     root = StartOfRound.Instance != null && StartOfRound.Instance.allPlayerScripts != null
@@ -164,10 +164,9 @@ namespace Apollo11Mod
                     break;
                 case "level":   // level:<LevelName>  -> that SelectableLevel's planetPrefab
                 {
-                    GameObject planet = StartOfRound.Instance?.levels?
+                    root = StartOfRound.Instance?.levels?
                         .FirstOrDefault(l => l && l.name == arg)?.planetPrefab
                         ?? Resources.FindObjectsOfTypeAll<SelectableLevel>().FirstOrDefault(l => l && l.name == arg)?.planetPrefab;
-                    root = planet;
                     break;
                 }
             }

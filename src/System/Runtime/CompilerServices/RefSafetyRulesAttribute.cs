@@ -8,10 +8,10 @@ namespace System.Runtime.CompilerServices
     {
         public readonly int Version;
 
-        public RefSafetyRulesAttribute(int a)
+        public RefSafetyRulesAttribute(int version)
         {
             // Version is readonly, so it is fixed once the constructor stores its argument.
-            Version = a;
+            Version = version;
         }
     }
 }
