@@ -17,9 +17,9 @@ namespace Apollo11Mod.Moon
 
         private void Start()
         {
-            DoorLock lk = GetComponentInChildren<DoorLock>(true);
+            DoorLock doorLock = GetComponentInChildren<DoorLock>(true);
             // Uses the first non-trigger box on the lock; without one the script stays idle.
-            if (lk != null) solid = lk.GetComponents<BoxCollider>().FirstOrDefault(b => !b.isTrigger);
+            if (doorLock != null) solid = doorLock.GetComponents<BoxCollider>().FirstOrDefault(b => !b.isTrigger);
         }
 
         private void LateUpdate()
@@ -47,15 +47,14 @@ namespace Apollo11Mod.Moon
             // happens.
             if (axis.sqrMagnitude < 0.01f) return;
             axis.Normalize();
-            float gap = Mathf.Min(Mathf.Abs(s.x), Mathf.Min(Mathf.Abs(s.y), Mathf.Abs(s.z)));
-            Vector3 c = solid.bounds.center;
-            Vector3 rel = p.transform.position - c;
+            float thickness = Mathf.Min(Mathf.Abs(s.x), Mathf.Min(Mathf.Abs(s.y), Mathf.Abs(s.z)));
+            Vector3 rel = p.transform.position - solid.bounds.center;
             rel.y = 0f;
             // Pushed toward the side the player is already on, so they never pass through the
             // door.
             float side = Vector3.Dot(rel, axis) >= 0f ? 1f : -1f;
             // clear half the door thickness plus the player's radius
-            float need = gap / 2f + cc.radius + 0.08f;
+            float need = thickness / 2f + cc.radius + 0.08f;
             float margin = Vector3.Dot(rel, axis) * side;
             // At least 5 cm, so a player already past need still moves clear of the contact.
             p.transform.position += axis * side * Mathf.Max(0.05f, need - margin);

@@ -45,7 +45,7 @@ namespace Apollo11Mod.Moon
         public const float PowerUpTime = 1.5f;
         public const string MessageName = "AlraVio.Apollo11.LaserBridge";
         private Phase phase = Phase.On;
-        private float t;
+        private float phaseTime;
         private bool cycling = true;
         private bool solid = true;
         private float onT, warnT, offT;
@@ -162,7 +162,7 @@ namespace Apollo11Mod.Moon
                 {
                     byte p = (byte)phase;
                     w.WriteValueSafe(ref p);
-                    w.WriteValueSafe(ref t);
+                    w.WriteValueSafe(ref phaseTime);
                     w.WriteValueSafe(ref onT);
                     w.WriteValueSafe(ref warnT);
                     w.WriteValueSafe(ref offT);
@@ -185,7 +185,7 @@ namespace Apollo11Mod.Moon
             bool changed = p != phase;
             Phase prev = phase;
             phase = p;
-            t = time;
+            phaseTime = time;
             if (changed)
             {
                 if (p == Phase.Off)
@@ -211,7 +211,7 @@ namespace Apollo11Mod.Moon
                     Play(powerUpClip, 1f, 1f);  // safety net in case the power-up ramp was missed
             }
             // synced into the power-up ramp: don't replay its sound
-            if (p == Phase.Off && t >= offT - PowerUpTime)
+            if (p == Phase.Off && phaseTime >= offT - PowerUpTime)
                 powerUpPlayed = true;
             if (local && IsHost()) Broadcast();
         }
@@ -235,12 +235,12 @@ namespace Apollo11Mod.Moon
                 UpdateIndicators(1f);
                 return;
             }
-            t += dt;
-            if (t >= Duration(phase))
+            phaseTime += dt;
+            if (phaseTime >= Duration(phase))
             {
                 // Carry the overshoot into the next phase, capped at 0.5 s so a long frame stall
                 // cannot skip most of the next phase.
-                float over = t - Duration(phase);
+                float over = phaseTime - Duration(phase);
                 Phase next = phase == Phase.On ? Phase.Warning : phase == Phase.Warning ? Phase.Off : Phase.On;
                 Enter(next, Mathf.Min(over, 0.5f), true);
             }
@@ -250,10 +250,10 @@ namespace Apollo11Mod.Moon
                     SetVisible(true, 1f);
                     // The countdown spans On plus Warning: onT 5.5 and warnT 3 give 1 at the start
                     // of On and 3/8.5 = 0.35 when Warning begins.
-                    UpdateIndicators(1f - t / (onT + warnT));
+                    UpdateIndicators(1f - phaseTime / (onT + warnT));
                     break;
                 case Phase.Warning:
-                    float w = Mathf.Clamp01(t / warnT);
+                    float w = Mathf.Clamp01(phaseTime / warnT);
                     flickerTimer -= dt;
                     if (flickerTimer <= 0f)
                     {
@@ -271,12 +271,12 @@ namespace Apollo11Mod.Moon
                         // warning runs out.
                         beepTimer = Mathf.Lerp(0.5f, 0.12f, w);
                     }
-                    // Continues the On bar: warnT - t over onT + warnT falls from 0.35 to 0 across
-                    // the warning.
-                    UpdateIndicators((warnT - t) / (onT + warnT));
+                    // Continues the On bar: warnT - phaseTime over onT + warnT falls from 0.35 to 0
+                    // across the warning.
+                    UpdateIndicators((warnT - phaseTime) / (onT + warnT));
                     break;
                 case Phase.Off:
-                    float remaining = offT - t;
+                    float remaining = offT - phaseTime;
                     // Last PowerUpTime seconds of Off: the beam flickers back in before the deck
                     // turns solid.
                     if (remaining <= PowerUpTime)
@@ -294,12 +294,12 @@ namespace Apollo11Mod.Moon
                         SetVisible(flickerVisible, u * 0.7f);
                         // In Off, UpdateIndicators draws the red Off bar from the negated fraction
                         // instead of the countdown.
-                        UpdateIndicators(-Mathf.Clamp01(t / offT));  // red bar, blinking cyan once it charges
+                        UpdateIndicators(-Mathf.Clamp01(phaseTime / offT));  // red bar, blinking cyan once it charges
                     }
                     else
                     {
                         SetVisible(false, 0f);
-                        UpdateIndicators(-Mathf.Clamp01(t / offT));
+                        UpdateIndicators(-Mathf.Clamp01(phaseTime / offT));
                     }
                     break;
             }
@@ -395,7 +395,7 @@ namespace Apollo11Mod.Moon
                 else
                 {
                     // The second half of the warning switches from amber to red.
-                    bool near = t > warnT * 0.5f;
+                    bool near = phaseTime > warnT * 0.5f;
                     tipMat = near ? 3 : 2;
                     lampMat = blink ? tipMat : 0;
                     lamp = near ? Red : Amber;
@@ -407,7 +407,7 @@ namespace Apollo11Mod.Moon
             else
             {
                 lit = Mathf.Clamp(Mathf.FloorToInt(-frac * per), 0, per);
-                bool charged = offT - t <= PowerUpTime;  // full bar blinks cyan as the pylons re-arm
+                bool charged = offT - phaseTime <= PowerUpTime;  // full bar blinks cyan as the pylons re-arm
                 tipMat = charged ? (blink ? 1 : 3) : 3;
                 lampMat = charged ? (blink ? 1 : 0) : 3;
                 lamp = charged ? Cyan : Red;
@@ -460,7 +460,7 @@ namespace Apollo11Mod.Moon
             // scene lifecycle.
             Awake();
             phase = p;
-            t = timeInPhase;
+            phaseTime = timeInPhase;
             bool on = p != Phase.Off;
             SetSolid(on, force: true);
             // Inverts the cached value so the next SetVisible call is sure to apply renderers and
@@ -468,7 +468,7 @@ namespace Apollo11Mod.Moon
             lastVisible = !on;
             lastLevel = -1f;
             SetVisible(on, on ? 1f : 0f);
-            UpdateIndicators(p == Phase.Off ? -Mathf.Clamp01(t / offT) : p == Phase.On ? 1f - t / (onT + warnT) : (warnT - t) / (onT + warnT));
+            UpdateIndicators(p == Phase.Off ? -Mathf.Clamp01(phaseTime / offT) : p == Phase.On ? 1f - phaseTime / (onT + warnT) : (warnT - phaseTime) / (onT + warnT));
         }
     }
 }

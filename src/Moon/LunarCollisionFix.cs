@@ -90,10 +90,9 @@ namespace Apollo11Mod.Moon
                 box.center = new Vector3(sx * (chamfer + ((xw - chamfer + 0.05f) / 2f)), b.min.y + height / 2f, b.center.z);
             }
             count++;
-            int k = count;
             // Logs the first tile and every tenth after it.
-            if (k == 1 || k % 10 == 0)
-                Plugin.Log.LogInfo($"[Collision] corridor chamfer guards added ({k} tiles so far; floor edge x={chamfer:F3}, wall x={xw:F3}).");
+            if (count == 1 || count % 10 == 0)
+                Plugin.Log.LogInfo($"[Collision] corridor chamfer guards added ({count} tiles so far; floor edge x={chamfer:F3}, wall x={xw:F3}).");
         }
     }
 }
