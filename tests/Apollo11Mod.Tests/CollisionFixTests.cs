@@ -5,7 +5,7 @@ using Xunit;
 
 namespace Apollo11Mod.Tests
 {
-    // Job 21: collision fixes on the waking interior tiles and for a local player stuck inside.
+    // Collision fixes on the waking interior tiles and for a local player stuck inside.
     public class CollisionFixTests
     {
         [Fact]

@@ -5,7 +5,7 @@ using Xunit;
 
 namespace Apollo11Mod.Tests
 {
-    // Job 20: the crater hazard in the 11 Apollo scene kills the local player in its ring below
+    // The crater hazard in the 11 Apollo scene kills the local player in its ring below
     // killY (ring centre (0, 120), radius 13-37, killY -6; its trigger box spans y -10 to -6).
     public class CraterHazardTests
     {

@@ -10,7 +10,7 @@ using S = Apollo11Mod.Enemies.DeanieSettings;
 
 namespace Apollo11Mod.Tests
 {
-    // Job 12: the Deanie, spawned as the game spawns it in the facility below 11 Apollo and driven
+    // The Deanie, spawned as the game spawns it in the facility below 11 Apollo and driven
     // through frames with the local player petting, hitting and leaving it.
     public class DeanieTests
     {

@@ -11,7 +11,7 @@ using S = Apollo11Mod.Enemies.DoppelSettings;
 
 namespace Apollo11Mod.Tests
 {
-    // Job 13: the Doppel, spawned as the game does in the facility below 11 Apollo, driven through
+    // The Doppel, spawned as the game does in the facility below 11 Apollo, driven through
     // frames with the players moving, looking, speaking and swinging.
     public class DoppelTests
     {

@@ -9,7 +9,7 @@ using Xunit;
 
 namespace Apollo11Mod.Tests
 {
-    // Job 14: the microphone's phrases become clips per player; own clips travel as mu-law chunks
+    // The microphone's phrases become clips per player; own clips travel as mu-law chunks
     // through the server, which stamps the sender, relays and reassembles them.
     public class DoppelVoiceTests
     {

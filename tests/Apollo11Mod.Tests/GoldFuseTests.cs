@@ -9,7 +9,7 @@ using S = Apollo11Mod.Items.GoldScrapSettings;
 
 namespace Apollo11Mod.Tests
 {
-    // Job 7: the cursed gold fuse, on gold the scrap spawn put in the facility below 11 Apollo,
+    // The cursed gold fuse, on gold the scrap spawn put in the facility below 11 Apollo,
     // picked up and held by the local player through frames.
     public class GoldFuseTests
     {

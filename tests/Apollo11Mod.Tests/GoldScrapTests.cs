@@ -7,7 +7,7 @@ using Xunit;
 
 namespace Apollo11Mod.Tests
 {
-    // Job 6: the cursed gold scrap: registration, weight per moon, fixed value, the cap per round.
+    // The cursed gold scrap: registration, weight per moon, fixed value, the cap per round.
     public class GoldScrapTests
     {
         static int[] Gold(SelectableLevel l) =>

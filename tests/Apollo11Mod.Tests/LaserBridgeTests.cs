@@ -9,7 +9,7 @@ using Phase = Apollo11Mod.Moon.LaserBridge.Phase;
 
 namespace Apollo11Mod.Tests
 {
-    // Job 19: the laser bridge in the 11 Apollo scene cycles On -> Warning -> Off -> On; the host
+    // The laser bridge in the 11 Apollo scene cycles On -> Warning -> Off -> On; the host
     // sends its state and a client applies it.
     public class LaserBridgeTests
     {

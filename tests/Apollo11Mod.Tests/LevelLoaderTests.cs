@@ -5,7 +5,7 @@ using Xunit;
 
 namespace Apollo11Mod.Tests
 {
-    // Job 25: the planet prefab gets an animator controller before the level loader registers it;
+    // The planet prefab gets an animator controller before the level loader registers it;
     // 11 Apollo missing after setup is registered again.
     public class LevelLoaderTests
     {

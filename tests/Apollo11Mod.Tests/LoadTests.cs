@@ -6,7 +6,7 @@ using Xunit;
 
 namespace Apollo11Mod.Tests
 {
-    // Job 1: the plug-in loads.
+    // The plug-in loads.
     public class LoadTests
     {
         [Fact]

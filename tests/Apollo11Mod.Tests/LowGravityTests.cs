@@ -5,7 +5,7 @@ using Xunit;
 
 namespace Apollo11Mod.Tests
 {
-    // Job 16: the PlayerControllerB.Update postfix lowers gravity for the airborne local player
+    // The PlayerControllerB.Update postfix lowers gravity for the airborne local player
     // outdoors on 11 Apollo.
     public class LowGravityTests
     {

@@ -5,7 +5,7 @@ using Xunit;
 
 namespace Apollo11Mod.Tests
 {
-    // Job 23: the 1.0.7 models (dropship, doors, fire exits) built from the embedded model data.
+    // The 1.0.7 models (dropship, doors, fire exits) built from the embedded model data.
     public class ModelTests
     {
         static Material[] Mats(Transform t, string path) => t.Find(path).GetComponent<MeshRenderer>().sharedMaterials;

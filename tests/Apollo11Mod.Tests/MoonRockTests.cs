@@ -9,7 +9,7 @@ using Xunit;
 
 namespace Apollo11Mod.Tests
 {
-    // Jobs 10 and 11: the Moon Rock, built at start-up, placed on 11 Apollo's surface at landing
+    // The Moon Rock, built at start-up, placed on 11 Apollo's surface at landing
     // and spawned as the game spawns enemies, with the host outside through frames; its cleanup.
     public class MoonRockTests
     {
@@ -88,7 +88,6 @@ namespace Apollo11Mod.Tests
                 Assert.Equal(h, MoonRockRegistration.ParseHour(s, 7f), 3);
         }
 
-        // Job 11
         [Fact]
         public void RocksAndLooseRockObjectsGoWhenTheShipLeavesTheRoundEndsTheSceneUnloadsOrTheHostDisconnects()
         {

@@ -8,7 +8,7 @@ using Xunit;
 
 namespace Apollo11Mod.Tests
 {
-    // Job 17: no fog on 11 Apollo: loading its scene turns the local fog off and adds a global
+    // No fog on 11 Apollo: loading its scene turns the local fog off and adds a global
     // no-fog volume, whose weight the gravity postfix sets (0 inside, 1 outside).
     public class NoFogTests
     {

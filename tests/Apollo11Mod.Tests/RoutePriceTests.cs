@@ -11,7 +11,7 @@ using Xunit;
 
 namespace Apollo11Mod.Tests
 {
-    // Job 2: the route price of 11 Apollo, set on the level loader's ExtendedLevel.
+    // The route price of 11 Apollo, set on the level loader's ExtendedLevel.
     public class RoutePriceTests
     {
         [Fact]

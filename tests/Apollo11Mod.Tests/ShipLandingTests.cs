@@ -4,7 +4,7 @@ using Xunit;
 
 namespace Apollo11Mod.Tests
 {
-    // Job 22: the ship is lowered 0.9 m on 11 Apollo and put back afterwards.
+    // The ship is lowered 0.9 m on 11 Apollo and put back afterwards.
     public class ShipLandingTests
     {
         [Fact]

@@ -6,7 +6,7 @@ using Xunit;
 
 namespace Apollo11Mod.Tests
 {
-    // Job 5: 11 Apollo's spawn pool, built by the LoadNewLevel prefix.
+    // 11 Apollo's spawn pool, built by the LoadNewLevel prefix.
     public class SpawnPoolTests
     {
         static SelectableLevel Moon(string name) => GameHost.Moons.Find(m => m.PlanetName == name);

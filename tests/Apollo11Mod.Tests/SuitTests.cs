@@ -8,7 +8,7 @@ using Xunit;
 
 namespace Apollo11Mod.Tests
 {
-    // Job 3: the space suits on the ship's rack.
+    // The space suits on the ship's rack.
     public class SuitTests
     {
         static readonly string[] Keys = { "Moonwalker", "Pumpkin", "Sokol", "ApolloA7L" };

@@ -7,7 +7,7 @@ using Xunit;
 
 namespace Apollo11Mod.Tests
 {
-    // Job 18: loading the 11 Apollo scene turns every SunTexture quad into a round disc.
+    // Loading the 11 Apollo scene turns every SunTexture quad into a round disc.
     public class SunDiscTests
     {
         [Fact]

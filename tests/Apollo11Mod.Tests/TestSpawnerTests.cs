@@ -7,7 +7,7 @@ using Xunit;
 
 namespace Apollo11Mod.Tests
 {
-    // Job 15: the test spawners (RefreshEnemyVents / SpawnScrapInLevel postfixes).
+    // The test spawners (RefreshEnemyVents / SpawnScrapInLevel postfixes).
     public class TestSpawnerTests
     {
         static int Count(string text, string pattern) => Regex.Matches(text, pattern).Count;

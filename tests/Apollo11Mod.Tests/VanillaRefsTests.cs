@@ -6,7 +6,7 @@ using Xunit;
 
 namespace Apollo11Mod.Tests
 {
-    // Job 24: vanilla references set from the live game, on waking prefabs and from the bundle's
+    // Vanilla references set from the live game, on waking prefabs and from the bundle's
     // manifests at round start.
     public class VanillaRefsTests
     {

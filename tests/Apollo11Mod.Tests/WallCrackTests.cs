@@ -8,7 +8,7 @@ using Xunit;
 
 namespace Apollo11Mod.Tests
 {
-    // Job 8: the Wall Crack, spawned as the game spawns it in the facility below 11 Apollo (a room
+    // The Wall Crack, spawned as the game spawns it in the facility below 11 Apollo (a room
     // walled with boxes) and on the surface, with the players standing in front of it.
     public class WallCrackTests
     {

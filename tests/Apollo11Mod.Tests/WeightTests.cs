@@ -3,7 +3,7 @@ using Xunit;
 
 namespace Apollo11Mod.Tests
 {
-    // Job 4: our enemies' indoor weights per moon, set by the LoadNewLevel prefixes.
+    // Our enemies' indoor weights per moon, set by the LoadNewLevel prefixes.
     public class WeightTests
     {
         static readonly string[] Ours = { "Wall Crack", "Deanie", "Doppel", "Zombie" };

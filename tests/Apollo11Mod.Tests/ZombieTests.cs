@@ -9,7 +9,7 @@ using S = Apollo11Mod.Enemies.ZombieSettings;
 
 namespace Apollo11Mod.Tests
 {
-    // Job 9: the Zombie, spawned as the game spawns it in the facility below 11 Apollo, walking
+    // The Zombie, spawned as the game spawns it in the facility below 11 Apollo, walking
     // at the players through frames.
     public class ZombieTests
     {
