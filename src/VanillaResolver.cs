@@ -209,7 +209,7 @@ namespace Apollo11Mod
                 }
                 byType[t] = d;
             }
-            return d.TryGetValue(n, out UnityEngine.Object o2) ? o2 : null;
+            return d.TryGetValue(n, out UnityEngine.Object found) ? found : null;
         }
 
         static Dictionary<string, GameObject> prefabRoots;  // rebuilt on scene change (see Flush)
