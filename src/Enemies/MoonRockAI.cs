@@ -563,10 +563,10 @@ namespace Apollo11Mod.Enemies
         // Pose interpolation: every joint blends from its slumped position and
         // rotation to its upright one by `w`.
         //
-        // `walk` (0..1) scales a stepping sway driven by walkPhase: joints
-        // 0 to 3 bob up mid-stride, and joints 0, 2, 3, 4 and 5 tilt with it.
+        // `walk` (0..1) scales a stepping sway driven by walkPhase: Body, Head
+        // and both arms bob up mid-stride, and every joint but Head tilts with it.
         //
-        // `armSwing` (in degrees) is added to joint 3's pitch on top of that,
+        // `armSwing` (in degrees) is added to ArmR's pitch on top of that,
         // so the throw animation plays over a walk.
         private void ApplyPose(float w, float walk, float armSwing)
         {
@@ -607,7 +607,7 @@ namespace Apollo11Mod.Enemies
                         break;
                     case MoonRockFactory.LegL: // lifts on one half of the stride
                         r *= Quaternion.Euler(swing * 22f, 0f, 0f);
-                        // Joints 4 and 5 lift on opposite signs of swing, so only one of them is
+                        // LegL and LegR lift on opposite signs of swing, so only one of them is
                         // raised at a time.
                         p.y += Mathf.Max(0f, swing) * 0.15f;
                         break;
